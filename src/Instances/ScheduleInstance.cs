@@ -75,7 +75,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
                 // date is found as the "next" date after startDate.
                 DateTimeOffset startDate = date.AddDays(-1);
                 ScheduleBinder monthlyBinder = new ScheduleBinder() { Interval = 1, NextLaunchDate = startDate, DayIndex = schedule.MonthlyRecurringDayIndex, WorkDayIndex = schedule.MonthlyRecurringWorkdayIndex };
-                if (schedule.MonthlyRecurrence == MonthlyRecurrenceMode.EveryFirstDayOfEvery) monthlyBinder.MonthMeasure = MonthMeasure.First;
+                if (schedule.MonthlyRecurrence == MonthlyRecurrenceMode.EveryFirstDayOfEvery) { monthlyBinder.MonthMeasure = MonthMeasure.First; monthlyBinder.DayIndex = 1; }
                 else if (schedule.MonthlyRecurrence == MonthlyRecurrenceMode.EveryLastDayOfEvery) monthlyBinder.MonthMeasure = MonthMeasure.Last;
                 else if (schedule.MonthlyRecurrence == MonthlyRecurrenceMode.Specific) monthlyBinder.MonthMeasure = MonthMeasure.Specific;
                 else if (schedule.MonthlyRecurrence == MonthlyRecurrenceMode.Workday) monthlyBinder.MonthMeasure = MonthMeasure.Workday;
@@ -138,6 +138,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
 
         private bool IsDateExcluded(DateTimeOffset date) {
             bool excluded = false;
+            // MinValue stands for "no further date", which no exclusion can hold.
+            if (date == DateTimeOffset.MinValue) return false;
             foreach (ScheduleExclusion schedule in ScheduleBinder.Exclusions) {
                 if (IsInsideExcludeSchedule(date, schedule)) {
                     excluded = true;
@@ -283,6 +285,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
                 }
             }
             finally {
+                // The preloaded holidays serve this listing only.
+                _Holidays = null;
                 if (endDate.DateTime != System.DateTime.MinValue) {
                     _EndDate = new DateTimeOffset(endDate.DateTime);
                 }

@@ -1,10 +1,11 @@
 using System;
-using BelveNex.Triggers.Stock.Runtime.Utilities;
 
 namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
 {
     public class MonthlyInstance : ScheduleInstance
     {
+        private DateTimeOffset _FirstLaunchDate;
+
         /// <summary>
         /// This function gets the day of the month based on the parameters
         /// </summary>
@@ -13,7 +14,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
         /// <param name="occurrence">The occurrence of the given weekday we are looking for</param>
         /// <param name="weekday">The weekday we want to find the day of</param>
         /// <returns>The day of the month, or 0 if there is no such day</returns>
-        private static int GetWeekdayInMonth(int month, int year, BelveNex.Triggers.Stock.Binders.ScheduleBinder.WeekIndex occurrence, DayOfWeek weekday)
+        private static int GetWeekdayInMonth(int month, int year, BelveNex.Triggers.Stock.WeekIndex occurrence, DayOfWeek weekday)
         {
             // The first loop only has to look at days 1 to 7, because every weekday falls exactly
             // once in the first seven days of any month.
@@ -34,7 +35,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
                 // For Last, the candidates are tried from the fifth occurrence downward, and the
                 // first one that fits in the month is returned. Example: if the first Friday is
                 // the 2nd of a 30-day month, day 30 is tried first (2 + 28), and it fits.
-                if (occurrence == BelveNex.Triggers.Stock.Binders.ScheduleBinder.WeekIndex.Last)
+                if (occurrence == BelveNex.Triggers.Stock.WeekIndex.Last)
                 {
                     bFound = false;
                     for (int i = 5; i > 0 && !bFound; i--)
@@ -135,28 +136,28 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
         }
 
         /// <summary>
-        /// Converts from the BelveNex.Triggers.Stock.Binders.ScheduleBinder.WeekDay to a
+        /// Converts from the BelveNex.Triggers.Stock.WeekDay to a
         /// System.DayOfWeek
         /// </summary>
         /// <param name="weekDay">The WeekDay to convert from</param>
         /// <returns>The converted System.DayOfWeek</returns>
-        private static System.DayOfWeek GetDayOfWeek(BelveNex.Triggers.Stock.Binders.ScheduleBinder.WeekDay weekDay)
+        private static System.DayOfWeek GetDayOfWeek(BelveNex.Triggers.Stock.WeekDay weekDay)
         {
             // Any WeekDay value that is not listed here falls back to Monday.
             System.DayOfWeek dowWeekDay = System.DayOfWeek.Monday;
-            if (weekDay == BelveNex.Triggers.Stock.Binders.ScheduleBinder.WeekDay.Monday)
+            if (weekDay == BelveNex.Triggers.Stock.WeekDay.Monday)
                 dowWeekDay = System.DayOfWeek.Monday;
-            else if (weekDay == BelveNex.Triggers.Stock.Binders.ScheduleBinder.WeekDay.Tuesday)
+            else if (weekDay == BelveNex.Triggers.Stock.WeekDay.Tuesday)
                 dowWeekDay = System.DayOfWeek.Tuesday;
-            else if (weekDay == BelveNex.Triggers.Stock.Binders.ScheduleBinder.WeekDay.Wednesday)
+            else if (weekDay == BelveNex.Triggers.Stock.WeekDay.Wednesday)
                 dowWeekDay = System.DayOfWeek.Wednesday;
-            else if (weekDay == BelveNex.Triggers.Stock.Binders.ScheduleBinder.WeekDay.Thursday)
+            else if (weekDay == BelveNex.Triggers.Stock.WeekDay.Thursday)
                 dowWeekDay = System.DayOfWeek.Thursday;
-            else if (weekDay == BelveNex.Triggers.Stock.Binders.ScheduleBinder.WeekDay.Friday)
+            else if (weekDay == BelveNex.Triggers.Stock.WeekDay.Friday)
                 dowWeekDay = System.DayOfWeek.Friday;
-            else if (weekDay == BelveNex.Triggers.Stock.Binders.ScheduleBinder.WeekDay.Saturday)
+            else if (weekDay == BelveNex.Triggers.Stock.WeekDay.Saturday)
                 dowWeekDay = System.DayOfWeek.Saturday;
-            else if (weekDay == BelveNex.Triggers.Stock.Binders.ScheduleBinder.WeekDay.Sunday)
+            else if (weekDay == BelveNex.Triggers.Stock.WeekDay.Sunday)
                 dowWeekDay = System.DayOfWeek.Sunday;
             return dowWeekDay;
         }
@@ -172,7 +173,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
         /// fromDate and the Monthly settings chosen.  This may occur for example on the 31st of the
         /// month with the fromDate on the first of the month</param>
         /// <returns></returns>
-        public static bool SGetNextIncludedDate(BelveNex.Triggers.Stock.Binders.ScheduleBinder scheduleBinder, DateTimeOffset fromDate, out DateTimeOffset nextIncludedDate)
+        /// <param name="firstLaunchDate">The launch that every Interval-th month is counted from; MinValue counts from the binder's NextLaunchDate</param>
+        public static bool SGetNextIncludedDate(BelveNex.Triggers.Stock.Binders.ScheduleBinder scheduleBinder, DateTimeOffset fromDate, out DateTimeOffset nextIncludedDate, DateTimeOffset firstLaunchDate = default(DateTimeOffset))
         {
             // The method returns false only when the chosen day does not exist in the month that
             // was found. If the 60-month search runs out, it still returns true, and
@@ -210,7 +212,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
                 // The first pass checks only the month of fromDate, and only for a day strictly
                 // later than fromDate.Day. The same day is treated as already used, so a run on
                 // that day moves on to a later date.
-                if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.Binders.ScheduleBinder.DateMeasure.DayIndex)
+                if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.MonthMeasure.DayIndex)
                 {
                     //see if the fromDate.Day is < the DayIndex in the current month
                     if (scheduleBinder.DayIndex > fromDate.Day)
@@ -220,7 +222,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
                         newDays = scheduleBinder.DayIndex;
                     }
                 }
-                else if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.Binders.ScheduleBinder.DateMeasure.LastDayOfMonth)
+                else if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.MonthMeasure.LastDayOfMonth)
                 {
                     DayOfMonth = DateTime.DaysInMonth(fromDate.Year, fromDate.Month);
                     if (fromDate.Day < DayOfMonth)
@@ -229,14 +231,14 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
                         newDays = DayOfMonth;
                     }
                 }
-                else if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.Binders.ScheduleBinder.DateMeasure.WorkdayIndex)
+                else if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.MonthMeasure.WorkdayIndex)
                 {
                     //get the day number of the given workday in the month
                     newDays = GetWorkday(fromDate.Month, fromDate.Year, scheduleBinder.WorkDayIndex);
                     if (newDays > fromDate.Day)
                         bInFuture = true;
                 }
-                else if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.Binders.ScheduleBinder.DateMeasure.LastWorkdayOfMonth)
+                else if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.MonthMeasure.LastWorkdayOfMonth)
                 {
                     //ok, this is going to be tricky
                     //get the day number of the last workday in the month
@@ -257,14 +259,19 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
                 #endregion
 
                 #region not found, normally this is because the scheduleBinder.DayIndex < fromDate
-                // Nothing is left in the current month, so the search moves one month on.
-                // AddMonths clamps the day, so from Jan 31 it lands on Feb 28 or 29, which keeps
-                // the time of day.
-                if (!bInFuture)
+                // Nothing is left in the current month, or it is not a month to run in (not in
+                // Months, or not an Interval-th month from the first launch), so the search moves
+                // on to the next Interval-th month. Example: Interval 3 from 15 January gives
+                // April, July, October. AddMonths clamps the day, so from Jan 31 it lands on
+                // Feb 28 or 29, which keeps the time of day.
+                if (firstLaunchDate == DateTimeOffset.MinValue)
+                    firstLaunchDate = startDate;
+                int monthsFromFirst = (fromDate.Year - firstLaunchDate.Year) * 12 + fromDate.Month - firstLaunchDate.Month;
+                if (!bInFuture || monthsFromFirst % scheduleBinder.Interval != 0 || (scheduleBinder.Months.Count > 0 && !scheduleBinder.Months.Contains(fromDate.Month)))
                 {
                     //then we know that we will have to run on the date spec'd in the given number
                     //of months, so set the fromDate up to there and fall through to next logic
-                    fromDate = fromDate.DateTime.AddMonths(1);
+                    fromDate = fromDate.DateTime.AddMonths(scheduleBinder.Interval - monthsFromFirst % scheduleBinder.Interval);
 
                 }
                 #endregion
@@ -273,15 +280,6 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
                 // membership again from the start.
                 bInFuture = false;
                 bool bFoundIncludedMonth = false;
-                int intMonthsBetween = GetMonthsBetween(fromDate.Date, startDate.Date);
-                // Once more than one whole month separates fromDate and the start date, the search
-                // skips Interval-1 extra months. Example: with Interval 3, from March it jumps to
-                // May. That jump is what spaces runs by the interval.
-                if (intMonthsBetween > 1)
-                {
-                    //add some time to fromDate so we don't spin through like a billion times
-                    fromDate = fromDate.DateTime.AddMonths(scheduleBinder.Interval - 1);
-                }
 
                 //now on to the actual looking loop
                 while (bWasFound && !bInFuture && !bMonthFound)
@@ -312,7 +310,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
                         // In this loop any day in an allowed month is accepted, because fromDate
                         // has already been moved past the current month's candidate. DayIndex 31
                         // skips months that have 30 days or fewer.
-                        if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.Binders.ScheduleBinder.DateMeasure.DayIndex)
+                        if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.MonthMeasure.DayIndex)
                         {
                             //see if the DayIndex exists in the current month
                             if (scheduleBinder.DayIndex <= DateTime.DaysInMonth(fromDate.Year, fromDate.Month))
@@ -322,13 +320,13 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
                                 newDays = scheduleBinder.DayIndex;
                             }
                         }
-                        else if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.Binders.ScheduleBinder.DateMeasure.LastDayOfMonth)
+                        else if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.MonthMeasure.LastDayOfMonth)
                         {
                             DayOfMonth = DateTime.DaysInMonth(fromDate.Year, fromDate.Month);
                             bInFuture = true;
                             newDays = DayOfMonth;
                         }
-                        else if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.Binders.ScheduleBinder.DateMeasure.WorkdayIndex)
+                        else if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.MonthMeasure.WorkdayIndex)
                         {
                             //get the day number of the given workday in the month
                             newDays = GetWorkday(fromDate.Month, fromDate.Year, scheduleBinder.WorkDayIndex);
@@ -337,7 +335,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
                             if (newDays > 0)
                                 bInFuture = true;
                         }
-                        else if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.Binders.ScheduleBinder.DateMeasure.LastWorkdayOfMonth)
+                        else if (scheduleBinder.MonthMeasure == BelveNex.Triggers.Stock.MonthMeasure.LastWorkdayOfMonth)
                         {
                             //ok, this is going to be tricky
                             //get the day number of the last workday in the month
@@ -356,8 +354,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
 
                     if (!bInFuture)
                     {
-                        //okay, not in this month, so add a month and start over
-                        fromDate = fromDate.DateTime.AddMonths(1);
+                        //okay, not in this month, so add the interval's months and start over
+                        fromDate = fromDate.DateTime.AddMonths(scheduleBinder.Interval);
                         // Setting the month-found flag here only stops the loop. bInFuture stays
                         // false, so no date is built.
                         if (fromDate > futureDate)
@@ -406,9 +404,18 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
             return monthDiff;
         }
 
+        /// <summary>
+        /// Keeps the first launch, which the binder's NextLaunchDate leaves behind at each launch
+        /// </summary>
+        protected override void ScheduleInstance_Initialized(Object sender, BelveNex.Triggers.Runtime.InstanceInitializedEventArgs args)
+        {
+            base.ScheduleInstance_Initialized(sender, args);
+            _FirstLaunchDate = ScheduleBinder.NextLaunchDate;
+        }
+
         protected override bool GetNextIncludedDate(BelveNex.Triggers.Stock.Binders.ScheduleBinder scheduleBinder, DateTimeOffset fromDate, out DateTimeOffset nextIncludedDate)
         {
-            return SGetNextIncludedDate(scheduleBinder, fromDate, out nextIncludedDate);
+            return SGetNextIncludedDate(scheduleBinder, fromDate, out nextIncludedDate, _FirstLaunchDate);
         }
     }
 }

@@ -34,6 +34,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
 
             {
                 nextIncludedDate = nextLaunchDate;
+                return true;
             }
             else
             {

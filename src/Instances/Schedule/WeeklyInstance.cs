@@ -1,5 +1,4 @@
 using System;
-using BelveNex.Triggers.Stock.Runtime.Utilities;
 
 namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
 {
