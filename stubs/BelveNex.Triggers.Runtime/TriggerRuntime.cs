@@ -13,6 +13,8 @@ namespace BelveNex.Triggers
     public interface IBinder
     {
         bool IsEnabled { get; set; }
+        /// <summary>True: only changes fire; false: a condition that already holds fires at enable.</summary>
+        bool IgnoreExistingCondition { get; set; }
     }
 }
 
@@ -52,6 +54,9 @@ namespace BelveNex.Triggers.Runtime
     {
         public override string ToString() => string.Join("; ", this.Select(p => p.Key + "=" + p.Value));
     }
+
+    /// <summary>The parameters an evaluation gives back with its status.</summary>
+    public class EvaluationParameters : FiringParameters { }
 
     public interface ILaunchDateReporter
     {
@@ -111,6 +116,7 @@ namespace BelveNex.Triggers.Runtime
         protected void FireTrigger() => FireTrigger(new FiringParameters());
         protected void RaiseTriggerUpdate() => InstanceList?.OnUpdated(this);
         protected void RaiseTriggerError(string message) => InstanceList?.OnError(this, message);
+        protected static Regex GetRegexFromExpression(string expression) => TriggerInstanceChain.GetRegexFromExpression(expression);
 
         internal void RaiseInitialized() => Initialized?.Invoke(this, new InstanceInitializedEventArgs());
         internal void RaiseEnabled(bool enabled)

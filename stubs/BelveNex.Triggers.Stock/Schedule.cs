@@ -31,6 +31,7 @@ namespace BelveNex.Triggers.Stock.Binders
     public abstract class TriggerBinder : IBinder
     {
         public bool IsEnabled { get; set; } = true;
+        public bool IgnoreExistingCondition { get; set; } = true;
     }
 
     public enum ScheduleMode { Second, Minute, Hourly, Daily, Weekly, Monthly, Specific, Holiday }

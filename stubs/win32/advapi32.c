@@ -1,0 +1,201 @@
+/* Windows API stand-in for advapi32.dll: the service control manager's functions that the Service
+   trigger imports. Linux has no service control manager; the services come from a plain table file
+   named by the environment variable WIN32_SERVICE_TABLE, read afresh on every call, a line each:
+       name|display name|state|check point|wait hint|binary path
+   with Windows' state names (STOPPED, START_PENDING, STOP_PENDING, RUNNING, CONTINUE_PENDING,
+   PAUSE_PENDING, PAUSED). Blank lines and lines starting with # are skipped. */
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <strings.h>
+#include "win32.h"
+
+#define ERROR_FILE_NOT_FOUND 2
+#define ERROR_SERVICE_DOES_NOT_EXIST 1060
+#define SERVICE_WIN32_OWN_PROCESS 0x10
+#define SERVICE_WIN32 0x30
+#define SERVICE_ACTIVE 1
+#define SERVICE_INACTIVE 2
+
+typedef struct { DWORD dwServiceType, dwCurrentState, dwControlsAccepted, dwWin32ExitCode,
+    dwServiceSpecificExitCode, dwCheckPoint, dwWaitHint; } SERVICE_STATUS;
+typedef struct { WCHAR *lpServiceName, *lpDisplayName; SERVICE_STATUS ServiceStatus; } ENUM_SERVICE_STATUSW;
+typedef struct { DWORD dwServiceType, dwStartType, dwErrorControl; WCHAR *lpBinaryPathName, *lpLoadOrderGroup;
+    DWORD dwTagId; WCHAR *lpDependencies, *lpServiceStartName, *lpDisplayName; } QUERY_SERVICE_CONFIGW;
+
+typedef struct { char name[256], display[256], path[1024]; DWORD state, checkPoint, waitHint; } service;
+typedef struct { DWORD magic; char name[256]; } sc_handle;   /* a manager's name is empty */
+#define SC_MAGIC 0x53434D48
+
+static const char *const states[] = { "", "STOPPED", "START_PENDING", "STOP_PENDING", "RUNNING",
+    "CONTINUE_PENDING", "PAUSE_PENDING", "PAUSED" };
+
+/* Reads the table; returns the number of services (*out to free), or -1 when it cannot be read. */
+static int load(service **out)
+{
+    const char *file = getenv("WIN32_SERVICE_TABLE");
+    FILE *f = file ? fopen(file, "r") : NULL;
+    char line[2048];
+    int n = 0;
+    *out = NULL;
+    if (!f) return -1;
+    while (fgets(line, sizeof line, f))
+    {
+        char *field[6], *p = line;
+        int k = 0;
+        line[strcspn(line, "\r\n")] = 0;
+        if (!*line || *line == '#') continue;
+        for (; k < 6 && p; k++) { field[k] = p; if ((p = strchr(p, '|'))) *p++ = 0; }
+        if (k < 6) continue;
+        service s = { .checkPoint = (DWORD)strtoul(field[3], NULL, 10), .waitHint = (DWORD)strtoul(field[4], NULL, 10) };
+        for (DWORD i = 1; i < 8; i++) if (!strcasecmp(field[2], states[i])) s.state = i;
+        if (!s.state) continue;
+        snprintf(s.name, sizeof s.name, "%s", field[0]);
+        snprintf(s.display, sizeof s.display, "%s", field[1]);
+        snprintf(s.path, sizeof s.path, "%s", field[5]);
+        *out = realloc(*out, (n + 1) * sizeof(service));
+        (*out)[n++] = s;
+    }
+    fclose(f);
+    return n;
+}
+
+static void status_of(const service *s, SERVICE_STATUS *status)
+{
+    memset(status, 0, sizeof *status);
+    status->dwServiceType = SERVICE_WIN32_OWN_PROCESS;
+    status->dwCurrentState = s->state;
+    status->dwControlsAccepted = s->state == 4 || s->state == 7 ? 3 : 0;   /* STOP | PAUSE_CONTINUE */
+    status->dwCheckPoint = s->checkPoint;
+    status->dwWaitHint = s->waitHint;
+}
+
+/* The handle's service in a freshly read table (*all to free), or NULL with the last error set. */
+static service *find(sc_handle *h, service **all)
+{
+    int n = load(all);
+    if (!h || h->magic != SC_MAGIC || !h->name[0]) { SetLastError(ERROR_INVALID_HANDLE); return NULL; }
+    for (int i = 0; i < n; i++)
+        if (!strcasecmp((*all)[i].name, h->name)) return &(*all)[i];
+    SetLastError(n < 0 ? ERROR_FILE_NOT_FOUND : ERROR_SERVICE_DOES_NOT_EXIST);
+    return NULL;
+}
+
+static sc_handle *new_handle(const char *name)
+{
+    sc_handle *h = calloc(1, sizeof *h);
+    h->magic = SC_MAGIC;
+    snprintf(h->name, sizeof h->name, "%s", name);
+    return h;
+}
+
+/* Copies s as UTF-16 below *top and returns where it starts. */
+static WCHAR *put(char **top, const char *s)
+{
+    *top -= utf8_to_w(s, NULL) * sizeof(WCHAR);
+    utf8_to_w(s, (WCHAR *)*top);
+    return (WCHAR *)*top;
+}
+
+EXPORT HANDLE OpenSCManagerW(const WCHAR *machine, const WCHAR *database, DWORD access)
+{
+    service *all;
+    int n = load(&all);
+    free(all);
+    if (n < 0) { SetLastError(ERROR_FILE_NOT_FOUND); return NULL; }
+    return new_handle("");
+}
+
+EXPORT HANDLE OpenServiceW(HANDLE manager, const WCHAR *name, DWORD access)
+{
+    char utf8[256];
+    sc_handle probe = { SC_MAGIC }, *m = manager;
+    service *all;
+    if (!m || m->magic != SC_MAGIC) { SetLastError(ERROR_INVALID_HANDLE); return NULL; }
+    snprintf(probe.name, sizeof probe.name, "%s", w_to_utf8(name, utf8, sizeof utf8));
+    service *s = find(&probe, &all);
+    free(all);
+    return s ? new_handle(probe.name) : NULL;
+}
+
+EXPORT int CloseServiceHandle(HANDLE handle)
+{
+    sc_handle *h = handle;
+    if (!h || h->magic != SC_MAGIC) { SetLastError(ERROR_INVALID_HANDLE); return FALSE; }
+    h->magic = 0;
+    free(h);
+    return TRUE;
+}
+
+EXPORT BOOL QueryServiceStatus(HANDLE handle, SERVICE_STATUS *status)
+{
+    service *all, *s = find(handle, &all);
+    if (s) status_of(s, status);
+    free(all);
+    return s != NULL;
+}
+
+/* Entries at the buffer's start, their strings packed down from its end, as Windows does. When
+   they do not all fit: as many as fit, ERROR_MORE_DATA, the bytes the rest need, and the resume
+   index of the first left out. */
+EXPORT BOOL EnumServicesStatusW(HANDLE manager, DWORD type, DWORD state, ENUM_SERVICE_STATUSW *buffer,
+    DWORD size, DWORD *needed, DWORD *returned, DWORD *resume)
+{
+    sc_handle *m = manager;
+    service *all;
+    if (!m || m->magic != SC_MAGIC || m->name[0]) { SetLastError(ERROR_INVALID_HANDLE); return FALSE; }
+    int n = load(&all), count = 0;
+    char *top = (char *)buffer + (size & ~1u);
+    DWORD used = 0, more = 0;
+    for (int i = resume ? (int)*resume : 0; i < n; i++)
+    {
+        service *s = &all[i];
+        if (!(type & SERVICE_WIN32) || !(state & (s->state == 1 ? SERVICE_INACTIVE : SERVICE_ACTIVE))) continue;
+        DWORD bytes = sizeof(ENUM_SERVICE_STATUSW) + (utf8_to_w(s->name, NULL) + utf8_to_w(s->display, NULL)) * sizeof(WCHAR);
+        if (more || used + bytes > (size & ~1u))
+        {
+            if (!more && resume) *resume = i;
+            more += bytes;
+            continue;
+        }
+        used += bytes;
+        buffer[count].lpServiceName = put(&top, s->name);
+        buffer[count].lpDisplayName = put(&top, s->display);
+        status_of(s, &buffer[count++].ServiceStatus);
+    }
+    free(all);
+    *needed = more;
+    *returned = count;
+    if (!more && resume) *resume = 0;
+    if (more) SetLastError(ERROR_MORE_DATA);
+    return !more;
+}
+
+EXPORT BOOL QueryServiceConfigW(HANDLE handle, QUERY_SERVICE_CONFIGW *config, DWORD size, DWORD *needed)
+{
+    service *all, *s = find(handle, &all);
+    BOOL done = FALSE;
+    if (s)
+    {
+        const char *start = "LocalSystem";
+        *needed = sizeof *config + (utf8_to_w(s->path, NULL) + 1 + 2 + utf8_to_w(start, NULL) + utf8_to_w(s->display, NULL)) * sizeof(WCHAR);
+        if (size < *needed || !config) SetLastError(ERROR_INSUFFICIENT_BUFFER);
+        else
+        {
+            char *top = (char *)config + *needed;
+            memset(config, 0, sizeof *config);
+            config->dwServiceType = SERVICE_WIN32_OWN_PROCESS;
+            config->dwStartType = 3;   /* SERVICE_DEMAND_START */
+            config->dwErrorControl = 1;   /* SERVICE_ERROR_NORMAL */
+            config->lpBinaryPathName = put(&top, s->path);
+            config->lpLoadOrderGroup = put(&top, "");
+            top -= 2 * sizeof(WCHAR);   /* no dependencies: an empty list ends with two zeros */
+            config->lpDependencies = memset(top, 0, 2 * sizeof(WCHAR));
+            config->lpServiceStartName = put(&top, start);
+            config->lpDisplayName = put(&top, s->display);
+            done = TRUE;
+        }
+    }
+    free(all);
+    return done;
+}
