@@ -20,6 +20,9 @@ namespace BelveNex.Triggers.Stock.Runtime
         {
             _Services = new List<ServiceInfo>();
             _PreviousServices = new List<ServiceInfo>();
+            // The first poll compares against this snapshot, not an empty list, so services that
+            // were already there do not look new.
+            ServiceInfo.PopulateServices(_Services, true);
 
             PreparePoll += ServiceInstanceList_PreparePoll;
         }

@@ -14,7 +14,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 	{
 		#region Fields (12) 
 
-		private const uint PollingDelayInMs = 1000;
+		private const uint PollingDelayInMs = 250;
 		private const int SleepTimeMs = 250;
 		private const uint ServiceStopped = 1;
 		private const uint ServiceStartPending = 2;
@@ -190,8 +190,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 						{
 							// A pending service counts as hung once its check point has not
 							// advanced across polls for longer than its wait hint. With a 3000 ms
-							// hint the third unchanged poll (1000 * 3 = 3000) is not yet over it;
-							// the fourth (4000) is.
+							// hint and the chain's 250 ms poll, the 12th unchanged poll
+							// (250 * 12 = 3000) is not yet over it; the 13th (3250) is.
 							if (TimeSpan.FromMilliseconds(PollingDelayInMs * (pendingServiceInfo.Counter + 1))
 									> serviceInfo.WaitHint)
 							{
