@@ -43,7 +43,9 @@ namespace TriggerHost
             if (chainType == null) { Console.Error.WriteLine("no trigger named " + args[0]); return 2; }
             TriggerRuntimeAttribute runtime = (TriggerRuntimeAttribute)Attribute.GetCustomAttribute(chainType, typeof(TriggerRuntimeAttribute));
             Type binderType = runtime.TriggerType.Assembly.GetType("BelveNex.Triggers.Stock.Binders." + args[0] + "Binder", true);
-            IBinder binder = (IBinder)JsonConvert.DeserializeObject(args[1], binderType);
+            IBinder binder;
+            try { binder = (IBinder)JsonConvert.DeserializeObject(args[1], binderType); }
+            catch (JsonException e) { Console.Error.WriteLine("binder JSON: " + e.Message); return 2; }
 
             callback.LogWritten += (id, message, level) => Console.WriteLine("LOG " + level + " " + message);
             TriggerInstanceChain chain = TriggerInstanceChain.Create(chainType, library, callback);

@@ -34,7 +34,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             return instance;
         }
 
-        /// <summary>Polls at the chain's interval until the condition holds or the time is up.</summary>
+        /// <summary>Polls every 100 ms until the condition holds or the time is up.</summary>
         public bool PollUntil(Func<bool> condition, double seconds)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
