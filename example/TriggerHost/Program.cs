@@ -34,6 +34,7 @@ namespace TriggerHost
                     case "--dates": dates = int.Parse(value); i++; break;
                     case "--evaluate": evaluate = true; break;
                     case "--config": library.ConfigurationPath = value; i++; break;
+                    case "--trap-port": callback.SNMPTrapPort = int.Parse(value); i++; break;
                     default: Console.Error.WriteLine("unknown option " + args[i] + "\n" + Usage); return 2;
                 }
             }
@@ -50,7 +51,8 @@ namespace TriggerHost
             chain.TriggerFired += (s, e) => Console.WriteLine("FIRED " + e.Parameters);
             chain.TriggerError += (s, e) => Console.WriteLine("ERROR " + e.Message);
             if (chain.AddBinder("1", binder) == null) { Console.Error.WriteLine("the trigger makes no instance of this binder"); return 1; }
-            chain.IsEnabled = true;
+            try { chain.IsEnabled = true; }
+            catch (TriggerInitializationException e) { Console.WriteLine("ERROR " + e.Message); return 1; }
 
             try
             {

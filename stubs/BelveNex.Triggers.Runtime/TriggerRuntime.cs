@@ -46,11 +46,21 @@ namespace BelveNex.Triggers.Runtime
     {
         public event Action<string, string, LogLevel> LogWritten;
         public void WriteToLogEvent(string triggerId, string message, LogLevel level) => LogWritten?.Invoke(triggerId, message, level);
+
+        /// <summary>The UDP port the host receives SNMP traps on.</summary>
+        public int SNMPTrapPort { get; set; } = 162;
+        public int GetSNMPTrapPort() => SNMPTrapPort;
     }
 
     public class FiringParameters : Dictionary<string, object>
     {
         public override string ToString() => string.Join("; ", this.Select(p => p.Key + "=" + p.Value));
+    }
+
+    /// <summary>Thrown by a chain or instance that cannot start; the host reports its message.</summary>
+    public class TriggerInitializationException : Exception
+    {
+        public TriggerInitializationException(string message) : base(message) { }
     }
 
     public interface ILaunchDateReporter
@@ -111,6 +121,7 @@ namespace BelveNex.Triggers.Runtime
         protected void FireTrigger() => FireTrigger(new FiringParameters());
         protected void RaiseTriggerUpdate() => InstanceList?.OnUpdated(this);
         protected void RaiseTriggerError(string message) => InstanceList?.OnError(this, message);
+        protected static Regex GetRegexFromExpression(string expression) => TriggerInstanceChain.GetRegexFromExpression(expression);
 
         internal void RaiseInitialized() => Initialized?.Invoke(this, new InstanceInitializedEventArgs());
         internal void RaiseEnabled(bool enabled)
@@ -216,6 +227,8 @@ namespace BelveNex.Triggers.Runtime
         }
 
         public EvaluateConditionEventArgs Evaluate(string id) => GetInstance(id)?.RaiseEvaluating();
+
+        public void ForEachInstance(Action<TriggerInstance> action) => ForEachInstance(action, false);
 
         public void ForEachInstance(Action<TriggerInstance> action, bool includeDisabled)
         {
