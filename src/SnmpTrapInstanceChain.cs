@@ -152,6 +152,14 @@ namespace BelveNex.Triggers.Stock.Runtime
             {
                 int iPort = Callback.GetSNMPTrapPort();
 
+                // Engine, algorithms and the unauthenticated flag belong to a v3 message alone.
+                if (e.SNMPVersion != 3)
+                {
+                    EngineId = null;
+                    AuthenticationAlgorithm = EncryptionAlgorithm = 0;
+                    bUnauthenticatedTrap = false;
+                }
+
                 SnmpTrapConstruct trapConstruct = new SnmpTrapConstruct();
                 trapConstruct.Community = e.Community;
                 trapConstruct.AuthenticationAlgorithm = AuthenticationAlgorithm.ToString();

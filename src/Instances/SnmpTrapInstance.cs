@@ -37,9 +37,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
         internal void HandleTrap(SnmpTrapConstruct trapConstruct)
         {
-            // The trap is kept on the instance because verification reads it and rewrites some of
-            // its fields. The firing parameters are built from those rewritten values.
-            TrapConstruct = trapConstruct;
+            // Each instance keeps its own copy of the trap because verification reads it and rewrites
+            // some of its fields. The firing parameters are built from those rewritten values.
+            TrapConstruct = trapConstruct.Clone();
 
             if (VerifyTrap())
                 MyFireTrigger();
@@ -68,9 +68,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                     //in that case we match the enterprise up until the next to the second to last .
                     string fullEnterprise = TrapConstruct.Enterprise;
                     // OidToGenericType modifies TrapConstruct as it runs. In the v1 case 6 it sets
-                    // SpecificType, and in its default branch it trims two components off
-                    // Enterprise. The two assignments below then overwrite GenericType and
-                    // Enterprise with the original full enterprise.
+                    // SpecificType, and in its default branch it sets Enterprise to the trap
+                    // identifier less two components. The two assignments below then overwrite
+                    // GenericType and Enterprise with the original full enterprise.
                     if (OidToGenericType(TrapConstruct.GenericType).Equals("EnterpriseSpecific", StringComparison.InvariantCultureIgnoreCase))
                     {
                         TrapConstruct.GenericType = fullEnterprise;
@@ -139,6 +139,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             // Verify the specific type.
             if (!SNMPBinder.SpecificType.Equals("Any", StringComparison.InvariantCultureIgnoreCase))
             {
+                OidToGenericType(TrapConstruct.GenericType); // sets SpecificType
                 if (!SNMPBinder.SpecificType.Equals(TrapConstruct.SpecificType,StringComparison.InvariantCultureIgnoreCase))
                     return false;
             }
@@ -309,10 +310,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 case "1.3.6.1.6.3.1.1.5.7":
                     return "EnterpriseSpecific";
                 // Any trap identifier not listed here counts as enterprise specific. Its last
-                // component becomes the specific type, and two components are trimmed from the
-                // stored enterprise.
+                // component becomes the specific type, and the enterprise is the identifier less
+                // its last two components.
                 default:
-                    TrapConstruct.Enterprise = TrapConstruct.Enterprise.Substring(0, TrapConstruct.Enterprise.LastIndexOf('.'));
+                    TrapConstruct.Enterprise = oid.Substring(0, oid.LastIndexOf('.'));
                     TrapConstruct.Enterprise = TrapConstruct.Enterprise.Substring(0, TrapConstruct.Enterprise.LastIndexOf('.'));
                     TrapConstruct.SpecificType = oid.Substring(oid.LastIndexOf('.') + 1);
                     return "EnterpriseSpecific";

@@ -20,5 +20,6 @@ namespace BelveNex.Triggers.Stock.Runtimew.Instances.SnmpTrap
         public string VariableBindingCount { get; set; }
         public string VariableBindings { get; set; }
         public bool UnauthenticatedTrap { get; set; }
+        public SnmpTrapConstruct Clone() { return (SnmpTrapConstruct)MemberwiseClone(); }
     }
 }
