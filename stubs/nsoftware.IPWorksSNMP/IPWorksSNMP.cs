@@ -2,8 +2,9 @@
 // the trap manager and the MIB browser, with only the members that the SNMP trap trigger calls.
 // Snmptrapmgr binds its UDP port, receives on a thread of its own and decodes (BER) SNMPv1 traps,
 // SNMPv2c traps and informs (answering informs), and SNMPv3 messages without authentication or
-// privacy; it verifies no digest and decrypts nothing. Mibbrowser reads the OBJECT IDENTIFIER and
-// OBJECT-TYPE (and like) assignments of MIB files. The licence text is stored; no licence is checked.
+// privacy; it verifies no digest and decrypts nothing. Mibbrowser reads the OBJECT IDENTIFIER,
+// OBJECT-TYPE, OBJECT-IDENTITY, MODULE-IDENTITY and NOTIFICATION-TYPE assignments of MIB files.
+// The licence text is stored; no licence is checked.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -368,7 +369,7 @@ namespace nsoftware.IPWorksSNMP
         /// <summary>Selects the node of an OID that the loaded MIBs name; throws for any other.</summary>
         public void SelectNode(string oid)
         {
-            if (!_Labels.ContainsKey(oid)) throw new IPWorksSNMPException(DecodeError, "Unknown node: " + oid);
+            if (!_Labels.ContainsKey(oid)) throw new IPWorksSNMPException(UnknownNode, "Unknown node: " + oid);
             _Node = oid;
         }
 
@@ -382,6 +383,6 @@ namespace nsoftware.IPWorksSNMP
             }
         }
 
-        private const int DecodeError = 1;
+        private const int UnknownNode = 1;
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using BelveNex.Resources.Triggers.SNMP;
 using BelveNex.Triggers.Runtime;
 using BelveNex.Triggers.Stock.Binders;
@@ -19,7 +18,6 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
     public class SnmpTests
     {
         private const string E = "1.3.6.1.4.1.8072.2.3";
-        private static int _Port = 16300;
 
         #region BER datagrams as an agent sends them
         private static byte[] Tlv(int tag, params byte[][] parts)
@@ -73,7 +71,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
         private sealed class TrapHost : IDisposable
         {
             public readonly ChainHost<SnmpTrapInstanceChain> Host = new ChainHost<SnmpTrapInstanceChain>();
-            public readonly int Port = Interlocked.Increment(ref _Port);
+            public readonly int Port = FreePort();
             private readonly List<KeyValuePair<string, FiringParameters>> _Fired = new List<KeyValuePair<string, FiringParameters>>();
 
             public TrapHost(params (string Id, SNMPBinder Binder)[] instances)
@@ -96,6 +94,15 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             }
 
             public void Dispose() => Host.Dispose();
+
+            private static int FreePort()
+            {
+                using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                {
+                    socket.Bind(new IPEndPoint(IPAddress.Any, 0));
+                    return ((IPEndPoint)socket.LocalEndPoint).Port;
+                }
+            }
         }
 
         private static string Ids(IEnumerable<KeyValuePair<string, FiringParameters>> firings) => string.Join(",", firings.Select(f => f.Key));
