@@ -48,6 +48,10 @@ namespace BelveNex.Triggers.Runtime
     {
         public event Action<string, string, LogLevel> LogWritten;
         public void WriteToLogEvent(string triggerId, string message, LogLevel level) => LogWritten?.Invoke(triggerId, message, level);
+
+        /// <summary>The UDP port the host receives SNMP traps on.</summary>
+        public int SNMPTrapPort { get; set; } = 162;
+        public int GetSNMPTrapPort() => SNMPTrapPort;
     }
 
     public class FiringParameters : Dictionary<string, object>
@@ -57,6 +61,11 @@ namespace BelveNex.Triggers.Runtime
 
     /// <summary>The parameters an evaluation gives back with its status.</summary>
     public class EvaluationParameters : FiringParameters { }
+    /// <summary>Thrown by a chain or instance that cannot start; the host reports its message.</summary>
+    public class TriggerInitializationException : Exception
+    {
+        public TriggerInitializationException(string message) : base(message) { }
+    }
 
     public interface ILaunchDateReporter
     {
@@ -222,6 +231,8 @@ namespace BelveNex.Triggers.Runtime
         }
 
         public EvaluateConditionEventArgs Evaluate(string id) => GetInstance(id)?.RaiseEvaluating();
+
+        public void ForEachInstance(Action<TriggerInstance> action) => ForEachInstance(action, false);
 
         public void ForEachInstance(Action<TriggerInstance> action, bool includeDisabled)
         {
