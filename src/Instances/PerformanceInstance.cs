@@ -302,7 +302,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         {
             try
             {
-                Process p = Process.GetProcessById((int)processId);
+                System.Diagnostics.Process p = System.Diagnostics.Process.GetProcessById((int)processId);
                 return true;
             }
             catch
@@ -320,7 +320,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         {
             try
             {
-                Process p = Process.GetProcessById((int)processId);
+                System.Diagnostics.Process p = System.Diagnostics.Process.GetProcessById((int)processId);
                 ProcessThreadCollection pc = p.Threads;
 
                 for (int i = 0; i < pc.Count; i++)

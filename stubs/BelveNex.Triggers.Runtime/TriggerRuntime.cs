@@ -53,6 +53,27 @@ namespace BelveNex.Triggers.Runtime
         public override string ToString() => string.Join("; ", this.Select(p => p.Key + "=" + p.Value));
     }
 
+    /// <summary>The values an evaluation hands the host, like a firing's.</summary>
+    public class EvaluationParameters : FiringParameters { }
+
+    /// <summary>A trigger's own failure; the host reports its message and goes on.</summary>
+    public class TriggerException : Exception
+    {
+        public TriggerException(string message) : base(message) { }
+    }
+
+    /// <summary>Thrown by an instance that cannot start; the host leaves the trigger out.</summary>
+    public class TriggerInitializationException : TriggerException
+    {
+        public TriggerInitializationException(string message) : base(message) { }
+    }
+
+    /// <summary>Thrown by an evaluation that cannot tell whether its condition holds.</summary>
+    public class ResultUndefinedException : TriggerException
+    {
+        public ResultUndefinedException() : base("The condition's result is undefined.") { }
+    }
+
     public interface ILaunchDateReporter
     {
         System.Collections.ArrayList GetFutureLaunchDates(string triggerId, DateTime StartPeriod, DateTime EndPeriod, DateTime MaxTimeout);
@@ -60,16 +81,25 @@ namespace BelveNex.Triggers.Runtime
     }
 
     #region event arguments and handlers
-    public class InstanceInitializedEventArgs : EventArgs { }
+    public class InstanceInitializedEventArgs : EventArgs
+    {
+        public IBinder Binder { get; set; }
+        public bool IsInImmediateMode { get; set; }
+    }
     public class InstanceEnabledEventArgs : EventArgs { }
     public class InstanceDisabledEventArgs : EventArgs { }
     public class InstanceListInitializedEventArgs : EventArgs { }
     public class InstanceListEnabledEventArgs : EventArgs { }
     public class InstanceListDisabledEventArgs : EventArgs { }
     public class PreparePollEventArgs : EventArgs { }
-    public class PollEventArgs : EventArgs { }
+    public class PollEventArgs : EventArgs
+    {
+        public IBinder Binder { get; set; }
+        public bool IsFirstPoll { get; set; }
+    }
     public class EvaluateConditionEventArgs : EventArgs
     {
+        public IBinder Binder { get; set; }
         public EvaluationResult Status { get; set; } = EvaluationResult.NoCondition;
         public FiringParameters Parameters { get; set; }
     }
@@ -100,6 +130,8 @@ namespace BelveNex.Triggers.Runtime
         public TriggerInstanceChain InstanceList { get; set; }
         public TriggerRuntimeLibrary RuntimeLibrary => InstanceList?.RuntimeLibrary;
         public bool IsEnabled { get; private set; }
+        public bool IsInImmediateMode => InstanceList != null && InstanceList.IsInImmediateMode;
+        private bool _Polled;
 
         public event InstanceInitializedHandler Initialized;
         public event InstanceEnabledHandler Enabled;
@@ -112,17 +144,23 @@ namespace BelveNex.Triggers.Runtime
         protected void RaiseTriggerUpdate() => InstanceList?.OnUpdated(this);
         protected void RaiseTriggerError(string message) => InstanceList?.OnError(this, message);
 
-        internal void RaiseInitialized() => Initialized?.Invoke(this, new InstanceInitializedEventArgs());
+        internal void RaiseInitialized() => Initialized?.Invoke(this, new InstanceInitializedEventArgs { Binder = Binder, IsInImmediateMode = IsInImmediateMode });
         internal void RaiseEnabled(bool enabled)
         {
             IsEnabled = enabled;
+            _Polled = false;
             if (enabled) Enabled?.Invoke(this, new InstanceEnabledEventArgs());
             else Disabled?.Invoke(this, new InstanceDisabledEventArgs());
         }
-        internal void RaisePoll() => Poll?.Invoke(this, new PollEventArgs());
+        internal void RaisePoll()
+        {
+            bool first = !_Polled;
+            _Polled = true;
+            Poll?.Invoke(this, new PollEventArgs { Binder = Binder, IsFirstPoll = first });
+        }
         internal EvaluateConditionEventArgs RaiseEvaluating()
         {
-            EvaluateConditionEventArgs args = new EvaluateConditionEventArgs();
+            EvaluateConditionEventArgs args = new EvaluateConditionEventArgs { Binder = Binder };
             Evaluating?.Invoke(this, args);
             return args;
         }
@@ -139,6 +177,8 @@ namespace BelveNex.Triggers.Runtime
         public TriggerRuntimeAttribute Runtime => (TriggerRuntimeAttribute)Attribute.GetCustomAttribute(GetType(), typeof(TriggerRuntimeAttribute));
         public TriggerRuntimeLibrary RuntimeLibrary { get; set; }
         public TriggerCallback Callback { get; set; }
+        /// <summary>The host only evaluates conditions; the triggers do not run.</summary>
+        public bool IsInImmediateMode { get; set; }
 
         public event InstanceListInitializedHandler Initialized;
         public event InstanceListEnabledHandler Enabled;
@@ -160,7 +200,7 @@ namespace BelveNex.Triggers.Runtime
 
         protected virtual TriggerInstance CreateInstance(IBinder binder) => (TriggerInstance)Activator.CreateInstance(Runtime.RuntimeInstance);
 
-        /// <summary>Adds a trigger; null when the chain makes no instance for the binder.</summary>
+        /// <summary>Adds a trigger; null when the chain makes no instance for the binder or the instance refuses to start.</summary>
         public TriggerInstance AddBinder(string id, IBinder binder)
         {
             TriggerInstance instance = CreateInstance(binder);
@@ -169,7 +209,14 @@ namespace BelveNex.Triggers.Runtime
             instance.Binder = binder;
             instance.InstanceList = this;
             lock (_Instances) _Instances.Add(instance);
-            instance.RaiseInitialized();
+            try { instance.RaiseInitialized(); }
+            catch (TriggerException e)
+            {
+                lock (_Instances) _Instances.Remove(instance);
+                OnError(instance, e.Message);
+                instance.Dispose();
+                return null;
+            }
             if (_IsEnabled && binder.IsEnabled) instance.RaiseEnabled(true);
             return instance;
         }
