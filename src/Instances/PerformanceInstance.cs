@@ -406,6 +406,15 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         }
 
         /// <summary>
+        /// Mono's PerformanceCounterCategory.InstanceExists answers false for every instance of its
+        /// own categories, so the name is looked up among the category's instance names.
+        /// </summary>
+        private static bool InstanceExists(string instanceName, string categoryName, string machineName)
+        {
+            return Array.Exists(new PerformanceCounterCategory(categoryName, machineName).GetInstanceNames(), n => string.Equals(n, instanceName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
         /// It returns false while the configured instance cannot be resolved, so callers retry on
         /// later polls and evaluations. The order sets the kind: process first, then thread, and
         /// single instance only when it is neither.
@@ -440,7 +449,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             // it would have been never purged and we have to realize it's no longer
             // there
             if (string.IsNullOrEmpty(ptc.Instance) ||
-                PerformanceCounterCategory.InstanceExists(ptc.Instance, ptc.Category, _MachineName))
+                InstanceExists(ptc.Instance, ptc.Category, _MachineName))
             {
                 try
                 {
@@ -700,7 +709,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 else
                     sInstance = _ApplicationName + "#" + _InstanceIndex.ToString();
 
-                if (!PerformanceCounterCategory.InstanceExists(sInstance, ptc.Category, _MachineName))
+                if (!InstanceExists(sInstance, ptc.Category, _MachineName))
                 {
                     bDone = true;
                 }
@@ -782,7 +791,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                     // Thread instance names take the form application/threadIndex#processInstance,
                     // for example "app/3#1". For process instance 0 the suffix is left off.
                     sInstance = _ApplicationName + "/" + _ThreadIndex.ToString() + sThreadInstance;
-                    if (!PerformanceCounterCategory.InstanceExists(sInstance, ptc.Category, _MachineName))
+                    if (!InstanceExists(sInstance, ptc.Category, _MachineName))
                     {
                         bDone = true;
                     }
@@ -1048,7 +1057,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 else
                     sInstance = _ApplicationName + "#" + instancePos.ToString();
 
-                if (!PerformanceCounterCategory.InstanceExists(sInstance, ptc.Category, _MachineName))
+                if (!InstanceExists(sInstance, ptc.Category, _MachineName))
                 {
                     bDone = true;
                 }
@@ -1128,7 +1137,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 {
                     sInstance = _ApplicationName + "/" + threadId.ToString() + sThreadInstance;
 
-                    if (!PerformanceCounterCategory.InstanceExists(sInstance, ptc.Category, _MachineName))
+                    if (!InstanceExists(sInstance, ptc.Category, _MachineName))
                     {
                         bDone = true;
                     }
@@ -1294,7 +1303,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             }
 
             //See if we can identify counter type on start (won't be able to if we start the flow + test condition)
-            _IsCounterReady = EstablishCounterType(binder.Instance, binder.Category, binder.Computer);
+            _IsCounterReady = EstablishCounterType(binder.Instance, binder.Category, _MachineName);
 
             //Establish whether we're dealing with multi-instance process and, if so, the name & instance number
             if ((!_IsCounterReady) ||  //if counter not ready immediately update this values, they'll normally will be thrown away in the future
@@ -1337,7 +1346,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
             //See if the counter type's been established - if not create a temporary counter for analysis.
             if (!_IsCounterReady)
-                _IsCounterReady = EstablishCounterType(binder.Instance, binder.Category, binder.Computer);
+                _IsCounterReady = EstablishCounterType(binder.Instance, binder.Category, _MachineName);
 
             //Now if the counter is ready proceed process it accordingly - it can still not be ready if in
             //immediate mode and the counter can't be refreshed.
@@ -1364,7 +1373,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             //Apply logic to based on interval period and existence of performance counter
             if (!_IsCounterReady)
             {
-                _IsCounterReady = EstablishCounterType(binder.Instance, binder.Category, binder.Computer);
+                _IsCounterReady = EstablishCounterType(binder.Instance, binder.Category, _MachineName);
             }
             else
             {
