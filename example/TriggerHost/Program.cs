@@ -49,7 +49,7 @@ namespace TriggerHost
             TriggerInstanceChain chain = TriggerInstanceChain.Create(chainType, library, callback);
             chain.TriggerFired += (s, e) => Console.WriteLine("FIRED " + e.Parameters);
             chain.TriggerError += (s, e) => Console.WriteLine("ERROR " + e.Message);
-            if (chain.AddBinder("1", binder) == null) { Console.Error.WriteLine("the trigger makes no instance of this binder"); return 1; }
+            if (chain.AddBinder("1", binder) == null) Console.Error.WriteLine("the trigger was not added; the host goes on without it");
             chain.IsEnabled = true;
 
             try
@@ -60,7 +60,7 @@ namespace TriggerHost
                     foreach (DateTime date in (launches ?? new ArrayList()).Cast<DateTime>().Take(dates))
                         Console.WriteLine("DATE " + date.ToString("yyyy-MM-dd HH:mm:ss dddd"));
                 }
-                if (evaluate)
+                if (evaluate && chain.GetInstance("1") != null)
                 {
                     EvaluateConditionEventArgs result = chain.Evaluate("1");
                     Console.WriteLine("EVALUATE " + result.Status + " " + result.Parameters);
