@@ -38,6 +38,8 @@ namespace BelveNex.Triggers.Runtime
     public class TriggerRuntimeLibrary : IDisposable
     {
         public string ConfigurationPath { get; set; } = AppDomain.CurrentDomain.BaseDirectory;
+        /// <summary>The host runs as a service, before any user logs in.</summary>
+        public bool IsRunningAsService { get; set; }
         public virtual void Dispose() { }
     }
 
@@ -131,6 +133,7 @@ namespace BelveNex.Triggers.Runtime
         public TriggerRuntimeLibrary RuntimeLibrary => InstanceList?.RuntimeLibrary;
         public bool IsEnabled { get; private set; }
         public bool IsInImmediateMode => InstanceList != null && InstanceList.IsInImmediateMode;
+        public bool IsRunningAsService => RuntimeLibrary != null && RuntimeLibrary.IsRunningAsService;
         private bool _Polled;
 
         public event InstanceInitializedHandler Initialized;
