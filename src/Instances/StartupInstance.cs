@@ -155,8 +155,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 			public String Username;
 
 			/// <summary>
-			/// Username is the part after the last backslash, so "DOMAIN\bob" gives "bob"; it stays
-			/// null when the name has no backslash or the identity could not be read.
+			/// Username is the part after the last backslash, so "DOMAIN\bob" gives "bob", or the whole
+			/// name when it has none; it stays null when the identity could not be read.
 			/// </summary>
 			public static WindowsUser GetCurrent()
 			{
@@ -176,8 +176,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 				{
 					var x = username.LastIndexOf('\\');
 
-					if (x >= 0)
-						user = username.Substring(x + 1);
+					user = username.Substring(x + 1);
 				}
 
 				return new WindowsUser() {Username = user, CanonicalUsername = username};
