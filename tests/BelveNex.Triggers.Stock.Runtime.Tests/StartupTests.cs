@@ -43,8 +43,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
         [Fact]
         public void EvaluateAnswersWithTheAgentProcessOwner()
         {
-            using (var agent = WMITests.StartRenamedSleep("bpaem.exe"))
             using (var host = new ChainHost<StartupInstanceChain>())
+            using (var agent = WMITests.StartRenamedSleep(host.ConfigurationPath, "bpaem.exe"))
             {
                 host.Add(new StartupBinder { StartupType = StartupTriggerType.Login }, "login");
                 host.Add(new StartupBinder { StartupType = StartupTriggerType.UserLogin, UserList = { "someone" } }, "other");

@@ -11,13 +11,11 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
 {
     public class WMITests
     {
-        /// <summary>Starts a copy of sleep under another name, so that a query finds only it.</summary>
-        internal static Process StartRenamedSleep(string name)
+        /// <summary>Starts a copy of sleep under another name in the host's folder, so that a query finds only it.</summary>
+        internal static Process StartRenamedSleep(string folder, string name)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "sleep-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.Copy("/bin/sleep", Path.Combine(dir, name));
-            return Process.Start(Path.Combine(dir, name), "30");
+            File.Copy("/bin/sleep", Path.Combine(folder, name), true);
+            return Process.Start(Path.Combine(folder, name), "30");
         }
 
         [Fact]
@@ -32,7 +30,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
                 Assert.Equal(EvaluationResult.Unsatisfied, host.Chain.Evaluate("1").Status);
                 for (int run = 1; run <= 2; run++)
                 {
-                    using (Process process = StartRenamedSleep(name))
+                    using (Process process = StartRenamedSleep(host.ConfigurationPath, name))
                     {
                         host.Chain.DoPoll();
                         host.Chain.DoPoll();
