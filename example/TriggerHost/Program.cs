@@ -15,7 +15,7 @@ namespace TriggerHost
 {
     public static class Program
     {
-        private const string Usage = "usage: TriggerHost.exe <Trigger> <binder JSON> [--seconds N] [--evaluate] [--dates N] [--config <folder>]";
+        private const string Usage = "usage: TriggerHost.exe <Trigger> <binder JSON> [--seconds N] [--evaluate] [--dates N] [--config <folder>] [--service]";
 
         public static int Main(string[] args)
         {
@@ -35,6 +35,7 @@ namespace TriggerHost
                     case "--evaluate": evaluate = true; break;
                     case "--config": library.ConfigurationPath = value; i++; break;
                     case "--trap-port": callback.SNMPTrapPort = int.Parse(value); i++; break;
+                    case "--service": library.IsRunningAsService = true; break;
                     default: Console.Error.WriteLine("unknown option " + args[i] + "\n" + Usage); return 2;
                 }
             }
@@ -52,7 +53,7 @@ namespace TriggerHost
             TriggerInstanceChain chain = TriggerInstanceChain.Create(chainType, library, callback);
             chain.TriggerFired += (s, e) => Console.WriteLine("FIRED " + e.Parameters);
             chain.TriggerError += (s, e) => Console.WriteLine("ERROR " + e.Message);
-            if (chain.AddBinder("1", binder) == null) { Console.Error.WriteLine("the trigger makes no instance of this binder"); return 1; }
+            if (chain.AddBinder("1", binder) == null) Console.Error.WriteLine("the trigger was not added; the host goes on without it");
             try { chain.IsEnabled = true; }
             catch (TriggerInitializationException e) { Console.WriteLine("ERROR " + e.Message); return 1; }
 
@@ -64,7 +65,7 @@ namespace TriggerHost
                     foreach (DateTime date in (launches ?? new ArrayList()).Cast<DateTime>().Take(dates))
                         Console.WriteLine("DATE " + date.ToString("yyyy-MM-dd HH:mm:ss dddd"));
                 }
-                if (evaluate)
+                if (evaluate && chain.GetInstance("1") != null)
                 {
                     EvaluateConditionEventArgs result = chain.Evaluate("1");
                     Console.WriteLine("EVALUATE " + result.Status + " " + result.Parameters);
