@@ -65,7 +65,7 @@ namespace BelveNex.Triggers.Runtime
     }
 
     #region event arguments and handlers
-    public class InstanceInitializedEventArgs : EventArgs { }
+    public class InstanceInitializedEventArgs : EventArgs { public IBinder Binder { get; set; } }
     public class InstanceEnabledEventArgs : EventArgs { }
     public class InstanceDisabledEventArgs : EventArgs { }
     public class InstanceListInitializedEventArgs : EventArgs { }
@@ -118,7 +118,7 @@ namespace BelveNex.Triggers.Runtime
         protected void RaiseTriggerError(string message) => InstanceList?.OnError(this, message);
         protected static Regex GetRegexFromExpression(string expression) => TriggerInstanceChain.GetRegexFromExpression(expression);
 
-        internal void RaiseInitialized() => Initialized?.Invoke(this, new InstanceInitializedEventArgs());
+        internal void RaiseInitialized() => Initialized?.Invoke(this, new InstanceInitializedEventArgs { Binder = Binder });
         internal void RaiseEnabled(bool enabled)
         {
             IsEnabled = enabled;
