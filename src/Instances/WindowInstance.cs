@@ -7,7 +7,6 @@ using BelveNex.Accessibility.Bindings;
 using BelveNex.Triggers;
 using BelveNex.Triggers.Runtime;
 using BelveNex.Triggers.Stock.Binders;
-using BelveNex.Triggers.Stock.Editors.WindowEditor;
 using BelveNex.Triggers.Stock.Runtime.Instances.Window;
 using BelveNex.Utilities.WinApi;
 using BelveNex.Utilities.WinApi.Enum;
