@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using BelveNex.Triggers.Runtime;
+using BelveNex.Triggers.Stock.Binders;
+using BelveNex.Triggers.Stock.Runtime.Translators;
+using Xunit;
+
+namespace BelveNex.Triggers.Stock.Runtime.Tests
+{
+    /// <summary>The Idle and Window triggers on the X server (run under xvfb-run), driven with xdotool and xmessage.</summary>
+    public class DesktopTests : IDisposable
+    {
+        private readonly List<Process> _Windows = new List<Process>();
+
+        public void Dispose() { foreach (Process p in _Windows) if (!p.HasExited) p.Kill(); }
+
+        private static string Run(string file, string args)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                string output = p.StandardOutput.ReadToEnd().Trim();
+                p.WaitForExit();
+                return output;
+            }
+        }
+
+        /// <summary>Opens an xmessage window with the title and waits for it; its process, and its id as the handle's text.</summary>
+        private Process Open(string title, out string id)
+        {
+            Process p = Process.Start("xmessage", $"-title \"{title}\" text");
+            _Windows.Add(p);
+            id = Run("xdotool", $"search --sync --onlyvisible --name \"^{title}$\"");
+            Thread.Sleep(300);
+            return p;
+        }
+
+        private static void Focus(string id) { Run("xdotool", "windowfocus --sync " + id); Thread.Sleep(300); }
+
+        [Fact]
+        public void IdleFiresOncePerQuietPeriodThroughTheChain()
+        {
+            using (var host = new ChainHost<IdleInstanceChain>())
+            {
+                TriggerInstance instance = host.Add(new IdleBinder { Delay = TimeSpan.FromSeconds(1) });
+                Run("xdotool", "key shift");
+                DateTime input = DateTime.Now;
+                Assert.Equal(EvaluationResult.NoCondition, host.Chain.Evaluate("1").Status);
+                Assert.True(host.PollUntil(() => host.Firings.Count == 1, 3));
+                Assert.InRange((TimeSpan)host.Firings[0]["IdleDuration"], TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2));
+                Assert.InRange(DateTime.Parse((string)host.Firings[0]["IdleSince"]), input.AddSeconds(-1), input.AddSeconds(1));
+                Assert.Equal(EvaluationResult.ConditionValid, host.Chain.Evaluate("1").Status);
+                Assert.False(host.PollUntil(() => host.Firings.Count > 1, 1));
+                Run("xdotool", "key shift");
+                Assert.True(host.PollUntil(() => host.Firings.Count == 2, 3));
+            }
+        }
+
+        /// <summary>Opens Other and Notes 1, focuses Notes 1, then Other, then closes Notes 1: each
+        /// state fires once, for Notes 1 only.</summary>
+        [Theory]
+        [InlineData(WindowState.OPENED)]
+        [InlineData(WindowState.FOCUSED)]
+        [InlineData(WindowState.NOT_FOCUSED)]
+        [InlineData(WindowState.CLOSED)]
+        public void EachStateFiresOnceForTheMatchingWindowThroughTheChain(WindowState state)
+        {
+            using (var host = new ChainHost<WindowInstanceChain>())
+            {
+                host.Add(new WindowBinder { WindowState = state, WindowBinding = { Title = "Notes*" } });
+                Process other = Open("Other", out string otherId), notes = Open("Notes 1", out string notesId);
+                Focus(notesId);
+                Focus(otherId);
+                notes.Kill();
+                notes.WaitForExit();
+                Thread.Sleep(300);
+                FiringParameters firing = Assert.Single(host.Firings);
+                Assert.Equal(state.ToString(), firing["Action"]);
+                Assert.Equal(notesId, firing["WindowHandle"].ToString());
+                Assert.Equal("Xmessage", firing["WindowClass"]);
+                Assert.Equal("Notes 1", firing["WindowTitle"]);
+            }
+        }
+
+        [Fact]
+        public void OpenedEvaluatesTrueOnlyWhileAMatchingWindowIsOpen()
+        {
+            using (var host = new ChainHost<WindowInstanceChain>())
+            {
+                host.Add(new WindowBinder { WindowState = WindowState.OPENED, WindowBinding = { Title = "Notes*", Class = "xmess?ge" } });
+                Process notes = Open("Notes 2", out string id);
+                EvaluateConditionEventArgs result = host.Chain.Evaluate("1");
+                Assert.Equal(EvaluationResult.True, result.Status);
+                Assert.Equal(id, result.Parameters["WindowHandle"].ToString());
+                notes.Kill();
+                notes.WaitForExit();
+                Thread.Sleep(300);
+                Assert.Equal(EvaluationResult.FalseForever, host.Chain.Evaluate("1").Status);
+            }
+        }
+    }
+}
