@@ -240,6 +240,8 @@ namespace BelveNex.Triggers.Runtime
             instance.Dispose();
         }
 
+        public bool HasInstances { get { lock (_Instances) return _Instances.Count > 0; } }
+
         public TriggerInstance GetInstance(string id)
         {
             lock (_Instances) return _Instances.FirstOrDefault(i => i.Id == id);
