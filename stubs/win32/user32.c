@@ -344,3 +344,38 @@ EXPORT HWND FindWindowExW(HWND parent, HWND after, const WCHAR *cls, const WCHAR
     x_unlock();
     return found;
 }
+
+#include <stdio.h>
+#include <X11/extensions/XRes.h>
+
+/* The window's process: its _NET_WM_PID, else (a client that sets none, as Xt's) the pid that the X
+   server's X-Resource extension knows for the window's client. The thread is the process's main
+   thread, whose id is the pid. */
+EXPORT DWORD GetWindowThreadProcessId(HWND hwnd, DWORD *pid)
+{
+    XResClientIdSpec spec = { hwnd, XRES_CLIENT_ID_PID_MASK };
+    XResClientIdValue *ids = NULL; long count = 0;
+    Display *d = x_lock();
+    long p = d && hwnd ? x_long(d, hwnd, "_NET_WM_PID") : -1;
+    if (p < 0 && d && hwnd && XResQueryClientIds(d, 1, &spec, &count, &ids) == Success)
+        for (long i = 0; i < count; i++) if (XResGetClientPid(&ids[i]) > 0) p = XResGetClientPid(&ids[i]);
+    if (ids) XResClientIdsDestroy(count, ids);
+    x_unlock();
+    if (pid) *pid = p < 0 ? 0 : (DWORD)p;
+    return p < 0 ? 0 : (DWORD)p;
+}
+
+/* TRUE while the window's process is stopped (state T, as after SIGSTOP): it answers no messages. */
+EXPORT BOOL IsHungAppWindow(HWND hwnd)
+{
+    char file[32], stat[512], *end;
+    DWORD pid;
+    if (!GetWindowThreadProcessId(hwnd, &pid)) return FALSE;
+    snprintf(file, sizeof file, "/proc/%u/stat", pid);
+    FILE *f = fopen(file, "r");
+    size_t n = f ? fread(stat, 1, sizeof stat - 1, f) : 0;
+    if (f) fclose(f);
+    stat[n] = 0;
+    end = strrchr(stat, ')');   /* the state follows the command's name, which may hold anything */
+    return end && (end[2] == 'T' || end[2] == 't');
+}
