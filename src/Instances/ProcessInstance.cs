@@ -180,6 +180,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
           {
             // This is the transition time frame we care about
             if (ProcessBinder.Action == ProcessState.ServiceStarted &&
+                !(ProcessBinder.IgnoreExistingCondition && args.IsFirstPoll) &&
                 (!FoundItLastTime || !ProcessBinder.TriggerOnce))
             {
               FireTrigger(procInfoCurr);
@@ -214,11 +215,11 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         {
           if (IsMatching(procInfoMightBeDead))
           {
-            // Fires for at most one vanished process per poll, then disarms the flag.
+            // Fires for each vanished process; a binder marked Started is disarmed after its first fire.
             if (!ProcessBinder.TriggerOnce && alreadyStartedService)  //only fire once.
             {
               FireTrigger(procInfoMightBeDead);
-              alreadyStartedService = false;
+              alreadyStartedService = !ProcessBinder.Started;
 
             }
             //only fire once, or minimized-fire-once.
