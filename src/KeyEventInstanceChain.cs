@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
 using BelveNex.Triggers.Runtime;
 using BelveNex.Triggers.Stock.Runtime.Instances;
 using BelveNex.Triggers.Stock.Runtime.Instances.KeyEvent;

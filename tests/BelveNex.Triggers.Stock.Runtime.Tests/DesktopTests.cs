@@ -2,14 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
+using System.Windows.Forms;
 using BelveNex.Triggers.Runtime;
 using BelveNex.Triggers.Stock.Binders;
+using BelveNex.Triggers.Stock.Runtime.Instances.KeyEvent;
 using BelveNex.Triggers.Stock.Runtime.Translators;
 using Xunit;
 
 namespace BelveNex.Triggers.Stock.Runtime.Tests
 {
-    /// <summary>The Idle and Window triggers on the X server (run under xvfb-run), driven with xdotool and xmessage.</summary>
+    /// <summary>The Idle, Window and KeyEvent triggers on the X server (run under xvfb-run), driven with xdotool and xmessage.</summary>
     public class DesktopTests : IDisposable
     {
         private readonly List<Process> _Windows = new List<Process>();
@@ -97,6 +99,47 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
                 notes.WaitForExit();
                 Thread.Sleep(300);
                 Assert.Equal(EvaluationResult.FalseForever, host.Chain.Evaluate("1").Status);
+            }
+        }
+
+        /// <summary>Sends the keys that must not fire, then the one that must: once it has fired, the others are known handled.</summary>
+        private static void AssertFiresOnce(ChainHost<KeyEventInstanceChain> host, string key, string[] others, string xdotool)
+        {
+            foreach (string other in others) Run("xdotool", other);
+            Run("xdotool", xdotool);
+            Assert.True(host.PollUntil(() => host.Firings.Count > 0, 3));
+            Thread.Sleep(300);
+            FiringParameters firing = Assert.Single(host.Firings);
+            Assert.Equal(key, firing["Key"]);
+            Assert.Equal(KeyEventType.KeyDown, firing["KeyEventType"]);
+        }
+
+        /// <summary>Watching Control+Alt+K: K alone, typed text and Control+K don't fire; disabling the chain takes the hook off, enabling puts it back.</summary>
+        [Fact]
+        public void KeyCombinationFiresOnceThroughTheChainUntilDisabled()
+        {
+            using (var host = new ChainHost<KeyEventInstanceChain>())
+            {
+                host.Add(new KeyEventBinder { Key = Keys.K | Keys.Control | Keys.Alt });
+                AssertFiresOnce(host, "K, Control, Alt", new[] { "key k", "type hello", "key ctrl+k", "key ctrl+alt+shift+k" }, "key ctrl+alt+k");
+                host.Chain.IsEnabled = false;
+                Run("xdotool", "key ctrl+alt+k");
+                host.Chain.IsEnabled = true;
+                Run("xdotool", "key ctrl+alt+k");
+                Assert.True(host.PollUntil(() => host.Firings.Count > 1, 3));
+                Thread.Sleep(300);
+                Assert.Equal(2, host.Firings.Count);
+            }
+        }
+
+        /// <summary>Watching "x": the key that gives it fires, once; other characters and "X" don't.</summary>
+        [Fact]
+        public void CharacterFiresOnceThroughTheChain()
+        {
+            using (var host = new ChainHost<KeyEventInstanceChain>())
+            {
+                host.Add(new KeyEventBinder { Character = 'x' });
+                AssertFiresOnce(host, "x", new[] { "type X", "key ctrl+x" }, "type xyz");
             }
         }
     }
