@@ -1,8 +1,10 @@
-/* Windows API stand-in for kernel32.dll: process handles and image names, answered from /proc. A
-   process handle stands for its process id and holds nothing, so any handle closes. */
+/* Windows API stand-in for kernel32.dll: process handles and image names, answered from /proc, threads
+   and named kernel objects. A process handle stands for its process id and holds nothing, so any
+   handle closes. */
 #include <stdio.h>
 #include <sys/stat.h>
 #include <unistd.h>
+#include <sys/syscall.h>
 #include "win32.h"
 
 #define ERROR_ACCESS_DENIED 5
@@ -35,4 +37,14 @@ EXPORT BOOL CloseHandle(HANDLE h)
 {
     if (!h) SetLastError(ERROR_INVALID_HANDLE);
     return h != NULL;
+}
+
+/* The thread's Linux id, the one user32's thread message queues go by. */
+EXPORT DWORD GetCurrentThreadId(void) { return (DWORD)syscall(SYS_gettid); }
+
+/* No Windows program runs here to make a named mutex: none is found. */
+EXPORT HANDLE OpenMutexW(DWORD access, BOOL inherit, const WCHAR *name)
+{
+    SetLastError(2);   /* ERROR_FILE_NOT_FOUND */
+    return NULL;
 }

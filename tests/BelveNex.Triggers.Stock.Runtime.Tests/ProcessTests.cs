@@ -29,6 +29,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             if (!File.Exists(file)) File.Copy(program, file);
             Process p = Process.Start(file, args);
             _Started.Add(p);
+            // Until its exec is done, /proc still shows the starting program.
+            while (File.ReadAllText("/proc/" + p.Id + "/comm").Trim() != _Name) System.Threading.Thread.Sleep(10);
             return p;
         }
 
@@ -41,7 +43,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
         }
 
         private void Add(ProcessState action, bool triggerOnce = false) =>
-            _Host.Add(new ProcessBinder { ProcessName = _Name.Substring(0, 6) + "*", Action = action, TriggerOnce = triggerOnce });
+            _Host.Add(new ProcessBinder { ProcessName = _Name.Substring(0, 10) + "*", Action = action, TriggerOnce = triggerOnce });
 
         private void AssertFired(FiringParameters firing, string action, Process p)
         {
@@ -117,7 +119,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             EvaluateConditionEventArgs result = _Host.Chain.Evaluate("1");
             Assert.Equal(status, result.Status);
             if (status == EvaluationResult.ConditionValid && running) AssertFired(result.Parameters, "STARTED", p);
-            if (status == EvaluationResult.ConditionValid && !running) Assert.Equal(_Name.Substring(0, 6) + "*", result.Parameters["FileName"]);
+            if (status == EvaluationResult.ConditionValid && !running) Assert.Equal(_Name.Substring(0, 10) + "*", result.Parameters["FileName"]);
         }
     }
 }
