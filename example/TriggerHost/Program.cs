@@ -15,7 +15,7 @@ namespace TriggerHost
 {
     public static class Program
     {
-        private const string Usage = "usage: TriggerHost.exe <Trigger> <binder JSON> [--seconds N] [--evaluate] [--dates N] [--config <folder>]";
+        private const string Usage = "usage: TriggerHost.exe <Trigger> <binder JSON> [--seconds N] [--evaluate] [--dates N] [--config <folder>] [--agent-account <[domain\\]user>]";
 
         public static int Main(string[] args)
         {
@@ -34,6 +34,7 @@ namespace TriggerHost
                     case "--dates": dates = int.Parse(value); i++; break;
                     case "--evaluate": evaluate = true; break;
                     case "--config": library.ConfigurationPath = value; i++; break;
+                    case "--agent-account": callback.DefaultUserName = value; i++; break;
                     default: Console.Error.WriteLine("unknown option " + args[i] + "\n" + Usage); return 2;
                 }
             }

@@ -48,6 +48,14 @@ namespace BelveNex.Triggers.Runtime
     {
         public event Action<string, string, LogLevel> LogWritten;
         public void WriteToLogEvent(string triggerId, string message, LogLevel level) => LogWritten?.Invoke(triggerId, message, level);
+
+        /// <summary>The agent's default account (the host's setting); the password as the host stores it, encrypted.</summary>
+        public string DefaultUserName { get; set; }
+        public string DefaultDomain { get; set; }
+        public string DefaultPassword { get; set; }
+        public string GetDefaultUserName() => DefaultUserName;
+        public string GetDefaultDomain() => DefaultDomain;
+        public string GetDefaultPassword() => DefaultPassword;
     }
 
     public class FiringParameters : Dictionary<string, object>
@@ -65,7 +73,16 @@ namespace BelveNex.Triggers.Runtime
     }
 
     #region event arguments and handlers
-    public class InstanceInitializedEventArgs : EventArgs { }
+    public class TriggerErrorEventArgs : EventArgs
+    {
+        public IBinder Binder { get; set; }
+        public string ErrorMessage { get; set; }
+    }
+    public class InstanceInitializedEventArgs : EventArgs
+    {
+        /// <summary>True when the host makes the instance only to evaluate it at once; this host never does.</summary>
+        public bool IsInImmediateMode { get; set; }
+    }
     public class InstanceEnabledEventArgs : EventArgs { }
     public class InstanceDisabledEventArgs : EventArgs { }
     public class InstanceListInitializedEventArgs : EventArgs { }
@@ -116,14 +133,24 @@ namespace BelveNex.Triggers.Runtime
         protected void FireTrigger() => FireTrigger(new FiringParameters());
         protected void RaiseTriggerUpdate() => InstanceList?.OnUpdated(this);
         protected void RaiseTriggerError(string message) => InstanceList?.OnError(this, message);
+        protected void RaiseTriggerError(TriggerErrorEventArgs args) => RaiseTriggerError(args.ErrorMessage);
+        /// <summary>An information entry in the host's log; the text is formatted only when args are given.</summary>
+        protected void LogFormat(string format, params object[] args) =>
+            InstanceList?.Callback?.WriteToLogEvent(Id, args.Length == 0 ? format : string.Format(format, args), LogLevel.Information);
         protected static Regex GetRegexFromExpression(string expression) => TriggerInstanceChain.GetRegexFromExpression(expression);
 
-        internal void RaiseInitialized() => Initialized?.Invoke(this, new InstanceInitializedEventArgs());
+        internal void RaiseInitialized() => Guarded(() => Initialized?.Invoke(this, new InstanceInitializedEventArgs()));
         internal void RaiseEnabled(bool enabled)
         {
             IsEnabled = enabled;
-            if (enabled) Enabled?.Invoke(this, new InstanceEnabledEventArgs());
-            else Disabled?.Invoke(this, new InstanceDisabledEventArgs());
+            if (enabled) Guarded(() => Enabled?.Invoke(this, new InstanceEnabledEventArgs()));
+            else Guarded(() => Disabled?.Invoke(this, new InstanceDisabledEventArgs()));
+        }
+        /// <summary>As the host does, an exception of the instance's handler is logged as an error, not thrown on.</summary>
+        private void Guarded(Action handler)
+        {
+            try { handler(); }
+            catch (Exception e) { InstanceList?.Callback?.WriteToLogEvent(Id, e.Message, LogLevel.Error); }
         }
         internal void RaisePoll() => Poll?.Invoke(this, new PollEventArgs());
         internal EvaluateConditionEventArgs RaiseEvaluating()

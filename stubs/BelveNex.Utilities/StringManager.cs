@@ -13,5 +13,15 @@ namespace BelveNex.Utilities.v11
             try { EventLog.WriteEntry(source, message, type); }
             catch (Exception) { }
         }
+
+        /// <summary>
+        /// Decrypts a string in the maker's own encoding, which this stand-in does not have: it
+        /// answers false with an empty result, as a failed decrypt does.
+        /// </summary>
+        public bool DecryptBelveNexString(string encrypted, string invalidText, bool flag, ref string decrypted)
+        {
+            decrypted = string.Empty;
+            return false;
+        }
     }
 }

@@ -1,9 +1,10 @@
-/* Windows API stand-in for advapi32.dll: the service control manager's functions that the Service
-   trigger imports. Linux has no service control manager; the services come from a plain table file
+/* Windows API stand-in for advapi32.dll: LogonUser, a plain sign-in for this machine's accounts (see
+   there), and the service control manager's functions that the Service trigger imports. Linux has no service control manager; the services come from a plain table file
    named by the environment variable WIN32_SERVICE_TABLE, read afresh on every call, a line each:
        name|display name|state|check point|wait hint|binary path
    with Windows' state names (STOPPED, START_PENDING, STOP_PENDING, RUNNING, CONTINUE_PENDING,
    PAUSE_PENDING, PAUSED). Blank lines and lines starting with # are skipped. */
+#include <pwd.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -12,6 +13,7 @@
 
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_SERVICE_DOES_NOT_EXIST 1060
+#define ERROR_LOGON_FAILURE 1326
 #define SERVICE_WIN32_OWN_PROCESS 0x10
 #define SERVICE_WIN32 0x30
 #define SERVICE_ACTIVE 1
@@ -198,4 +200,17 @@ EXPORT BOOL QueryServiceConfigW(HANDLE handle, QUERY_SERVICE_CONFIGW *config, DW
     }
     free(all);
     return done;
+}
+
+/* Signs an account of this machine's user database on, whatever the domain and password: its token
+   is the account's uid, which is what Mono's WindowsIdentity and Impersonate take on Linux. Any
+   other name fails with ERROR_LOGON_FAILURE. */
+EXPORT BOOL LogonUserW(const WCHAR *user, const WCHAR *domain, const WCHAR *password, DWORD type,
+    DWORD provider, HANDLE *token)
+{
+    char utf8[256];
+    struct passwd *account = user ? getpwnam(w_to_utf8(user, utf8, sizeof utf8)) : NULL;
+    *token = account ? (HANDLE)(uintptr_t)account->pw_uid : NULL;
+    if (!account) SetLastError(ERROR_LOGON_FAILURE);
+    return account != NULL;
 }
