@@ -30,5 +30,14 @@ namespace BelveNex.Triggers.Stock.Runtime
             ImpersonationManager.Start();
         }
         #endregion Constructors
+
+        /// <summary>
+        /// Stops the manager's threads too, which would otherwise keep the process alive.
+        /// </summary>
+        public override void Dispose()
+        {
+            base.Dispose();
+            ImpersonationManager.Stop();
+        }
     }
 }

@@ -382,7 +382,18 @@ namespace BelveNex.Triggers.Stock.Runtime
                     // Each impersonation lasts 50 to 59 seconds before a fresh Impersonator is
                     // made, so threads for different users do not all renew at once.
                     int iTimeout = theRandom.Next(50, 60);
-                    using (Impersonator impersonator = new Impersonator(Username, Domain, m_Password))
+                    Impersonator impersonator = null;
+                    try
+                    {
+                        impersonator = new Impersonator(Username, Domain, m_Password);
+                    }
+                    catch (Exception ex0)
+                    {
+                        // A failed logon is tried again at the next renewal; until then messages
+                        // are answered with null results rather than run as the process's user.
+                        Debug.WriteLine(ex0.ToString());
+                    }
+                    using (impersonator)
                     {
                         while (!m_Terminated)
                         {
@@ -407,7 +418,8 @@ namespace BelveNex.Triggers.Stock.Runtime
                                             // A failing operation leaves Results null but the
                                             // message is still returned, so the waiting caller is
                                             // released.
-                                            message.Results = ProcessMessage_OnThread(message.MessageType, message.Parameters);
+                                            if (impersonator != null)
+                                                message.Results = ProcessMessage_OnThread(message.MessageType, message.Parameters);
                                         }
                                         catch (Exception ex1)
                                         {
@@ -502,6 +514,11 @@ namespace BelveNex.Triggers.Stock.Runtime
                 theImpersonationThread.Domain = Domain;
 
                 theImpersonationThread.StartProcessing();
+
+                lock (m_ThreadPool)
+                {
+                    m_ThreadPool.Add(theImpersonationThread);
+                }
 
                 lock (m_UsernameToThread)
                 {

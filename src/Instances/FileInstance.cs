@@ -740,7 +740,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         public void SetIntegratedFileSystemWatcher()
         {
             Debug.WriteLine(string.Format("Monitoring folder {0}.", FileBinder.Folder));
-            LogFormat1(string.Format("Monitoring folder {0}.", FileBinder.Folder));
+            LogFormat1("Monitoring folder {0}.", FileBinder.Folder);
 
             // The old timers are stopped before disposal so no tick runs against a timer that is
             // being replaced.
@@ -805,6 +805,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 // only then can a rename move a file into or out of the counted set.
                 if (FileBinder.FileCount > 0)
                 {
+                    // Without FileAdded an added file is counted here; with it, FILE ADDED carries
+                    // the count.
+                    if (!FileBinder.FileAdded)
+                        fileIFSWatcher.Created += OnFileCount;
                     if (!string.IsNullOrWhiteSpace(FileBinder.Include) ||
                         !string.IsNullOrWhiteSpace(FileBinder.Exclude))
                     {
@@ -834,7 +838,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         public void SetIntegratedFolderWatcher()
         {
             Debug.WriteLine(string.Format("Monitoring folder {0}.", FileBinder.Folder));
-            LogFormat1(string.Format("Monitoring folder {0}.", FileBinder.Folder));
+            LogFormat1("Monitoring folder {0}.", FileBinder.Folder);
 
             if (BeforeFolderWatcherTimer != null)
             {
@@ -897,6 +901,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                     // Setting the filter to directory names alone drops any other notify filters
                     // for this watcher when a folder limit is used.
                     folderIFSWatcher.NotifyFilter = NotifyFilters.DirectoryName;
+                    if (!FileBinder.FolderAdded)
+                        folderIFSWatcher.Created += OnFolderCount;
                     if (!string.IsNullOrWhiteSpace(FileBinder.Include) ||
                         !string.IsNullOrWhiteSpace(FileBinder.Exclude))
                     {
@@ -994,6 +1000,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 if (FileBinder.FileCount > 0)
                 {
                     _FileWatcher.NotifyFilter = _FileWatcher.NotifyFilter | NotifyFilters.FileName;
+                    if (!FileBinder.FileAdded)
+                        _FileWatcher.Created += OnFileCount;
                     if (!string.IsNullOrWhiteSpace(FileBinder.Include) ||
                         !string.IsNullOrWhiteSpace(FileBinder.Exclude))
                     {
@@ -1111,6 +1119,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 if (FileBinder.FolderCount > 0)
                 {
                     _FolderWatcher.NotifyFilter = _FolderWatcher.NotifyFilter | NotifyFilters.DirectoryName;
+                    if (!FileBinder.FolderAdded)
+                        _FolderWatcher.Created += OnFolderCount;
                     if (!string.IsNullOrWhiteSpace(FileBinder.Include) ||
                         !string.IsNullOrWhiteSpace(FileBinder.Exclude))
                     {

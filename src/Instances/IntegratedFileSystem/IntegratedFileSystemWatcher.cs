@@ -449,7 +449,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.IntegratedFileSystem
                 .Except(newDirectoriesInfoList, renamedDirectoryEqualityComparer)
                 .Except(newDirectoriesInfoList, modifiedDirectoryEqualityComparer)
                 .Except(newDirectoriesInfoList, modifiedRenamedDirectoryEqualityComparer)
-                .Select(fl => new FileSystemEventArgs(WatcherChangeTypes.Deleted, fl.FullName, fl.Name)).ToList();
+                .Select(fl => new FileSystemEventArgs(WatcherChangeTypes.Deleted, fl.Parent?.FullName ?? string.Empty, fl.Name)).ToList();
         }
 
         private void CheckCreatedDirectories()
@@ -458,7 +458,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.IntegratedFileSystem
                 .Except(oldDirectoryInfoList, renamedDirectoryEqualityComparer)
                 .Except(oldDirectoryInfoList, modifiedDirectoryEqualityComparer)
                 .Except(oldDirectoryInfoList, modifiedRenamedDirectoryEqualityComparer)
-                .Select(fl => new FileSystemEventArgs(WatcherChangeTypes.Created, fl.FullName, fl.Name)).ToList();
+                .Select(fl => new FileSystemEventArgs(WatcherChangeTypes.Created, fl.Parent?.FullName ?? string.Empty, fl.Name)).ToList();
         }
 
         /// <summary>
