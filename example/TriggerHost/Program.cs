@@ -15,7 +15,7 @@ namespace TriggerHost
 {
     public static class Program
     {
-        private const string Usage = "usage: TriggerHost.exe <Trigger> <binder JSON> [--seconds N] [--evaluate] [--dates N] [--config <folder>] [--service]";
+        private const string Usage = "usage: TriggerHost.exe <Trigger> <binder JSON> [--seconds N] [--evaluate] [--dates N] [--config <folder>] [--service] [--agent-account <[domain\\]user>]";
 
         public static int Main(string[] args)
         {
@@ -36,6 +36,7 @@ namespace TriggerHost
                     case "--config": library.ConfigurationPath = value; i++; break;
                     case "--trap-port": callback.SNMPTrapPort = int.Parse(value); i++; break;
                     case "--service": library.IsRunningAsService = true; break;
+                    case "--agent-account": callback.DefaultUserName = value; i++; break;
                     default: Console.Error.WriteLine("unknown option " + args[i] + "\n" + Usage); return 2;
                 }
             }

@@ -54,6 +54,13 @@ namespace BelveNex.Triggers.Runtime
         /// <summary>The UDP port the host receives SNMP traps on.</summary>
         public int SNMPTrapPort { get; set; } = 162;
         public int GetSNMPTrapPort() => SNMPTrapPort;
+        /// <summary>The agent's default account (the host's setting); the password as the host stores it, encrypted.</summary>
+        public string DefaultUserName { get; set; }
+        public string DefaultDomain { get; set; }
+        public string DefaultPassword { get; set; }
+        public string GetDefaultUserName() => DefaultUserName;
+        public string GetDefaultDomain() => DefaultDomain;
+        public string GetDefaultPassword() => DefaultPassword;
     }
 
     public class FiringParameters : Dictionary<string, object>
@@ -89,9 +96,15 @@ namespace BelveNex.Triggers.Runtime
     }
 
     #region event arguments and handlers
+    public class TriggerErrorEventArgs : EventArgs
+    {
+        public IBinder Binder { get; set; }
+        public string ErrorMessage { get; set; }
+    }
     public class InstanceInitializedEventArgs : EventArgs
     {
         public IBinder Binder { get; set; }
+        /// <summary>True when the host makes the instance only to evaluate it at once; this host never does.</summary>
         public bool IsInImmediateMode { get; set; }
     }
     public class InstanceEnabledEventArgs : EventArgs { }
@@ -152,15 +165,26 @@ namespace BelveNex.Triggers.Runtime
         protected void FireTrigger() => FireTrigger(new FiringParameters());
         protected void RaiseTriggerUpdate() => InstanceList?.OnUpdated(this);
         protected void RaiseTriggerError(string message) => InstanceList?.OnError(this, message);
+        protected void RaiseTriggerError(TriggerErrorEventArgs args) => RaiseTriggerError(args.ErrorMessage);
+        /// <summary>An information entry in the host's log; the text is formatted only when args are given.</summary>
+        protected void LogFormat(string format, params object[] args) =>
+            InstanceList?.Callback?.WriteToLogEvent(Id, args.Length == 0 ? format : string.Format(format, args), LogLevel.Information);
         protected static Regex GetRegexFromExpression(string expression) => TriggerInstanceChain.GetRegexFromExpression(expression);
 
-        internal void RaiseInitialized() => Initialized?.Invoke(this, new InstanceInitializedEventArgs { Binder = Binder, IsInImmediateMode = IsInImmediateMode });
+        internal void RaiseInitialized() => Guarded(() => Initialized?.Invoke(this, new InstanceInitializedEventArgs { Binder = Binder, IsInImmediateMode = IsInImmediateMode }));
         internal void RaiseEnabled(bool enabled)
         {
             IsEnabled = enabled;
             _Polled = false;
-            if (enabled) Enabled?.Invoke(this, new InstanceEnabledEventArgs());
-            else Disabled?.Invoke(this, new InstanceDisabledEventArgs());
+            if (enabled) Guarded(() => Enabled?.Invoke(this, new InstanceEnabledEventArgs()));
+            else Guarded(() => Disabled?.Invoke(this, new InstanceDisabledEventArgs()));
+        }
+        /// <summary>As the host does, an exception of the instance's handler is logged as an error, not
+        /// thrown on; a TriggerException goes on to the chain, which reports it.</summary>
+        private void Guarded(Action handler)
+        {
+            try { handler(); }
+            catch (Exception e) when (!(e is TriggerException)) { InstanceList?.Callback?.WriteToLogEvent(Id, e.Message, LogLevel.Error); }
         }
         internal void RaisePoll()
         {

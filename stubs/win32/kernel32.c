@@ -1,6 +1,5 @@
 /* Windows API stand-in for kernel32.dll: process handles and image names, answered from /proc, threads
-   and named kernel objects. A process handle stands for its process id and holds nothing, so any
-   handle closes. */
+   and named kernel objects, and CloseHandle for the handles given out here. */
 #include <stdio.h>
 #include <sys/stat.h>
 #include <unistd.h>
@@ -33,11 +32,9 @@ EXPORT BOOL QueryFullProcessImageNameW(HANDLE process, DWORD flags, WCHAR *name,
     return TRUE;
 }
 
-EXPORT BOOL CloseHandle(HANDLE h)
-{
-    if (!h) SetLastError(ERROR_INVALID_HANDLE);
-    return h != NULL;
-}
+/* Handles given out here hold nothing: a process handle is its pid, a LogonUser token its account's
+   uid (0 for root), so any handle closes. */
+EXPORT BOOL CloseHandle(HANDLE h) { return TRUE; }
 
 /* The thread's Linux id, the one user32's thread message queues go by. */
 EXPORT DWORD GetCurrentThreadId(void) { return (DWORD)syscall(SYS_gettid); }
