@@ -398,8 +398,15 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             Enabled -= DatabaseInstance_Enabled;
             Disabled -= DatabaseInstance_Disabled;
             // The dependency is stopped even while the instance is enabled, so no notifications
-            // arrive after disposal.
-            StopDependency();
+            // arrive after disposal. A stop that fails (a logon refused) is logged, as a start's is.
+            try
+            {
+                StopDependency();
+            }
+            catch (Exception e)
+            {
+                LogFormat(R.ErrorDatabaseFailed_f, e.Message);
+            }
         }
 
         private void TableWatcherTimer_Elapsed(object sender, ElapsedEventArgs e)

@@ -169,6 +169,7 @@ namespace BelveNex.Triggers.Runtime
         /// <summary>An information entry in the host's log; the text is formatted only when args are given.</summary>
         protected void LogFormat(string format, params object[] args) =>
             InstanceList?.Callback?.WriteToLogEvent(Id, args.Length == 0 ? format : string.Format(format, args), LogLevel.Information);
+        protected void Log(string message) => LogFormat(message);
         protected static Regex GetRegexFromExpression(string expression) => TriggerInstanceChain.GetRegexFromExpression(expression);
 
         internal void RaiseInitialized() => Guarded(() => Initialized?.Invoke(this, new InstanceInitializedEventArgs { Binder = Binder, IsInImmediateMode = IsInImmediateMode }));
