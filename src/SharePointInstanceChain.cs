@@ -29,6 +29,7 @@ namespace BelveNex.Triggers.Stock.Runtime
             _eventService = new Instances.SharePoint.EventService();
             _eventService.RaiseSharePointEvent += _EventService_RaiseSharePointEvent;
 
+            Initialized += SharePointInstanceChain_Initialized;
             Enabled += SharePointInstanceChain_Enabled;
             Disabled += SharePointInstanceChain_Disabled;
         }
@@ -51,6 +52,13 @@ namespace BelveNex.Triggers.Stock.Runtime
                 var sharePointInstance = (SharePointInstance)instance;
                 sharePointInstance.HandleTrigger(e);
             });
+        }
+
+        private void SharePointInstanceChain_Initialized(object sender, InstanceListInitializedEventArgs args)
+        {
+            // The instances register under this name when they are initialized, which the host
+            // may do before it enables the chain.
+            this.Data = ((TriggerLibrary)this.RuntimeLibrary).Suite == HostSuite.BelveNex ? "AM" : "AME";
         }
 
         private void SharePointInstanceChain_Enabled(object sender, InstanceListEnabledEventArgs args)

@@ -15,7 +15,7 @@ namespace TriggerHost
 {
     public static class Program
     {
-        private const string Usage = "usage: TriggerHost.exe <Trigger> <binder JSON> [--seconds N] [--evaluate] [--dates N] [--config <folder>] [--service] [--agent-account <[domain\\]user>]";
+        private const string Usage = "usage: TriggerHost.exe <Trigger> <binder JSON> [--seconds N] [--evaluate] [--dates N] [--config <folder>] [--service] [--agent-account <[domain\\]user>] [--taskservice-config <file>]";
 
         public static int Main(string[] args)
         {
@@ -37,6 +37,7 @@ namespace TriggerHost
                     case "--trap-port": callback.SNMPTrapPort = int.Parse(value); i++; break;
                     case "--service": library.IsRunningAsService = true; break;
                     case "--agent-account": callback.DefaultUserName = value; i++; break;
+                    case "--taskservice-config": BelveNex.Utilities.v11.InfoManager.TaskServiceConfigFile = value; i++; break;
                     default: Console.Error.WriteLine("unknown option " + args[i] + "\n" + Usage); return 2;
                 }
             }

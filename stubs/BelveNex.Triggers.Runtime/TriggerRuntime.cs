@@ -36,8 +36,17 @@ namespace BelveNex.Triggers.Runtime
         public HostProcess Host { get; set; }
     }
 
+    /// <summary>The product suite the host belongs to.</summary>
+    public enum HostSuite { BelveNex, BelveNexEnterprise }
+
+    /// <summary>What every runtime library tells of its host.</summary>
+    public class TriggerLibrary
+    {
+        public HostSuite Suite { get; set; }
+    }
+
     /// <summary>The trigger runtime library that the host loads, with the host's configuration folder.</summary>
-    public class TriggerRuntimeLibrary : IDisposable
+    public class TriggerRuntimeLibrary : TriggerLibrary, IDisposable
     {
         public string ConfigurationPath { get; set; } = AppDomain.CurrentDomain.BaseDirectory;
         /// <summary>The host runs as a service, before any user logs in.</summary>
@@ -308,6 +317,12 @@ namespace BelveNex.Triggers.Runtime
             lock (_Instances) instances = _Instances.ToArray();
             foreach (TriggerInstance instance in instances)
                 if (includeDisabled || instance.IsEnabled) action(instance);
+        }
+
+        /// <summary>Whether any instance (enabled, or any at all) answers the predicate.</summary>
+        public bool AnyInstance(Func<TriggerInstance, bool> predicate, bool includeDisabled)
+        {
+            lock (_Instances) return _Instances.Any(i => (includeDisabled || i.IsEnabled) && predicate(i));
         }
 
         /// <summary>The product's wildcards: * any run of characters, ? one character; the whole text must match.</summary>

@@ -1,19 +1,26 @@
 /* Windows API stand-in for advapi32.dll: LogonUser, a plain sign-in for this machine's accounts (see
-   there), and the service control manager's functions that the Service trigger imports. Linux has no service control manager; the services come from a plain table file
+   there), CreateProcessAsUser, and the service control manager's functions that the Service trigger imports. Linux has no service control manager; the services come from a plain table file
    named by the environment variable WIN32_SERVICE_TABLE, read afresh on every call, a line each:
        name|display name|state|check point|wait hint|binary path
    with Windows' state names (STOPPED, START_PENDING, STOP_PENDING, RUNNING, CONTINUE_PENDING,
    PAUSE_PENDING, PAUSED). Blank lines and lines starting with # are skipped. */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <fcntl.h>
+#include <grp.h>
 #include <pwd.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <sys/wait.h>
+#include <unistd.h>
 #include "win32.h"
 
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_SERVICE_DOES_NOT_EXIST 1060
 #define ERROR_LOGON_FAILURE 1326
+#define ERROR_PRIVILEGE_NOT_HELD 1314
 #define SERVICE_WIN32_OWN_PROCESS 0x10
 #define SERVICE_WIN32 0x30
 #define SERVICE_ACTIVE 1
@@ -213,4 +220,79 @@ EXPORT BOOL LogonUserW(const WCHAR *user, const WCHAR *domain, const WCHAR *pass
     *token = account ? (HANDLE)(uintptr_t)account->pw_uid : NULL;
     if (!account) SetLastError(ERROR_LOGON_FAILURE);
     return account != NULL;
+}
+
+typedef struct { HANDLE hProcess, hThread; DWORD dwProcessId, dwThreadId; } PROCESS_INFORMATION;
+
+/* Runs a command line as the token's account (a LogonUser token is the account's uid; only root
+   starts another account's process). The program, the command line's first word (in "" when it
+   holds spaces), is looked up beside this library, then on PATH; a .NET program (an MZ image) is
+   run through mono. The import is CharSet.Auto: UTF-8 strings under Mono. The startup information
+   is not read: the child shares the host's standard streams, as a console program does. The
+   process and thread handles are the child's pid; kernel32's WaitForSingleObject and
+   GetExitCodeProcess wait for it. */
+EXPORT BOOL CreateProcessAsUser(HANDLE token, const char *application, const char *commandLine,
+    void *processAttributes, void *threadAttributes, BOOL inherit, DWORD flags, void *environment,
+    const char *directory, void *startupInfo, PROCESS_INFORMATION *info)
+{
+    uid_t uid = (uid_t)(uintptr_t)token;
+    struct passwd *account = getpwuid(uid);
+    char line[8192], program[4096], *argv[130] = { "mono" };
+    int argc = 1, report[2], error = 0;
+    Dl_info self;
+    if (!account) { SetLastError(ERROR_INVALID_HANDLE); return FALSE; }
+    if (uid != geteuid() && geteuid() != 0) { SetLastError(ERROR_PRIVILEGE_NOT_HELD); return FALSE; }
+    snprintf(line, sizeof line, "%s", commandLine ? commandLine : application ? application : "");
+    for (char *p = line, *out; *p && argc < 129;)
+    {
+        while (*p == ' ' || *p == '\t') p++;
+        if (!*p) break;
+        argv[argc++] = out = p;
+        for (int quoted = 0; *p && (quoted || (*p != ' ' && *p != '\t')); p++)
+            if (*p == '"') quoted = !quoted; else *out++ = *p;
+        char end = *p;
+        *out = 0;
+        if (end) p++;
+    }
+    argv[argc] = NULL;
+    if (argc < 2) { SetLastError(ERROR_FILE_NOT_FOUND); return FALSE; }
+    snprintf(program, sizeof program, "%s", application ? application : argv[1]);
+    if (!strchr(program, '/') && dladdr((void *)CreateProcessAsUser, &self) && strrchr(self.dli_fname, '/'))
+    {
+        char beside[4096];
+        int n = snprintf(beside, sizeof beside, "%.*s/%s", (int)(strrchr(self.dli_fname, '/') - self.dli_fname), self.dli_fname, program);
+        if (n < (int)sizeof beside && !access(beside, F_OK)) snprintf(program, sizeof program, "%s", beside);
+    }
+    char magic[2] = { 0 };
+    int fd = open(program, O_RDONLY);
+    if (fd >= 0) { if (read(fd, magic, 2) < 2) magic[0] = 0; close(fd); }
+    int dotnet = magic[0] == 'M' && magic[1] == 'Z';
+    argv[1] = program;
+    if (pipe2(report, O_CLOEXEC)) { SetLastError(ERROR_INVALID_HANDLE); return FALSE; }
+    pid_t pid = fork();
+    if (pid == 0)
+    {
+        /* The child: the account, its home, the folder; an exec that fails writes its errno to the
+           parent through the pipe, which an exec that succeeds closes. */
+        if (!inherit) { close_range(3, report[1] - 1, 0); close_range(report[1] + 1, ~0U, 0); }
+        if (uid != geteuid() && (setgid(account->pw_gid) || setgroups(1, &account->pw_gid) || setuid(uid))) error = errno;
+        setenv("HOME", account->pw_dir, 1);
+        setenv("USER", account->pw_name, 1);
+        setenv("LOGNAME", account->pw_name, 1);
+        if (!error && directory && chdir(directory)) error = errno;
+        if (!error) execvp(argv[dotnet ? 0 : 1], argv + (dotnet ? 0 : 1));
+        if (!error) error = errno;
+        (void)!write(report[1], &error, sizeof error);
+        _exit(127);
+    }
+    close(report[1]);
+    if (pid < 0) error = errno;
+    else if (read(report[0], &error, sizeof error) == sizeof error) waitpid(pid, NULL, 0);
+    else error = 0;
+    close(report[0]);
+    if (error) { SetLastError(error == ENOENT ? ERROR_FILE_NOT_FOUND : error == EACCES || error == EPERM ? 5 : error); return FALSE; }
+    forget_process((DWORD)pid);
+    info->hProcess = info->hThread = (HANDLE)(uintptr_t)pid;
+    info->dwProcessId = info->dwThreadId = (DWORD)pid;
+    return TRUE;
 }

@@ -25,4 +25,6 @@ typedef void *HANDLE;
 char *w_to_utf8(const WCHAR *w, char *out, size_t n);
 /* UTF-8 text to UTF-16 into out unless out is NULL; returns the WCHARs written, with the ending 0. */
 size_t utf8_to_w(const char *s, WCHAR *out);
+/* kernel32.c: forgets the exit status kept for an ended child when its pid is given out again. */
+void forget_process(DWORD pid);
 #endif
