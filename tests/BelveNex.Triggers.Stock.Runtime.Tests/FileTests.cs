@@ -22,11 +22,17 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             if (Directory.Exists(_Folder)) Directory.Delete(_Folder, true);
         }
 
+        private bool _Stepped;
+
         private string In(string name) => Path.Combine(_Folder, name);
 
         /// <summary>Does the step, then polls until one more firing arrives; gives back the firings' actions.</summary>
         private string[] Step(Action step, bool fires = true)
         {
+            // The first step gives the watcher that the trigger has just started time to start
+            // watching, as a user's first change comes a while after the trigger is on.
+            if (!_Stepped) Thread.Sleep(500);
+            _Stepped = true;
             int before = _Host.Firings.Count;
             step();
             _Host.PollUntil(() => _Host.Firings.Count > before, fires ? 6 : 0.5);
