@@ -47,6 +47,19 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             return condition();
         }
 
+        /// <summary>
+        /// Starts a copy of program under another name in the host's folder, so that only it
+        /// matches, and waits until its exec is done: until then /proc still shows the starting program.
+        /// </summary>
+        public System.Diagnostics.Process StartCopy(string program, string name, string args)
+        {
+            string file = Path.Combine(ConfigurationPath, name);
+            if (!File.Exists(file)) File.Copy(program, file);
+            System.Diagnostics.Process p = System.Diagnostics.Process.Start(file, args);
+            while (File.ReadAllText("/proc/" + p.Id + "/comm").Trim() != name) Thread.Sleep(10);
+            return p;
+        }
+
         public void Dispose()
         {
             Chain.Dispose();

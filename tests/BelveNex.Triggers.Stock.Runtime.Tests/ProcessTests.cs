@@ -25,12 +25,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
 
         private Process Start(string program = "/bin/sleep", string args = "30")
         {
-            string file = Path.Combine(_Host.ConfigurationPath, _Name);
-            if (!File.Exists(file)) File.Copy(program, file);
-            Process p = Process.Start(file, args);
+            Process p = _Host.StartCopy(program, _Name, args);
             _Started.Add(p);
-            // Until its exec is done, /proc still shows the starting program.
-            while (File.ReadAllText("/proc/" + p.Id + "/comm").Trim() != _Name) System.Threading.Thread.Sleep(10);
             return p;
         }
 

@@ -44,7 +44,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
         public void EvaluateAnswersWithTheAgentProcessOwner()
         {
             using (var host = new ChainHost<StartupInstanceChain>())
-            using (var agent = WMITests.StartRenamedSleep(host.ConfigurationPath, "bpaem.exe"))
+            using (var agent = host.StartCopy("/bin/sleep", "bpaem.exe", "30"))
             {
                 host.Add(new StartupBinder { StartupType = StartupTriggerType.Login }, "login");
                 host.Add(new StartupBinder { StartupType = StartupTriggerType.UserLogin, UserList = { "someone" } }, "other");

@@ -11,13 +11,6 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
 {
     public class WMITests
     {
-        /// <summary>Starts a copy of sleep under another name in the host's folder, so that a query finds only it.</summary>
-        internal static Process StartRenamedSleep(string folder, string name)
-        {
-            File.Copy("/bin/sleep", Path.Combine(folder, name), true);
-            return Process.Start(Path.Combine(folder, name), "30");
-        }
-
         [Fact]
         public void FiresWhenTheQueryStartsReturningObjectsAndRearmsWhenItStops()
         {
@@ -30,7 +23,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
                 Assert.Equal(EvaluationResult.Unsatisfied, host.Chain.Evaluate("1").Status);
                 for (int run = 1; run <= 2; run++)
                 {
-                    using (Process process = StartRenamedSleep(host.ConfigurationPath, name))
+                    using (Process process = host.StartCopy("/bin/sleep", name, "30"))
                     {
                         host.Chain.DoPoll();
                         host.Chain.DoPoll();
