@@ -25,6 +25,8 @@ namespace BelveNex.Triggers.Stock.Binders
         public double ThresholdValue { get; set; }
         /// <summary>How long the value must stay past the threshold; MinValue: no time span.</summary>
         public TimeSpan ThresholdSpan { get; set; } = TimeSpan.MinValue;
-        public bool IgnoreExistingCondition { get; set; }
+
+        /// <summary>A value already past the threshold fires at the first poll, unless set otherwise.</summary>
+        public PerformanceBinder() { IgnoreExistingCondition = false; }
     }
 }
