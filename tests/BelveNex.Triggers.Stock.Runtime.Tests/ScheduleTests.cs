@@ -117,9 +117,14 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
         [MemberData(nameof(Exclusions))]
         public void EachExclusionHoldsItsDays(ScheduleExclusion exclusion, string date, bool excluded)
         {
+            Assert.Equal(excluded, IsExcluded(At(date), exclusion));
+        }
+
+        private static bool IsExcluded(DateTimeOffset date, ScheduleExclusion exclusion)
+        {
             string file = System.IO.Path.GetTempFileName();
             System.IO.File.WriteAllText(file, HolidayFile);
-            try { Assert.Equal(excluded, ScheduleInstance.IsInsideExcludeSchedule(At(date), exclusion, file)); }
+            try { return ScheduleInstance.IsInsideExcludeSchedule(date, exclusion, file); }
             finally { System.IO.File.Delete(file); }
         }
 
@@ -205,10 +210,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             var listed = new ScheduleBinder { Mode = ScheduleMode.Daily, NextLaunchDate = At("2030-01-01 09:00"), Exclusions = { new ScheduleExclusion { Mode = ExclusionMode.Holidays, HolidayCountry = "Other" } } };
             Assert.Equal(new[] { "2030-01-01 09:00", "2030-01-02 09:00" }, ListDates(listed, 2));
 
-            string file = System.IO.Path.GetTempFileName();
-            System.IO.File.WriteAllText(file, HolidayFile);
-            try { Assert.True(ScheduleInstance.IsInsideExcludeSchedule(At("2030-04-01 10:00"), new ScheduleExclusion { Mode = ExclusionMode.Holidays, HolidayCountry = "Test" }, file)); }
-            finally { System.IO.File.Delete(file); }
+            Assert.True(IsExcluded(At("2030-04-01 10:00"), new ScheduleExclusion { Mode = ExclusionMode.Holidays, HolidayCountry = "Test" }));
         }
     }
 }
