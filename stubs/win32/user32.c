@@ -155,8 +155,9 @@ EXPORT BOOL GetLastInputInfo(LASTINPUTINFO *plii)
     XScreenSaverInfo *info = d ? XScreenSaverAllocInfo() : NULL;
     BOOL done = info && XScreenSaverQueryInfo(d, DefaultRootWindow(d), info);
     struct timespec now;
-    /* Mono's Environment.TickCount counts milliseconds of CLOCK_MONOTONIC. */
-    clock_gettime(CLOCK_MONOTONIC, &now);
+    /* Mono's Environment.TickCount counts milliseconds of CLOCK_MONOTONIC_COARSE (measured: it
+       lags CLOCK_MONOTONIC by up to the coarse clock's step), so dwTime is on that clock. */
+    clock_gettime(CLOCK_MONOTONIC_COARSE, &now);
     if (done) plii->dwTime = (DWORD)((uint64_t)now.tv_sec * 1000 + now.tv_nsec / 1000000 - info->idle);
     if (info) XFree(info);
     x_unlock();
