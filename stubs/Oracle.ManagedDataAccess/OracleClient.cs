@@ -3,9 +3,9 @@
 // an Oracle server, which cannot be had either: PostgreSQL plays the server, reached through Npgsql.
 // Only the members the Database trigger calls. The Data Source is EZ Connect ([//]host[:port][/service],
 // port 1521), the service naming the database; User Id and Password sign on. Failures come out as
-// the driver's OracleExceptions: ORA-12541 (no listener), ORA-12545 (unknown host), ORA-12537 (something
-// else answers), ORA-12514 (no such database), ORA-01017
-// (logon refused), ORA-00942 (no such table). An OracleDependency is registered when the command it
+// the driver's OracleExceptions: ORA-12541 (no listener), ORA-12545 (unknown host), ORA-12537
+// (something else answers), ORA-12514 (no such database), ORA-01017 (logon refused), ORA-00942
+// (no such table). An OracleDependency is registered when the command it
 // was made with runs; it then runs that query again every half second on a connection of its own,
 // and compares the columns and rows with the last result: rows added (Insert), changed (Update) or
 // removed (Delete), the table gone (Drop, after which it stops) or its columns changed (Alter). It
