@@ -77,7 +77,9 @@ namespace Oracle.ManagedDataAccess.Client
             Host = colon < 0 ? parts[0] : parts[0].Substring(0, colon);
             if (Host.Length == 0 || colon >= 0 && !int.TryParse(parts[0].Substring(colon + 1), out Port))
                 throw new OracleException(12154, "TNS:could not resolve the connect identifier specified");
-            var server = new NpgsqlConnectionStringBuilder { Host = Host, Port = Port, Username = builder.UserID, Password = builder.Password };
+            // Enlist off: no System.Transactions scope is used here, and under Mono a WCF listener
+            // (SharePoint's) leaves a completed scope on its threads, where Transaction.Current throws.
+            var server = new NpgsqlConnectionStringBuilder { Host = Host, Port = Port, Username = builder.UserID, Password = builder.Password, Enlist = false };
             if (parts.Length > 1) server.Database = parts[1];
             Server = new NpgsqlConnection(server.ConnectionString);
             try

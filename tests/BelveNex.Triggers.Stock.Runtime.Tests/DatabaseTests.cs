@@ -79,6 +79,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             var host = Watch(binder,
                 ("DROP TABLE {0}", h => h.Firings.Count == 1 && h.Log.Count == 2),
                 ("CREATE TABLE {0} (id int)", h => h.Log.Count == 3),
+                // The instance logs that it watches the table again just before it registers.
+                ("SELECT pg_sleep(1)", h => true),
                 ("INSERT INTO {0} VALUES (1)", h => h.Firings.Count == 2));
             Assert.Equal(new[] { "Drop", "Insert" }, Actions(host));
             string watched = string.Format(R.MonitorTable_f, binder.Table);
