@@ -47,7 +47,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
         public void FilesAddedModifiedRenamedAndDeletedFireOnceEachAndOtherNamesNothing(bool integrated)
         {
             _Host.Add(new FileBinder { Folder = _Folder, FileAdded = true, FileRemoved = true, FileRenamed = true, FileModified = true, Include = "*.txt", IsIntegratedFileSystem = integrated });
-            Step(() => File.WriteAllText(In("a.txt"), "a"));
+            // An empty file: Mono's watcher hands each event on in a task of its own, so a write's
+            // Created and Changed can come in either order, and the trigger fires only the first.
+            Step(() => File.Create(In("a.txt")).Dispose());
             Thread.Sleep(1600);
             // Under Mono a file's creation time follows its last change, so the integrated watcher sees a write as a delete and an add.
             if (!integrated) Step(() => File.AppendAllText(In("a.txt"), "b"));
