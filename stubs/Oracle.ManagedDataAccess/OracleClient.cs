@@ -118,12 +118,14 @@ namespace Oracle.ManagedDataAccess.Client
                 throw new InvalidOperationException("Connection must be open for this operation");
             try
             {
-                using (var command = new NpgsqlCommand(CommandText, Connection.Server))
+                // A query with a dependency registers it: its result is the first one compared.
+                if (Dependency != null)
                 {
-                    int rows = command.ExecuteNonQuery();
-                    Dependency?.Register(this);
-                    return rows;
+                    Dependency.Register(this);
+                    return -1;
                 }
+                using (var command = new NpgsqlCommand(CommandText, Connection.Server))
+                    return command.ExecuteNonQuery();
             }
             catch (PostgresException e)
             {
