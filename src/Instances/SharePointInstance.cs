@@ -118,8 +118,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                         var listenerPort = _sharePointHelper.GetListenerPort();
                         // The -l switch is added only when a list is set; otherwise the
                         // registration covers the whole site.
-                        var listTitle = string.IsNullOrWhiteSpace(SharePointBinder.List) ? string.Empty : $" -l { SharePointBinder.List}";
-                        var cmd = $"BelveNex.Triggers.SPEventClient.exe add -n {Data} -i {Id} -s {SharePointBinder.SiteURL} -e {string.Join(" ", _eventNames)}{listTitle} -p {listenerPort}";
+                        var listTitle = string.IsNullOrWhiteSpace(SharePointBinder.List) ? string.Empty : $" -l \"{ SharePointBinder.List}\"";
+                        var cmd = $"BelveNex.Triggers.SPEventClient.exe add -n {Data} -i {Id} -s \"{SharePointBinder.SiteURL}\" -e {string.Join(" ", _eventNames)}{listTitle} -p {listenerPort}";
                         // The helper runs under the resolved account; a nonzero exit code means
                         // registration failed.
                         var outCome = Win32.LaunchProcessAsUser(cmd, SharePointBinder.Domain, SharePointBinder.Username, SharePointBinder.Password);
@@ -389,10 +389,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
                 try
                 {
-                    string listTitle = string.IsNullOrWhiteSpace(SharePointBinder.List) ? string.Empty : $" -l { SharePointBinder.List}";
+                    string listTitle = string.IsNullOrWhiteSpace(SharePointBinder.List) ? string.Empty : $" -l \"{ SharePointBinder.List}\"";
                     // The delete reuses the stored credentials, which in Default mode hold the
                     // split domain and user set during initialisation.
-                    var cmd = $"BelveNex.Triggers.SPEventClient.exe delete -n {Data} -i {Id} -s {SharePointBinder.SiteURL} -e {string.Join(" ", eventsToRemove)}{listTitle}";
+                    var cmd = $"BelveNex.Triggers.SPEventClient.exe delete -n {Data} -i {Id} -s \"{SharePointBinder.SiteURL}\" -e {string.Join(" ", eventsToRemove)}{listTitle}";
                     var outCome = Win32.LaunchProcessAsUser(cmd, SharePointBinder.Domain, SharePointBinder.Username, SharePointBinder.Password);
                     if (outCome == 0)
                     {

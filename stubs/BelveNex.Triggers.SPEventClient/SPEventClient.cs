@@ -6,6 +6,7 @@
 //   add    -n <name> -i <id> -s <site> -e <event>... [-l <list>] -p <port>
 //   delete -n <name> -i <id> -s <site> -e <event>... [-l <list>]
 //   send   -s <site> [-l <list>] -e <event> [<EventProperties member>=<value>]...
+// Each switch but -e takes one argument; a site or list with spaces is quoted.
 // delete takes the events off the subscriptions of that name, site and list, whichever id added
 // them. send calls IEventService.SendNotification once at each listener address (port and name)
 // of the subscriptions that cover the event: its site, the event among theirs, their list or none.
@@ -30,7 +31,7 @@ public static class SPEventClient
             else if (equals > 0) typeof(EventProperties).GetProperty(arg.Substring(0, equals))?.SetValue(fields, arg.Substring(equals + 1));
             else values?.Add(arg);
         }
-        string One(string key) => options.TryGetValue(key, out var v) ? string.Join(" ", v) : string.Empty;
+        string One(string key) => options.TryGetValue(key, out var v) && v.Count > 0 ? v[0] : string.Empty;
         string[] events = options.TryGetValue("-e", out var e) ? e.ToArray() : new string[0];
         bool SameSite(string a, string b) => a.TrimEnd('/').Equals(b.TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
         string verb = args.Length > 0 ? args[0] : string.Empty;

@@ -50,12 +50,13 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             int port;
             using (var host = Host(out port))
             {
-                host.Add(new SharePointBinder { SiteURL = site, List = "Docs", Scope = ScopeType.List, UserMode = FileUserMode.OtherUser, Username = "root", ItemAdded = true });
-                Assert.Equal(new[] { $"AM|1|{site}|ItemAdded|Docs|{port}" }, Subscribed(site));
-                Assert.Contains(host.Log, l => l.StartsWith($"Monitoring SharePoint list Docs using port {port}"));
-                Send(port, site, "Docs", "ItemAdded", "Report");
+                // A list title with a space reaches the client as one argument, when added and removed.
+                host.Add(new SharePointBinder { SiteURL = site, List = "Shared Documents", Scope = ScopeType.List, UserMode = FileUserMode.OtherUser, Username = "root", ItemAdded = true });
+                Assert.Equal(new[] { $"AM|1|{site}|ItemAdded|Shared Documents|{port}" }, Subscribed(site));
+                Assert.Contains(host.Log, l => l.StartsWith($"Monitoring SharePoint list Shared Documents using port {port}"));
+                Send(port, site, "Shared Documents", "ItemAdded", "Report");
                 var fired = Assert.Single(host.Firings);
-                Assert.Equal(new object[] { "ItemAdded", site, "Docs", "7", "Report" }, new[] { "Action", "Site", "List", "ItemId", "ItemTitle" }.Select(k => fired[k]));
+                Assert.Equal(new object[] { "ItemAdded", site, "Shared Documents", "7", "Report" }, new[] { "Action", "Site", "List", "ItemId", "ItemTitle" }.Select(k => fired[k]));
             }
             Assert.Empty(Subscribed(site));
         }
