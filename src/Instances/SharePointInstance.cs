@@ -135,6 +135,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                             // Clearing the events makes Verify reject every callback for a
                             // registration that never took effect.
                             _eventNames.Clear();
+                            LogFormat(R.ErrorSharePointFailed_f, $"Trigger {Id}: Exit code {outCome}");
                         }
 
                     }
@@ -404,6 +405,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                         {
                             LogFormat($"Removed event listeners from SharePoint list {SharePointBinder.List} on site {SharePointBinder.SiteURL} : {string.Join(",", eventsToRemove)} : Trigger {Id}");
                         }
+                    }
+                    else
+                    {
+                        LogFormat(R.ErrorSharePointRemoveFailed_f, $"Trigger {Id}: Exit code {outCome}");
                     }
                 }
                 catch (Exception ex)

@@ -95,6 +95,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
                 host.Add(new SharePointBinder { SiteURL = site, Scope = ScopeType.Site, UserMode = FileUserMode.OtherUser, Username = "nobody", ItemAdded = true }, "refused");
                 Assert.Contains("SharePoint event listeners could not be added: Trigger unknown: Exception: The account could not sign on. LogonUser error 1326", host.Log);
                 Assert.Contains(host.Log, l => l.Contains("Please specify default agent user. Trigger noagent"));
+                Assert.Contains("SharePoint event listeners could not be added: Trigger refused: Exit code 1", host.Log);
                 Send(port, site, "", "ItemAdded");
                 Assert.Empty(host.Firings);
                 Assert.Empty(Subscribed(site));
