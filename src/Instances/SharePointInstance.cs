@@ -434,11 +434,11 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         #region Dispose implementation
         protected virtual void Dispose(bool disposing)
         {
-            // This runs from the finalizer too, so listener removal is attempted even when Dispose
-            // was never called.
-            ReleaseUnmanagedResources();
+            // Listener removal launches the helper and reads the binder and the chain, so it runs
+            // only from Dispose, never from the finalizer.
             if (disposing)
             {
+                ReleaseUnmanagedResources();
                 base.Dispose();
                 Initialized -= SharePointInstance_Initialized;
                 Evaluating -= SharePointInstance_Evaluating;
