@@ -84,6 +84,9 @@ namespace BelveNex.Triggers.Stock.Runtime
             }
             catch (Exception ex)
             {
+                // A host that failed to open is faulted and cannot be closed later.
+                _wcfHost?.Abort();
+                _wcfHost = null;
                 throw new TriggerInitializationException(ex.Message);
             }
         }
