@@ -18,9 +18,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
                 // The search starts the day after fromDate, so the current day is never picked
                 // again.
                 nextDate = AddDays(fromDate, 1);
-                // This loop never ends if the Weekdays list is empty. Because it can only leave
-                // with bFound true, the check below never returns false.
-                while (!bFound)
+                // With no weekday chosen there is no next date.
+                while (!bFound && scheduleBinder.Weekdays.Count > 0)
                 {
                     foreach (DayOfWeek checkDay in scheduleBinder.Weekdays)
                     {
