@@ -62,8 +62,6 @@ namespace BelveNex.Triggers.Stock.Runtime
 
             if (instance == null)
                 return null;
-            // Turns the chain on as a side effect of the query.
-            this.IsEnabled = true;
             return instance.GetFutureLaunchDates(StartPeriod, EndPeriod, MaxTimeout);
         }
         /// <summary>

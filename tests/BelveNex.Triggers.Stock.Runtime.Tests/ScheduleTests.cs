@@ -54,6 +54,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
                 Assert.Equal(new[] { new DateTime(2030, 1, 7, 9, 0, 0), new DateTime(2030, 1, 10, 9, 0, 0), new DateTime(2030, 1, 14, 9, 0, 0) }, ((ArrayList)all[1]).Cast<DateTime>());
                 Assert.Equal("past", all[2]);
                 Assert.Empty((ArrayList)all[3]);
+                // Listing is only a query: a disabled chain stays disabled.
+                host.Chain.IsEnabled = false;
+                Assert.Equal(3, host.Chain.GetFutureLaunchDates("weekly", new DateTime(2030, 1, 1), new DateTime(2030, 1, 15), DateTime.UtcNow.AddSeconds(10)).Count);
+                Assert.False(host.Chain.IsEnabled);
                 Assert.Null(host.Chain.GetFutureLaunchDates("unknown", new DateTime(2030, 1, 1), new DateTime(2030, 1, 15), DateTime.UtcNow.AddSeconds(10)));
             }
         }
