@@ -16,7 +16,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
         private DateTimeOffset _NextLaunchDate;
         private DateTimeOffset _EndDate;
 
-        private static IEnumerable<DateTimeOffset> _Holidays;
+        // Set only while GetFutureLaunchDates runs, and only for its own thread.
+        [ThreadStatic] private static IEnumerable<DateTimeOffset> _Holidays;
+        [ThreadStatic] private static string _HolidaysCountry;
 
         private List<string> m_Debug = new List<string>();
 
@@ -122,10 +124,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
                 // date itself counts as next.
                 DateTimeOffset fromDate = date.AddDays(-1);
 
-                // The shared list preloaded by GetFutureLaunchDates is used while it is set.
-                // Otherwise the holidays are loaded from the files for this call alone.
+                // The list preloaded by GetFutureLaunchDates is used while it is set, for its
+                // country. Otherwise the holidays are loaded from the files for this call alone.
                 IEnumerable<DateTimeOffset> holidays = _Holidays;
-                if (_Holidays == null) holidays = HolidayInstance.LoadSortedHolidays(new[] { schedule.HolidayCountry }, holidayFilePaths, fromDate);
+                if (_Holidays == null || _HolidaysCountry != schedule.HolidayCountry) holidays = HolidayInstance.LoadSortedHolidays(new[] { schedule.HolidayCountry }, holidayFilePaths, fromDate);
 
                 DateTimeOffset nextIncludedHolidayDate;
                 if (HolidayInstance.GetNextIncludedDate(holidays, fromDate, fromDate, out nextIncludedHolidayDate)) if (nextIncludedHolidayDate.Date == date.Date) {
@@ -264,6 +266,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
                 foreach (var schedule in ScheduleBinder.Exclusions) {
                     if (schedule.Mode == ExclusionMode.Holidays) {
                         _Holidays = HolidayInstance.LoadSortedHolidays(new[] { schedule.HolidayCountry }, HolidayFilePaths.ToArray(), startPeriod);
+                        _HolidaysCountry = schedule.HolidayCountry;
                         break;
                     }
                 }
