@@ -256,17 +256,18 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         }
 
         /// <summary>
-        /// The "ID Process" counter of that instance is read. It returns 0 when the name is empty
+        /// The "ID Process" counter of that instance is read, in the Process category or, for the
+        /// owner of a thread instance, in the Thread category. It returns 0 when the name is empty
         /// or the read fails, and callers treat 0 as "not a process instance".
         /// </summary>
-        private static uint GetProcessId(string instanceName, string machineName)
+        private static uint GetProcessId(string instanceName, string machineName, string categoryName = "Process")
         {
             PerformanceCounter currentCounter = new PerformanceCounter();
 
             if (string.IsNullOrEmpty(instanceName))
                 return 0;
 
-            currentCounter.CategoryName = "Process";
+            currentCounter.CategoryName = categoryName;
             currentCounter.CounterName = "ID Process";
             currentCounter.InstanceName = instanceName;
             currentCounter.MachineName = machineName;
@@ -902,7 +903,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                     // For thread counters the owning PID is fetched only after a hit, to compare
                     // it with the stored owner.
                     if ((index >= 0) && !_IsProcessCounter)
-                        currentPID = this.GetProcessId(currentCounter.InstanceName);
+                        currentPID = PerformanceInstance.GetProcessId(currentCounter.InstanceName, _MachineName, "Thread");
 
                     // For thread counters the key is a thread ID, and thread IDs can be reused by
                     // another process. The stored owner PID must match the current one, or the
@@ -950,7 +951,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                             if (condition)
                             {
                                 if (!_IsProcessCounter)
-                                    currentPID = this.GetProcessId(currentCounter.InstanceName);
+                                    currentPID = PerformanceInstance.GetProcessId(currentCounter.InstanceName, _MachineName, "Thread");
 
                                 if (IsTimePeriodSet)
                                 {
