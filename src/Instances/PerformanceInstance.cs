@@ -1162,7 +1162,11 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                             try
                             {
                                 if (_IsValueCalculated)
+                                {
+                                    // The second sample, in ProcessSpecificInstanceIC, comes a second later.
                                     pCounter.NextValue();
+                                    this.DelayEvaluation();
+                                }
 
                                 bIsTriggerIfSatisfied = ProcessSpecificInstanceIC(args, pCounter);
                             }
@@ -1191,9 +1195,6 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 if (bDone && !bProcessExhausted)
                     processId++;
             }
-
-            if (_IsValueCalculated)
-                DelayEvaluation();
 
             return bIsTriggerIfSatisfied;
         }
