@@ -261,9 +261,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Process
 
         public override int GetHashCode()
         {
-            // Stays consistent with Equals only when paths differ in case; the hash is
-            // case-sensitive.
-            return ProcessId.GetHashCode() ^ (FilePath == null ? 0 : FilePath.GetHashCode());
+            // The path's hash ignores case, as Equals does.
+            return ProcessId.GetHashCode() ^ (FilePath == null ? 0 : StringComparer.InvariantCultureIgnoreCase.GetHashCode(FilePath));
         }
 
         public override bool Equals(object obj)
