@@ -280,6 +280,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             {
                 return 0;
             }
+            finally
+            {
+                currentCounter.Dispose();
+            }
         }
 
         /// <summary>
@@ -358,6 +362,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             catch
             {
                 return 0;
+            }
+            finally
+            {
+                currentCounter.Dispose();
             }
         }
 
@@ -1243,6 +1251,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             PerformanceBinder binder = (PerformanceBinder)args.Binder;
 
             // Create, or re-create, performance counter
+            if (_Counter != null) _Counter.Dispose();
             _Counter = null;
 
             // Initial variable initialization
@@ -1267,6 +1276,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             // carried over.
             _ProcessesDuringInterval = new SortedList<uint, object>();
             _FiredProcesses = new SortedList<uint, uint>();
+            foreach (PerformanceCounter counter in _Counters) counter.Dispose();
             _Counters.Clear();
 
             _TimePeriod = binder.ThresholdSpan;
