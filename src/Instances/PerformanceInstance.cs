@@ -256,17 +256,18 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         }
 
         /// <summary>
-        /// The "ID Process" counter of that instance is read. It returns 0 when the name is empty
+        /// The "ID Process" counter of that instance is read, in the Process category or, for the
+        /// owner of a thread instance, in the Thread category. It returns 0 when the name is empty
         /// or the read fails, and callers treat 0 as "not a process instance".
         /// </summary>
-        private static uint GetProcessId(string instanceName, string machineName)
+        private static uint GetProcessId(string instanceName, string machineName, string categoryName = "Process")
         {
             PerformanceCounter currentCounter = new PerformanceCounter();
 
             if (string.IsNullOrEmpty(instanceName))
                 return 0;
 
-            currentCounter.CategoryName = "Process";
+            currentCounter.CategoryName = categoryName;
             currentCounter.CounterName = "ID Process";
             currentCounter.InstanceName = instanceName;
             currentCounter.MachineName = machineName;
@@ -278,6 +279,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             catch
             {
                 return 0;
+            }
+            finally
+            {
+                currentCounter.Dispose();
             }
         }
 
@@ -357,6 +362,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             catch
             {
                 return 0;
+            }
+            finally
+            {
+                currentCounter.Dispose();
             }
         }
 
@@ -902,7 +911,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                     // For thread counters the owning PID is fetched only after a hit, to compare
                     // it with the stored owner.
                     if ((index >= 0) && !_IsProcessCounter)
-                        currentPID = this.GetProcessId(currentCounter.InstanceName);
+                        currentPID = PerformanceInstance.GetProcessId(currentCounter.InstanceName, _MachineName, "Thread");
 
                     // For thread counters the key is a thread ID, and thread IDs can be reused by
                     // another process. The stored owner PID must match the current one, or the
@@ -950,7 +959,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                             if (condition)
                             {
                                 if (!_IsProcessCounter)
-                                    currentPID = this.GetProcessId(currentCounter.InstanceName);
+                                    currentPID = PerformanceInstance.GetProcessId(currentCounter.InstanceName, _MachineName, "Thread");
 
                                 if (IsTimePeriodSet)
                                 {
@@ -1161,7 +1170,11 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                             try
                             {
                                 if (_IsValueCalculated)
+                                {
+                                    // The second sample, in ProcessSpecificInstanceIC, comes a second later.
                                     pCounter.NextValue();
+                                    this.DelayEvaluation();
+                                }
 
                                 bIsTriggerIfSatisfied = ProcessSpecificInstanceIC(args, pCounter);
                             }
@@ -1190,9 +1203,6 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 if (bDone && !bProcessExhausted)
                     processId++;
             }
-
-            if (_IsValueCalculated)
-                DelayEvaluation();
 
             return bIsTriggerIfSatisfied;
         }
@@ -1241,6 +1251,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             PerformanceBinder binder = (PerformanceBinder)args.Binder;
 
             // Create, or re-create, performance counter
+            if (_Counter != null) _Counter.Dispose();
             _Counter = null;
 
             // Initial variable initialization
@@ -1265,6 +1276,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             // carried over.
             _ProcessesDuringInterval = new SortedList<uint, object>();
             _FiredProcesses = new SortedList<uint, uint>();
+            foreach (PerformanceCounter counter in _Counters) counter.Dispose();
             _Counters.Clear();
 
             _TimePeriod = binder.ThresholdSpan;
