@@ -209,6 +209,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
                 FiringParameters fired = host.Send(V1("public", E, 6, 17, 8640123)).Single().Value;
                 Assert.Equal("iso.org.dod.internet.private.enterprises.netSnmp.testAgent.3", fired["ENTERPRISE"]);
                 Assert.Equal("1 day(s), 0:0:1.230", fired["TIMESTAMP"]);
+                Assert.Equal("0:0:1.050", host.Send(V1("public", E, 6, 17, 105)).Single().Value["TIMESTAMP"]);
             }
         }
     }

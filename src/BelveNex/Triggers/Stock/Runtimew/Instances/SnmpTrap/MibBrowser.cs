@@ -47,14 +47,14 @@ namespace BelveNex.Triggers.Stock.Runtimew.Instances.SnmpTrap
             long ticks = long.Parse(timeTick);
 
             // A time tick is a hundredth of a second, so 360000 ticks gives 3600000 ms, printed as
-            // "1:0:0.0".
+            // "1:0:0.000".
             TimeSpan spantime = TimeSpan.FromMilliseconds(10 * ticks);
             if (spantime.Days == 0)
             {
-                notation = string.Format("{0}:{1}:{2}.{3:N0}", spantime.Hours, spantime.Minutes, spantime.Seconds,spantime.Milliseconds);
+                notation = string.Format("{0}:{1}:{2}.{3:D3}", spantime.Hours, spantime.Minutes, spantime.Seconds,spantime.Milliseconds);
             } else
             {
-                notation = string.Format("{0:N0} day(s), {1}:{2}:{3}.{4:N0}", spantime.Days, spantime.Hours, spantime.Minutes, spantime.Seconds, spantime.Milliseconds);
+                notation = string.Format("{0:N0} day(s), {1}:{2}:{3}.{4:D3}", spantime.Days, spantime.Hours, spantime.Minutes, spantime.Seconds, spantime.Milliseconds);
             }
 
             return notation;
