@@ -159,6 +159,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                         return false;
 
                     bool anyFiltering = false;
+                    bool anyFound = false;
 
                     foreach (ObjectPropertySetBinding binding in WindowBinder.ObjectBindings)
                     {
@@ -185,10 +186,12 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                                 return true;
                             }, false).FirstOrDefault();
                             if (n == null)
-                                return false;
+                                continue;
                             // The found node is only a presence check, so it is released right
-                            // away.
+                            // away. One found binding is enough.
                             n.Dispose();
+                            anyFound = true;
+                            break;
                         }
                         catch
                         {
@@ -196,9 +199,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                         }
                     }
 
-                    // Contained objects were required but no binding filters, so nothing can prove
-                    // the window contains them. The window is rejected.
-                    if (!anyFiltering)
+                    // Contained objects were required but no binding filters or none was found, so
+                    // nothing proves the window contains them. The window is rejected.
+                    if (!anyFiltering || !anyFound)
                         return false;
                 }
             }

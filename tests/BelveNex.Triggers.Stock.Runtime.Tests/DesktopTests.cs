@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Windows.Forms;
+using BelveNex.Accessibility.Bindings;
 using BelveNex.Triggers.Runtime;
 using BelveNex.Triggers.Stock.Binders;
 using BelveNex.Triggers.Stock.Runtime.Instances.KeyEvent;
@@ -91,10 +92,13 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             using (var host = new ChainHost<WindowInstanceChain>())
             {
                 host.Add(new WindowBinder { WindowState = WindowState.OPENED, WindowBinding = { Title = "Notes*", Class = "xmess?ge" } });
+                host.Add(new WindowBinder { WindowState = WindowState.OPENED, WindowBinding = { Title = "Notes*" }, MustContainObjects = true,
+                    ObjectBindings = { new ObjectPropertySetBinding { Handle = "*" }, new ObjectPropertySetBinding { Title = "absent" } } }, "objects");
                 Process notes = Open("Notes 2", out string id);
                 EvaluateConditionEventArgs result = host.Chain.Evaluate("1");
                 Assert.Equal(EvaluationResult.True, result.Status);
                 Assert.Equal(id, result.Parameters["WindowHandle"].ToString());
+                Assert.Equal(EvaluationResult.True, host.Chain.Evaluate("objects").Status);
                 notes.Kill();
                 notes.WaitForExit();
                 Thread.Sleep(300);
