@@ -104,6 +104,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 			args.Status = EvaluationResult.Unsatisfied;
 
 			string username = string.Empty;
+			string domain = string.Empty;
 
 			// Find the owner of the agent process
 			string[] fields = new string[] { "Handle", "ProcessId" };
@@ -124,6 +125,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 						if (returnCode == 0)
 						{
 							username = (string)argList[0];
+							domain = (string)argList[1];
 						}
 					}
 				}
@@ -136,9 +138,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 			}
 			else if (StartupBinder.StartupType == StartupTriggerType.UserLogin)
 			{
+				var owner = new WindowsUser() {Username = username, CanonicalUsername = domain + "\\" + username};
 				foreach (string user in _Users)
 				{
-					if (username.Equals(user))
+					if (owner.EqualsUser(user))
 					{
 						args.Status = EvaluationResult.Satisfied;
 						args.Parameters = new EvaluationParameters() {{"Username", username}};

@@ -48,10 +48,14 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             {
                 host.Add(new StartupBinder { StartupType = StartupTriggerType.Login }, "login");
                 host.Add(new StartupBinder { StartupType = StartupTriggerType.UserLogin, UserList = { "someone" } }, "other");
+                host.Add(new StartupBinder { StartupType = StartupTriggerType.UserLogin, UserList = { "someone", Environment.UserName.ToUpper() } }, "upper");
+                host.Add(new StartupBinder { StartupType = StartupTriggerType.UserLogin, UserList = { Environment.MachineName + "\\" + Environment.UserName } }, "qualified");
                 EvaluateConditionEventArgs login = host.Chain.Evaluate("login");
                 Assert.Equal(EvaluationResult.Satisfied, login.Status);
                 Assert.Equal(Environment.UserName, login.Parameters["Username"]);
                 Assert.Equal(EvaluationResult.Unsatisfied, host.Chain.Evaluate("other").Status);
+                Assert.Equal(EvaluationResult.Satisfied, host.Chain.Evaluate("upper").Status);
+                Assert.Equal(EvaluationResult.Satisfied, host.Chain.Evaluate("qualified").Status);
                 agent.Kill();
             }
         }
