@@ -38,7 +38,8 @@ namespace BelveNex.Triggers.Stock.Runtime
             base.Dispose();
             Initialized -= WindowInstanceList_Initialized;
 
-            _Monitor.Dispose();
+            if (_Monitor != null)
+                _Monitor.Dispose();
         }
     }
 }
