@@ -27,11 +27,17 @@ namespace BelveNex.Triggers.Stock.Runtimew.Instances.SnmpTrap
             }
             try
             {
-                // Loading stops at the first file that throws, because the catch sits outside the
-                // loop.
+                // A file that fails to load is skipped, so the later files still load.
                 foreach (string file in Directory.GetFiles(path, "*.mib"))
                 {
-                    _MibBrowser.LoadMib(file);
+                    try
+                    {
+                        _MibBrowser.LoadMib(file);
+                    }
+                    catch
+                    {
+
+                    }
                 }
             }
             catch
