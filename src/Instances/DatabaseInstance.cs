@@ -344,7 +344,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 //Do timer stuff to check if table still exists after given interval. Then we can restart the dependency to monitor the table
                 TableWatcherTimer.Start();
             }
-            else
+            // A subscription that failed (an invalid query) would fail again the same way, so it is
+            // not registered again; the notification above is logged.
+            else if (e.Type != SqlNotificationType.Subscribe)
                 Task.Factory.StartNew(() => MonitorSqlQuery());
         }
 
