@@ -25,6 +25,12 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         private string CommandText { get; set; }
 
         private OracleDependency _OracleDependency { get; set; }
+        /// <summary>
+        /// Whether this trigger holds a SqlDependency.Start. The listener is shared by every trigger
+        /// with the same connection string and ends only after as many Stops as Starts, so each
+        /// trigger stops only its own start, once.
+        /// </summary>
+        private bool _SqlDependencyStarted;
 
         System.Timers.Timer TableWatcherTimer = null;
         /// <summary>
@@ -129,17 +135,21 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                         // still logs that the table is being monitored.
                         if (DoesUserHavePermission() == false)
                             return;
-                        // Stopping first resets any listener already running for this connection
-                        // string before a new one starts.
-                        SqlDependency.Stop(ConnectionString);
+                        // Stopping first releases this trigger's own start, if it still holds one,
+                        // before a new one starts.
+                        if (_SqlDependencyStarted)
+                            SqlDependency.Stop(ConnectionString);
                         SqlDependency.Start(ConnectionString);
+                        _SqlDependencyStarted = true;
                         MonitorSqlQuery();
                     }
                 }
                 else
                 {
-                    SqlDependency.Stop(ConnectionString);
+                    if (_SqlDependencyStarted)
+                        SqlDependency.Stop(ConnectionString);
                     SqlDependency.Start(ConnectionString);
+                    _SqlDependencyStarted = true;
                     MonitorSqlQuery();
                 }
             }
@@ -185,6 +195,11 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         {
             if (DatabaseBinder.DatabaseType == DatabaseType.SQLServer)
             {
+                // Like the Oracle registration below, this trigger's start is stopped once, so a
+                // second stop (Dispose after Disabled, or after a drop) ends no other trigger's
+                // listener.
+                if (!_SqlDependencyStarted)
+                    return;
                 if (DatabaseBinder.UseWindowsAuthentication)
                 {
                     using (var imp = new Impersonator(DatabaseBinder.Username, DatabaseBinder.Password))
@@ -196,6 +211,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 {
                     SqlDependency.Stop(ConnectionString);
                 }
+                _SqlDependencyStarted = false;
             }
             else if (DatabaseBinder.DatabaseType == DatabaseType.OracleDB)
             {
