@@ -363,7 +363,29 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             // A subscription that failed (an invalid query) would fail again the same way, so it is
             // not registered again; the notification above is logged.
             else if (e.Type != SqlNotificationType.Subscribe)
-                Task.Factory.StartNew(() => MonitorSqlQuery());
+                Task.Factory.StartNew(() =>
+                {
+                    // It registers as the stored account, as StartDependency does, and a failure is
+                    // logged as a start's is instead of being lost in the task.
+                    try
+                    {
+                        if (DatabaseBinder.UseWindowsAuthentication)
+                        {
+                            using (var imp = new Impersonator(DatabaseBinder.Username, DatabaseBinder.Password))
+                            {
+                                MonitorSqlQuery();
+                            }
+                        }
+                        else
+                        {
+                            MonitorSqlQuery();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        LogFormat(R.ErrorDatabaseFailed_f, ex.Message);
+                    }
+                });
         }
 
         private void oracleDependency_OnChange(object sender, OracleNotificationEventArgs e)
