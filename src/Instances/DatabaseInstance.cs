@@ -244,8 +244,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         }
 
         /// <summary>
-        /// A SqlDependency fires only once, so this runs again after every notification to
-        /// re-register.
+        /// A SqlDependency fires only once, so this runs again after every notification but a drop
+        /// or a failed subscription to re-register.
         /// </summary>
         private void MonitorSqlQuery()
         {
