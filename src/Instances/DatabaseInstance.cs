@@ -458,7 +458,16 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 // The timer is switched off before restarting, so a slow restart isn't followed by
                 // a second StartDependency from the next tick.
                 TableWatcherTimer.Enabled = false;
-                StartDependency();
+                try
+                {
+                    StartDependency();
+                }
+                catch (Exception ex)
+                {
+                    // A restart that fails is logged, and the timer tries again at its next tick.
+                    LogFormat(R.ErrorDatabaseFailed_f, ex.Message);
+                    TableWatcherTimer.Enabled = true;
+                }
             }
         }
 
