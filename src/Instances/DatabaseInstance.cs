@@ -125,6 +125,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         {
             if (DatabaseBinder.DatabaseType == DatabaseType.SQLServer)
             {
+                // The table may have been altered or recreated since its columns were read.
+                CommandText = null;
                 // Under Windows authentication the dependency must start while impersonating, so
                 // the connection runs as the stored account.
                 if (DatabaseBinder.UseWindowsAuthentication)
@@ -272,7 +274,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
         private string GetSQLCommandText(SqlConnection cn)
         {
-            // The column list is built once and cached; it is never rebuilt even after an Alter.
+            // The column list is built once and cached until a start or an Alter notification
+            // clears it.
             if (string.IsNullOrWhiteSpace(CommandText))
             {
                 List<string> fields = new List<string>();
@@ -348,6 +351,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             // The one-shot dependency is detached before re-registering, so handlers don't pile
             // up.
             dependency.OnChange -= sqlDependency_OnChange;
+            // An Alter can remove or rename a column: the next registration reads the columns again.
+            if (e.Info == SqlNotificationInfo.Alter)
+                CommandText = null;
             if (e.Info == SqlNotificationInfo.Drop)
             {
                 //Notify user that dependency was stopped due to table drop
