@@ -296,10 +296,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                                 && !dataType.Equals("image", StringComparison.InvariantCultureIgnoreCase))
                             {
                                 string fieldName = reader.GetName(i);
-                                // Only names containing a space are bracketed; other names are
-                                // used exactly as they stand.
-                                if (fieldName.Contains(' '))
-                                    fieldName = string.Format("[{0}]", fieldName);
+                                // Every name is bracketed, its ] doubled, so reserved words and
+                                // names with special characters make a valid query too.
+                                fieldName = string.Format("[{0}]", fieldName.Replace("]", "]]"));
                                 fields.Add(fieldName);
                             }
                         }
