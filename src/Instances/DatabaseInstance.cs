@@ -37,6 +37,11 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         /// The poll period, in milliseconds, for checking whether a dropped table exists again.
         /// </summary>
         int Interval = 5000;
+        /// <summary>
+        /// Whether the trigger was disabled while the timer waited for a dropped table; it waits
+        /// again once enabled.
+        /// </summary>
+        bool WaitingForTable = false;
 
         public DatabaseInstance()
         {
@@ -110,9 +115,14 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             try
             {
                 //Start dependency when the instance is enabled
-                StartDependency();
+                if (WaitingForTable)
+                    TableWatcherTimer.Start();
+                else
+                {
+                    StartDependency();
 
-                LogFormat(R.MonitorTable_f, DatabaseBinder.Table);
+                    LogFormat(R.MonitorTable_f, DatabaseBinder.Table);
+                }
             }
             catch (Exception e)
             {
@@ -190,6 +200,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
         private void DatabaseInstance_Disabled(object sender, InstanceDisabledEventArgs args)
         {
+            // A disabled trigger's timer restarts no watch.
+            WaitingForTable = TableWatcherTimer.Enabled;
+            TableWatcherTimer.Stop();
             StopDependency();
         }
 
