@@ -455,6 +455,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             Evaluating -= DatabaseInstance_Evaluating;
             Enabled -= DatabaseInstance_Enabled;
             Disabled -= DatabaseInstance_Disabled;
+            // The timer goes first, so it restarts no watch after disposal.
+            TableWatcherTimer.Dispose();
             // The dependency is stopped even while the instance is enabled, so no notifications
             // arrive after disposal. A stop that fails (a logon refused) is logged, as a start's is.
             try
