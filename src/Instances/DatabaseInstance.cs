@@ -25,12 +25,23 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         private string CommandText { get; set; }
 
         private OracleDependency _OracleDependency { get; set; }
+        /// <summary>
+        /// Whether this trigger holds a SqlDependency.Start. The listener is shared by every trigger
+        /// with the same connection string and ends only after as many Stops as Starts, so each
+        /// trigger stops only its own start, once.
+        /// </summary>
+        private bool _SqlDependencyStarted;
 
         System.Timers.Timer TableWatcherTimer = null;
         /// <summary>
         /// The poll period, in milliseconds, for checking whether a dropped table exists again.
         /// </summary>
         int Interval = 5000;
+        /// <summary>
+        /// Whether the trigger was disabled while the timer waited for a dropped table; it waits
+        /// again once enabled.
+        /// </summary>
+        bool WaitingForTable = false;
 
         public DatabaseInstance()
         {
@@ -104,9 +115,14 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             try
             {
                 //Start dependency when the instance is enabled
-                StartDependency();
+                if (WaitingForTable)
+                    TableWatcherTimer.Start();
+                else
+                {
+                    StartDependency();
 
-                LogFormat(R.MonitorTable_f, DatabaseBinder.Table);
+                    LogFormat(R.MonitorTable_f, DatabaseBinder.Table);
+                }
             }
             catch (Exception e)
             {
@@ -119,6 +135,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         {
             if (DatabaseBinder.DatabaseType == DatabaseType.SQLServer)
             {
+                // The table may have been altered or recreated since its columns were read.
+                CommandText = null;
                 // Under Windows authentication the dependency must start while impersonating, so
                 // the connection runs as the stored account.
                 if (DatabaseBinder.UseWindowsAuthentication)
@@ -129,17 +147,21 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                         // still logs that the table is being monitored.
                         if (DoesUserHavePermission() == false)
                             return;
-                        // Stopping first resets any listener already running for this connection
-                        // string before a new one starts.
-                        SqlDependency.Stop(ConnectionString);
+                        // Stopping first releases this trigger's own start, if it still holds one,
+                        // before a new one starts.
+                        if (_SqlDependencyStarted)
+                            SqlDependency.Stop(ConnectionString);
                         SqlDependency.Start(ConnectionString);
+                        _SqlDependencyStarted = true;
                         MonitorSqlQuery();
                     }
                 }
                 else
                 {
-                    SqlDependency.Stop(ConnectionString);
+                    if (_SqlDependencyStarted)
+                        SqlDependency.Stop(ConnectionString);
                     SqlDependency.Start(ConnectionString);
+                    _SqlDependencyStarted = true;
                     MonitorSqlQuery();
                 }
             }
@@ -178,6 +200,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
         private void DatabaseInstance_Disabled(object sender, InstanceDisabledEventArgs args)
         {
+            // A disabled trigger's timer restarts no watch.
+            WaitingForTable = TableWatcherTimer.Enabled;
+            TableWatcherTimer.Stop();
             StopDependency();
         }
 
@@ -185,6 +210,11 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         {
             if (DatabaseBinder.DatabaseType == DatabaseType.SQLServer)
             {
+                // Like the Oracle registration below, this trigger's start is stopped once, so a
+                // second stop (Dispose after Disabled, or after a drop) ends no other trigger's
+                // listener.
+                if (!_SqlDependencyStarted)
+                    return;
                 if (DatabaseBinder.UseWindowsAuthentication)
                 {
                     using (var imp = new Impersonator(DatabaseBinder.Username, DatabaseBinder.Password))
@@ -196,6 +226,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 {
                     SqlDependency.Stop(ConnectionString);
                 }
+                _SqlDependencyStarted = false;
             }
             else if (DatabaseBinder.DatabaseType == DatabaseType.OracleDB)
             {
@@ -228,8 +259,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         }
 
         /// <summary>
-        /// A SqlDependency fires only once, so this runs again after every notification to
-        /// re-register.
+        /// A SqlDependency fires only once, so this runs again after every notification but a drop
+        /// or a failed subscription to re-register.
         /// </summary>
         private void MonitorSqlQuery()
         {
@@ -256,7 +287,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
         private string GetSQLCommandText(SqlConnection cn)
         {
-            // The column list is built once and cached; it is never rebuilt even after an Alter.
+            // The column list is built once and cached until a start or an Alter notification
+            // clears it.
             if (string.IsNullOrWhiteSpace(CommandText))
             {
                 List<string> fields = new List<string>();
@@ -277,10 +309,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                                 && !dataType.Equals("image", StringComparison.InvariantCultureIgnoreCase))
                             {
                                 string fieldName = reader.GetName(i);
-                                // Only names containing a space are bracketed; other names are
-                                // used exactly as they stand.
-                                if (fieldName.Contains(' '))
-                                    fieldName = string.Format("[{0}]", fieldName);
+                                // Every name is bracketed, its ] doubled, so reserved words and
+                                // names with special characters make a valid query too.
+                                fieldName = string.Format("[{0}]", fieldName.Replace("]", "]]"));
                                 fields.Add(fieldName);
                             }
                         }
@@ -332,6 +363,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             // The one-shot dependency is detached before re-registering, so handlers don't pile
             // up.
             dependency.OnChange -= sqlDependency_OnChange;
+            // An Alter can remove or rename a column: the next registration reads the columns again.
+            if (e.Info == SqlNotificationInfo.Alter)
+                CommandText = null;
             if (e.Info == SqlNotificationInfo.Drop)
             {
                 //Notify user that dependency was stopped due to table drop
@@ -344,8 +378,32 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 //Do timer stuff to check if table still exists after given interval. Then we can restart the dependency to monitor the table
                 TableWatcherTimer.Start();
             }
-            else
-                Task.Factory.StartNew(() => MonitorSqlQuery());
+            // A subscription that failed (an invalid query) would fail again the same way, so it is
+            // not registered again; the notification above is logged.
+            else if (e.Type != SqlNotificationType.Subscribe)
+                Task.Factory.StartNew(() =>
+                {
+                    // It registers as the stored account, as StartDependency does, and a failure is
+                    // logged as a start's is instead of being lost in the task.
+                    try
+                    {
+                        if (DatabaseBinder.UseWindowsAuthentication)
+                        {
+                            using (var imp = new Impersonator(DatabaseBinder.Username, DatabaseBinder.Password))
+                            {
+                                MonitorSqlQuery();
+                            }
+                        }
+                        else
+                        {
+                            MonitorSqlQuery();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        LogFormat(R.ErrorDatabaseFailed_f, ex.Message);
+                    }
+                });
         }
 
         private void oracleDependency_OnChange(object sender, OracleNotificationEventArgs e)
@@ -397,6 +455,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             Evaluating -= DatabaseInstance_Evaluating;
             Enabled -= DatabaseInstance_Enabled;
             Disabled -= DatabaseInstance_Disabled;
+            // The timer goes first, so it restarts no watch after disposal.
+            TableWatcherTimer.Dispose();
             // The dependency is stopped even while the instance is enabled, so no notifications
             // arrive after disposal. A stop that fails (a logon refused) is logged, as a start's is.
             try
@@ -418,7 +478,16 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 // The timer is switched off before restarting, so a slow restart isn't followed by
                 // a second StartDependency from the next tick.
                 TableWatcherTimer.Enabled = false;
-                StartDependency();
+                try
+                {
+                    StartDependency();
+                }
+                catch (Exception ex)
+                {
+                    // A restart that fails is logged, and the timer tries again at its next tick.
+                    LogFormat(R.ErrorDatabaseFailed_f, ex.Message);
+                    TableWatcherTimer.Enabled = true;
+                }
             }
         }
 
