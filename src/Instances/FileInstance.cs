@@ -628,12 +628,23 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
         /// <summary>
         /// Changed events are raised for files and folders alike; only folders are reported here.
-        /// GetAttributes throws when the path is gone by the time the event is handled, and this
-        /// handler does not catch that.
+        /// A path that is gone by the time the event is handled fires nothing.
         /// </summary>
         private void OnFolderChanged(object source, FileSystemEventArgs e)
         {
-            FileAttributes attributes = File.GetAttributes(e.FullPath);
+            FileAttributes attributes;
+            try
+            {
+                attributes = File.GetAttributes(e.FullPath);
+            }
+            catch (FileNotFoundException)
+            {
+                return;
+            }
+            catch (DirectoryNotFoundException)
+            {
+                return;
+            }
             if (!attributes.HasFlag(FileAttributes.Directory) || !IsChanged(e.FullPath))
                 return;
 
@@ -1344,8 +1355,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         }
 
         /// <summary>
-        /// A file deleted before this runs makes GetAttributes throw FileNotFoundException, which
-        /// ends the handler without firing.
+        /// A file (or its folder) deleted before this runs makes GetAttributes throw
+        /// FileNotFoundException (DirectoryNotFoundException), which ends the handler without firing.
         /// </summary>
         private void FireTriggerFileChanged(object source, FileSystemEventArgs e)
         {
@@ -1381,6 +1392,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 }
             }
             catch (FileNotFoundException)
+            {
+                return;
+            }
+            catch (DirectoryNotFoundException)
             {
                 return;
             }
