@@ -490,9 +490,9 @@ namespace BelveNex.Triggers.Stock.Runtime
             ImpersonationThread theImpersonationThread = null;
             bool bUsernameFound = false;
 
-            // The key joins user and domain with no separator, so "ab"+"c" and "a"+"bc" share one
-            // thread.
-            string KeyValue = Username + Domain;
+            // DOMAIN\user: a user name holds no backslash (Initialized splits one off), so two
+            // accounts never share a key.
+            string KeyValue = Domain + "\\" + Username;
 
             // Checking and adding are separate locks, so two callers for a new user can both
             // create a thread and the second Add throws.

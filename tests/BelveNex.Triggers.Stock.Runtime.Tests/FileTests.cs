@@ -133,6 +133,16 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
         }
 
         [Fact]
+        public void AnAccountWhoseUserAndDomainJoinToAnothersNameDoesNotRunAsIt()
+        {
+            // The process's account, then an unknown one: its user less the last letter, in a domain of that letter.
+            string user = Environment.UserName;
+            _Host.Add(new FileBinder { Folder = _Folder, FileAdded = true, UserMode = FileUserMode.Immersation, Username = user }, "1");
+            _Host.Add(new FileBinder { Folder = _Folder, FileAdded = true, UserMode = FileUserMode.Immersation, Username = user.Substring(0, user.Length - 1), Domain = user.Substring(user.Length - 1) }, "2");
+            Assert.Equal(new[] { "FILE ADDED" }, Step(() => File.WriteAllText(In("a.txt"), "a")));
+        }
+
+        [Fact]
         public void AFolderThatDoesNotExistYetFiresOnceItIsCreated()
         {
             string later = In("later");
