@@ -494,40 +494,37 @@ namespace BelveNex.Triggers.Stock.Runtime
             // accounts never share a key.
             string KeyValue = Domain + "\\" + Username;
 
-            // Checking and adding are separate locks, so two callers for a new user can both
-            // create a thread and the second Add throws.
+            // One lock covers checking, adding and reading, so two callers for a new user get one
+            // thread.
             lock (m_UsernameToThread)
             {
                 bUsernameFound = m_UsernameToThread.ContainsKey(KeyValue);
-            }
 
-            if (!bUsernameFound)
-            {
-                string strDebug = string.Format("Adding thread to Impersonation Manager for '{0}'.", KeyValue);
-                Debug.WriteLine(strDebug);
-
-                theImpersonationThread = new ImpersonationThread1();
-                theImpersonationThread.Username = Username;
-                // Password is set only when the thread is created; a later change for the same
-                // user is not applied to it.
-                theImpersonationThread.Password = Password;
-                theImpersonationThread.Domain = Domain;
-
-                theImpersonationThread.StartProcessing();
-
-                lock (m_ThreadPool)
+                if (!bUsernameFound)
                 {
-                    m_ThreadPool.Add(theImpersonationThread);
-                }
+                    string strDebug = string.Format("Adding thread to Impersonation Manager for '{0}'.", KeyValue);
+                    Debug.WriteLine(strDebug);
 
-                lock (m_UsernameToThread)
-                {
+                    theImpersonationThread = new ImpersonationThread1();
+                    theImpersonationThread.Username = Username;
+                    // Password is set only when the thread is created; a later change for the same
+                    // user is not applied to it.
+                    theImpersonationThread.Password = Password;
+                    theImpersonationThread.Domain = Domain;
+
+                    theImpersonationThread.StartProcessing();
+
+                    lock (m_ThreadPool)
+                    {
+                        m_ThreadPool.Add(theImpersonationThread);
+                    }
+
                     m_UsernameToThread.Add(KeyValue, theImpersonationThread);
                 }
-            }
-            else
-            {
-                theImpersonationThread = m_UsernameToThread[KeyValue];
+                else
+                {
+                    theImpersonationThread = m_UsernameToThread[KeyValue];
+                }
             }
 
             ImpersonationMessage PendingMessage = new ImpersonationMessage();
