@@ -338,6 +338,13 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 }
             }
 
+            // Where no watcher runs, the folder is looked for again by the Before timer, which
+            // Disabled stopped.
+            if (BeforeFileWatcherTimer != null && !AfterFileWatcherTimer.Enabled)
+                BeforeFileWatcherTimer.Enabled = true;
+            if (BeforeFolderWatcherTimer != null && !AfterFolderWatcherTimer.Enabled)
+                BeforeFolderWatcherTimer.Enabled = true;
+
             // Unless told to ignore them, conditions already true when the trigger is enabled fire
             // now, instead of waiting for the next file-system event.
             if (!FileBinder.IgnoreExistingCondition)
@@ -408,6 +415,13 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 BeforeFolderWatcherTimer.Enabled = false;
                 AfterFolderWatcherTimer.Enabled = false;
             }
+
+            // A folder that was missing has no watcher, only the Before timer, which would make
+            // one while the trigger is disabled.
+            if (BeforeFileWatcherTimer != null)
+                BeforeFileWatcherTimer.Enabled = false;
+            if (BeforeFolderWatcherTimer != null)
+                BeforeFolderWatcherTimer.Enabled = false;
         }
 
         #endregion

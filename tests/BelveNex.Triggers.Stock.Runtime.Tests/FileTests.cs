@@ -143,13 +143,19 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
         }
 
         [Fact]
-        public void AFolderThatDoesNotExistYetFiresOnceItIsCreated()
+        public void AFolderThatDoesNotExistYetFiresOnceItIsCreatedWhileTheTriggerIsEnabled()
         {
             string later = In("later");
             _Host.Add(new FileBinder { Folder = later, FileAdded = true });
+            _Host.Chain.IsEnabled = false;
             Directory.CreateDirectory(later);
+            // Disabled, the trigger neither looks for the folder (every 5 s) nor fires.
+            Assert.False(_Host.PollUntil(() => _Host.Log.Any(l => l.Contains("is accessible")), 6));
+            File.WriteAllText(Path.Combine(later, "b.txt"), "b");
+            _Host.Chain.IsEnabled = true;
             Assert.True(_Host.PollUntil(() => _Host.Log.Any(l => l.Contains("is accessible")), 7));
             Assert.Equal(new[] { "FILE ADDED" }, Step(() => File.WriteAllText(Path.Combine(later, "a.txt"), "a")));
+            Assert.Equal(Path.Combine(later, "a.txt"), _Host.Firings[0]["Filename"]);
         }
     }
 }
