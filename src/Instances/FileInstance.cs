@@ -280,27 +280,33 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         /// </summary>
         void FileInstance_Enabled(object sender, InstanceEnabledEventArgs args)
         {
-            // _FileWatcher and _FolderWatcher are read after InitFileWatcher/InitFolderWatcher,
-            // which may leave them null when the folder is missing at that moment.
+            // InitFileWatcher/InitFolderWatcher leave _FileWatcher and _FolderWatcher null (and the
+            // Before timer running) when the folder is missing at that moment.
             if (_FileWatcher != null)
             {
                 InitFileWatcher();
-                _FileWatcher.EnableRaisingEvents = true;
-                AfterFileWatcherTimer.Enabled = true;
+                if (_FileWatcher != null)
+                {
+                    _FileWatcher.EnableRaisingEvents = true;
+                    AfterFileWatcherTimer.Enabled = true;
+                }
             }
 
             if (_FolderWatcher != null)
             {
                 InitFolderWatcher();
-                _FolderWatcher.EnableRaisingEvents = true;
-                AfterFolderWatcherTimer.Enabled = true;
+                if (_FolderWatcher != null)
+                {
+                    _FolderWatcher.EnableRaisingEvents = true;
+                    AfterFolderWatcherTimer.Enabled = true;
+                }
             }
 
             // Integrated watchers are re-enabled under impersonation for non-Runtime modes,
-            // because enabling them touches the folder.
+            // because enabling them reads the folder (which throws while it is missing).
             if (FileBinder.UserMode == FileUserMode.Runtime)
             {
-                if (fileIFSWatcher != null)
+                if (fileIFSWatcher != null && Directory.Exists(FileBinder.Folder))
                 {
                     fileIFSWatcher.EnableRaisingEvents = true;
                     AfterFileWatcherTimer.Enabled = true;
@@ -310,7 +316,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             {
                 using (new Impersonator(FileBinder.Username, FileBinder.Domain, FileBinder.Password))
                 {
-                    if (fileIFSWatcher != null)
+                    if (fileIFSWatcher != null && Directory.Exists(FileBinder.Folder))
                     {
                         fileIFSWatcher.EnableRaisingEvents = true;
                         AfterFileWatcherTimer.Enabled = true;
@@ -320,7 +326,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
             if (FileBinder.UserMode == FileUserMode.Runtime)
             {
-                if (folderIFSWatcher != null)
+                if (folderIFSWatcher != null && Directory.Exists(FileBinder.Folder))
                 {
                     folderIFSWatcher.EnableRaisingEvents = true;
                     AfterFolderWatcherTimer.Enabled = true;
@@ -330,7 +336,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             {
                 using (new Impersonator(FileBinder.Username, FileBinder.Domain, FileBinder.Password))
                 {
-                    if (folderIFSWatcher != null)
+                    if (folderIFSWatcher != null && Directory.Exists(FileBinder.Folder))
                     {
                         folderIFSWatcher.EnableRaisingEvents = true;
                         AfterFolderWatcherTimer.Enabled = true;

@@ -142,6 +142,20 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             Assert.Equal(new[] { "FILE ADDED" }, Step(() => File.WriteAllText(In("a.txt"), "a")));
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AFolderMissingWhenTheTriggerIsEnabledAgainIsWatchedOnceItIsBack(bool integrated)
+        {
+            _Host.Add(new FileBinder { Folder = _Folder, FileAdded = true, FolderAdded = true, IsIntegratedFileSystem = integrated });
+            _Host.Chain.IsEnabled = false;
+            Directory.Delete(_Folder);
+            _Host.Chain.IsEnabled = true;
+            Directory.CreateDirectory(_Folder);
+            Assert.True(_Host.PollUntil(() => _Host.Log.Any(l => l.StartsWith("BeforeFolderWatcherTimer_Elapsed")), 7));
+            Assert.Contains("FOLDER ADDED", Step(() => Directory.CreateDirectory(In("A"))));
+        }
+
         [Fact]
         public void AFolderThatDoesNotExistYetFiresOnceItIsCreatedWhileTheTriggerIsEnabled()
         {
