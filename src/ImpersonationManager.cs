@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
 
@@ -127,12 +128,14 @@ namespace BelveNex.Triggers.Stock.Runtime
             public string ID = Guid.NewGuid().ToString();
             public object[] Parameters = null;
             public object[] Results = null;
+            public Exception Error = null;
 
             public void CleanUp()
             {
                 ID = null;
                 Parameters = null;
                 Results = null;
+                Error = null;
             }
         }
 
@@ -416,14 +419,15 @@ namespace BelveNex.Triggers.Stock.Runtime
                                         try
                                         {
                                             // A failing operation leaves Results null but the
-                                            // message is still returned, so the waiting caller is
-                                            // released.
+                                            // message is still returned, with its Error, so the
+                                            // waiting caller is released.
                                             if (impersonator != null)
                                                 message.Results = ProcessMessage_OnThread(message.MessageType, message.Parameters);
                                         }
                                         catch (Exception ex1)
                                         {
                                             Debug.WriteLine(ex1.ToString());
+                                            message.Error = ex1;
                                         }
                                     }
                                     finally
@@ -533,6 +537,7 @@ namespace BelveNex.Triggers.Stock.Runtime
             PendingMessage.Parameters = Parameters;
 
             ImpersonationMessage theProcessedMessage = theImpersonationThread.ProcessMessage(PendingMessage);
+            Exception theError = null;
             if (theProcessedMessage != null)
             {
                 if (theProcessedMessage.Results != null)
@@ -540,8 +545,13 @@ namespace BelveNex.Triggers.Stock.Runtime
                     // The results are copied before CleanUp clears the message's fields.
                     Results = theProcessedMessage.Results.Clone() as object[];
                 }
+                theError = theProcessedMessage.Error;
                 theProcessedMessage.CleanUp();
             }
+
+            // The operation's exception reaches the caller, as when the caller runs it itself.
+            if (theError != null)
+                ExceptionDispatchInfo.Capture(theError).Throw();
 
             return Results;
         }
