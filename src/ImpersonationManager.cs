@@ -573,8 +573,9 @@ namespace BelveNex.Triggers.Stock.Runtime
 
             object[] MethodResults = ProcessMessage_Sync(theFileBinder.Username, theFileBinder.Password, theFileBinder.Domain, MessageType, Parameters);
 
-            // Throws if the worker failed, since the results are then null.
-            Results = (bool)MethodResults[0];
+            // Null results (the account's logon failed, or its thread was stopped) mean the share
+            // could not be reached.
+            Results = MethodResults != null && (bool)MethodResults[0];
 
             MethodDebug = String.Format("Leaving method {0}()[{1}].", MethodName, MethodInstanceID);
 
