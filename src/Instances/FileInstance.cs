@@ -1393,11 +1393,6 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 if ((_IncludeMatcher == null || _IncludeMatcher.IsMatch(e.FullPath)) &&
                     (_ExcludeMatcher == null || !_ExcludeMatcher.IsMatch(e.FullPath)))
                 {
-                    if (FileBinder.WaitForAccess)
-                    {
-                        WaitUntilFileIsAccessible(e.FullPath);
-                    }
-
                     var p = new FiringParameters();
                     p.Add("Action", "FILE MODIFIED");
                     p.Add("Filename", e.FullPath);
@@ -1407,6 +1402,14 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                     p.Add("NbFiles", string.Empty);
                     p.Add("Count", string.Empty);
                     p.Add("Size", string.Empty);
+
+                    if (FileBinder.WaitForAccess)
+                    {
+                        // The wait, which has no limit, runs on a task as FILE ADDED's does, so the
+                        // watcher's thread goes on with the next events.
+                        Task.Factory.StartNew(() => { WaitUntilFileIsAccessible(e.FullPath); FireTrigger(p); });
+                        return;
+                    }
 
                     FireTrigger(p);
                 }
