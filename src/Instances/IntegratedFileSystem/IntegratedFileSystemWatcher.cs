@@ -66,11 +66,11 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.IntegratedFileSystem
         private bool enableRaisingEvents;
 
         /// <summary>
-        /// This constructor skips Init, so the comparers stay null and Path must be set before
-        /// events are enabled.
+        /// Path must be set before events are enabled.
         /// </summary>
         public IntegratedFileSystemWatcher()
         {
+            Init();
         }
 
         public IntegratedFileSystemWatcher(string path) : base(path)
