@@ -156,9 +156,13 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             // Ensure include/exclude lists are ready for reference
             if (!string.IsNullOrWhiteSpace(FileBinder.Include))
                 _IncludeMatcher = GetRegexFromPiped(FileBinder.Include, FileBinder.Folder, FileBinder.SubFolders);
+            else
+                _IncludeMatcher = null;
 
             if (!string.IsNullOrWhiteSpace(FileBinder.Exclude))
                 _ExcludeMatcher = GetRegexFromPiped(FileBinder.Exclude, FileBinder.Folder, FileBinder.SubFolders);
+            else
+                _ExcludeMatcher = null;
 
             // Agent mode overwrites any credentials on the binder with the callback's defaults.
             // When there is no list or callback, the binder keeps what it had.
