@@ -243,6 +243,11 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 {
                     InitFolderWatcher();
                 }
+
+                // The watchers and timers just made stay quiet until the trigger is enabled;
+                // Enabled starts them.
+                if (!IsEnabled)
+                    FileInstance_Disabled(this, new InstanceDisabledEventArgs());
             }
         }
 

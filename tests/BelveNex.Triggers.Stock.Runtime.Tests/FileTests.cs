@@ -171,5 +171,18 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             Assert.Equal(new[] { "FILE ADDED" }, Step(() => File.WriteAllText(Path.Combine(later, "a.txt"), "a")));
             Assert.Equal(Path.Combine(later, "a.txt"), _Host.Firings[0]["Filename"]);
         }
+
+        [Fact]
+        public void ADisabledTriggerFiresOnlyOnceEnabled()
+        {
+            FileBinder binder = new FileBinder { Folder = _Folder, FileAdded = true, IsEnabled = false };
+            _Host.Add(binder);
+            Assert.Empty(Step(() => File.WriteAllText(In("a.txt"), "a"), false));
+            binder.IsEnabled = true;
+            _Host.Chain.IsEnabled = false;
+            _Host.Chain.IsEnabled = true;
+            Thread.Sleep(500); // as before the first step, for the watcher that Enabled has just made
+            Assert.Equal(new[] { "FILE ADDED" }, Step(() => File.WriteAllText(In("b.txt"), "b")));
+        }
     }
 }
