@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
 
@@ -127,12 +128,14 @@ namespace BelveNex.Triggers.Stock.Runtime
             public string ID = Guid.NewGuid().ToString();
             public object[] Parameters = null;
             public object[] Results = null;
+            public Exception Error = null;
 
             public void CleanUp()
             {
                 ID = null;
                 Parameters = null;
                 Results = null;
+                Error = null;
             }
         }
 
@@ -416,14 +419,15 @@ namespace BelveNex.Triggers.Stock.Runtime
                                         try
                                         {
                                             // A failing operation leaves Results null but the
-                                            // message is still returned, so the waiting caller is
-                                            // released.
+                                            // message is still returned, with its Error, so the
+                                            // waiting caller is released.
                                             if (impersonator != null)
                                                 message.Results = ProcessMessage_OnThread(message.MessageType, message.Parameters);
                                         }
                                         catch (Exception ex1)
                                         {
                                             Debug.WriteLine(ex1.ToString());
+                                            message.Error = ex1;
                                         }
                                     }
                                     finally
@@ -490,44 +494,41 @@ namespace BelveNex.Triggers.Stock.Runtime
             ImpersonationThread theImpersonationThread = null;
             bool bUsernameFound = false;
 
-            // The key joins user and domain with no separator, so "ab"+"c" and "a"+"bc" share one
-            // thread.
-            string KeyValue = Username + Domain;
+            // DOMAIN\user: a user name holds no backslash (Initialized splits one off), so two
+            // accounts never share a key.
+            string KeyValue = Domain + "\\" + Username;
 
-            // Checking and adding are separate locks, so two callers for a new user can both
-            // create a thread and the second Add throws.
+            // One lock covers checking, adding and reading, so two callers for a new user get one
+            // thread.
             lock (m_UsernameToThread)
             {
                 bUsernameFound = m_UsernameToThread.ContainsKey(KeyValue);
-            }
 
-            if (!bUsernameFound)
-            {
-                string strDebug = string.Format("Adding thread to Impersonation Manager for '{0}'.", KeyValue);
-                Debug.WriteLine(strDebug);
-
-                theImpersonationThread = new ImpersonationThread1();
-                theImpersonationThread.Username = Username;
-                // Password is set only when the thread is created; a later change for the same
-                // user is not applied to it.
-                theImpersonationThread.Password = Password;
-                theImpersonationThread.Domain = Domain;
-
-                theImpersonationThread.StartProcessing();
-
-                lock (m_ThreadPool)
+                if (!bUsernameFound)
                 {
-                    m_ThreadPool.Add(theImpersonationThread);
-                }
+                    string strDebug = string.Format("Adding thread to Impersonation Manager for '{0}'.", KeyValue);
+                    Debug.WriteLine(strDebug);
 
-                lock (m_UsernameToThread)
-                {
+                    theImpersonationThread = new ImpersonationThread1();
+                    theImpersonationThread.Username = Username;
+                    // Password is set only when the thread is created; a later change for the same
+                    // user is not applied to it.
+                    theImpersonationThread.Password = Password;
+                    theImpersonationThread.Domain = Domain;
+
+                    theImpersonationThread.StartProcessing();
+
+                    lock (m_ThreadPool)
+                    {
+                        m_ThreadPool.Add(theImpersonationThread);
+                    }
+
                     m_UsernameToThread.Add(KeyValue, theImpersonationThread);
                 }
-            }
-            else
-            {
-                theImpersonationThread = m_UsernameToThread[KeyValue];
+                else
+                {
+                    theImpersonationThread = m_UsernameToThread[KeyValue];
+                }
             }
 
             ImpersonationMessage PendingMessage = new ImpersonationMessage();
@@ -536,6 +537,7 @@ namespace BelveNex.Triggers.Stock.Runtime
             PendingMessage.Parameters = Parameters;
 
             ImpersonationMessage theProcessedMessage = theImpersonationThread.ProcessMessage(PendingMessage);
+            Exception theError = null;
             if (theProcessedMessage != null)
             {
                 if (theProcessedMessage.Results != null)
@@ -543,8 +545,13 @@ namespace BelveNex.Triggers.Stock.Runtime
                     // The results are copied before CleanUp clears the message's fields.
                     Results = theProcessedMessage.Results.Clone() as object[];
                 }
+                theError = theProcessedMessage.Error;
                 theProcessedMessage.CleanUp();
             }
+
+            // The operation's exception reaches the caller, as when the caller runs it itself.
+            if (theError != null)
+                ExceptionDispatchInfo.Capture(theError).Throw();
 
             return Results;
         }
@@ -566,8 +573,9 @@ namespace BelveNex.Triggers.Stock.Runtime
 
             object[] MethodResults = ProcessMessage_Sync(theFileBinder.Username, theFileBinder.Password, theFileBinder.Domain, MessageType, Parameters);
 
-            // Throws if the worker failed, since the results are then null.
-            Results = (bool)MethodResults[0];
+            // Null results (the account's logon failed, or its thread was stopped) mean the share
+            // could not be reached.
+            Results = MethodResults != null && (bool)MethodResults[0];
 
             MethodDebug = String.Format("Leaving method {0}()[{1}].", MethodName, MethodInstanceID);
 

@@ -156,9 +156,13 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             // Ensure include/exclude lists are ready for reference
             if (!string.IsNullOrWhiteSpace(FileBinder.Include))
                 _IncludeMatcher = GetRegexFromPiped(FileBinder.Include, FileBinder.Folder, FileBinder.SubFolders);
+            else
+                _IncludeMatcher = null;
 
             if (!string.IsNullOrWhiteSpace(FileBinder.Exclude))
                 _ExcludeMatcher = GetRegexFromPiped(FileBinder.Exclude, FileBinder.Folder, FileBinder.SubFolders);
+            else
+                _ExcludeMatcher = null;
 
             // Agent mode overwrites any credentials on the binder with the callback's defaults.
             // When there is no list or callback, the binder keeps what it had.
@@ -239,6 +243,11 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 {
                     InitFolderWatcher();
                 }
+
+                // The watchers and timers just made stay quiet until the trigger is enabled;
+                // Enabled starts them.
+                if (!IsEnabled)
+                    FileInstance_Disabled(this, new InstanceDisabledEventArgs());
             }
         }
 
@@ -280,27 +289,33 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         /// </summary>
         void FileInstance_Enabled(object sender, InstanceEnabledEventArgs args)
         {
-            // _FileWatcher and _FolderWatcher are read after InitFileWatcher/InitFolderWatcher,
-            // which may leave them null when the folder is missing at that moment.
+            // InitFileWatcher/InitFolderWatcher leave _FileWatcher and _FolderWatcher null (and the
+            // Before timer running) when the folder is missing at that moment.
             if (_FileWatcher != null)
             {
                 InitFileWatcher();
-                _FileWatcher.EnableRaisingEvents = true;
-                AfterFileWatcherTimer.Enabled = true;
+                if (_FileWatcher != null)
+                {
+                    _FileWatcher.EnableRaisingEvents = true;
+                    AfterFileWatcherTimer.Enabled = true;
+                }
             }
 
             if (_FolderWatcher != null)
             {
                 InitFolderWatcher();
-                _FolderWatcher.EnableRaisingEvents = true;
-                AfterFolderWatcherTimer.Enabled = true;
+                if (_FolderWatcher != null)
+                {
+                    _FolderWatcher.EnableRaisingEvents = true;
+                    AfterFolderWatcherTimer.Enabled = true;
+                }
             }
 
             // Integrated watchers are re-enabled under impersonation for non-Runtime modes,
-            // because enabling them touches the folder.
+            // because enabling them reads the folder (which throws while it is missing).
             if (FileBinder.UserMode == FileUserMode.Runtime)
             {
-                if (fileIFSWatcher != null)
+                if (fileIFSWatcher != null && Directory.Exists(FileBinder.Folder))
                 {
                     fileIFSWatcher.EnableRaisingEvents = true;
                     AfterFileWatcherTimer.Enabled = true;
@@ -310,7 +325,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             {
                 using (new Impersonator(FileBinder.Username, FileBinder.Domain, FileBinder.Password))
                 {
-                    if (fileIFSWatcher != null)
+                    if (fileIFSWatcher != null && Directory.Exists(FileBinder.Folder))
                     {
                         fileIFSWatcher.EnableRaisingEvents = true;
                         AfterFileWatcherTimer.Enabled = true;
@@ -320,7 +335,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
             if (FileBinder.UserMode == FileUserMode.Runtime)
             {
-                if (folderIFSWatcher != null)
+                if (folderIFSWatcher != null && Directory.Exists(FileBinder.Folder))
                 {
                     folderIFSWatcher.EnableRaisingEvents = true;
                     AfterFolderWatcherTimer.Enabled = true;
@@ -330,13 +345,20 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             {
                 using (new Impersonator(FileBinder.Username, FileBinder.Domain, FileBinder.Password))
                 {
-                    if (folderIFSWatcher != null)
+                    if (folderIFSWatcher != null && Directory.Exists(FileBinder.Folder))
                     {
                         folderIFSWatcher.EnableRaisingEvents = true;
                         AfterFolderWatcherTimer.Enabled = true;
                     }
                 }
             }
+
+            // Where no watcher runs, the folder is looked for again by the Before timer, which
+            // Disabled stopped.
+            if (BeforeFileWatcherTimer != null && !AfterFileWatcherTimer.Enabled)
+                BeforeFileWatcherTimer.Enabled = true;
+            if (BeforeFolderWatcherTimer != null && !AfterFolderWatcherTimer.Enabled)
+                BeforeFolderWatcherTimer.Enabled = true;
 
             // Unless told to ignore them, conditions already true when the trigger is enabled fire
             // now, instead of waiting for the next file-system event.
@@ -408,6 +430,13 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 BeforeFolderWatcherTimer.Enabled = false;
                 AfterFolderWatcherTimer.Enabled = false;
             }
+
+            // A folder that was missing has no watcher, only the Before timer, which would make
+            // one while the trigger is disabled.
+            if (BeforeFileWatcherTimer != null)
+                BeforeFileWatcherTimer.Enabled = false;
+            if (BeforeFolderWatcherTimer != null)
+                BeforeFolderWatcherTimer.Enabled = false;
         }
 
         #endregion
@@ -570,21 +599,25 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 return;
 
             long totalFolders = 0;
-            if ((_IncludeMatcher == null || _IncludeMatcher.IsMatch(e.FullPath)) &&
-                (_ExcludeMatcher == null || !_ExcludeMatcher.IsMatch(e.FullPath)) &&
-                (FileBinder.FolderCount <= 0 || CheckFoldersCount(out totalFolders)))
+            // The folder is counted as the trigger's account, as InitCheckFoldersCount does.
+            using (FileBinder.UserMode == FileUserMode.Runtime || FileBinder.FolderCount <= 0 ? null : new Impersonator(FileBinder.Username, FileBinder.Domain, FileBinder.Password))
             {
-                var p = new FiringParameters();
-                p.Add("Action","FOLDER ADDED");
-                p.Add("Filename",string.Empty);
-                p.Add("OldFilename",string.Empty);
-                p.Add("Foldername",e.FullPath);
-                p.Add("OldFoldername",string.Empty);
-                p.Add("NbFiles",string.Empty);
-                p.Add("Count", string.Empty);
-                p.Add("Size", string.Empty);
+                if ((_IncludeMatcher == null || _IncludeMatcher.IsMatch(e.FullPath)) &&
+                    (_ExcludeMatcher == null || !_ExcludeMatcher.IsMatch(e.FullPath)) &&
+                    (FileBinder.FolderCount <= 0 || CheckFoldersCount(out totalFolders)))
+                {
+                    var p = new FiringParameters();
+                    p.Add("Action","FOLDER ADDED");
+                    p.Add("Filename",string.Empty);
+                    p.Add("OldFilename",string.Empty);
+                    p.Add("Foldername",e.FullPath);
+                    p.Add("OldFoldername",string.Empty);
+                    p.Add("NbFiles",string.Empty);
+                    p.Add("Count", string.Empty);
+                    p.Add("Size", string.Empty);
 
-                FireTrigger(p);
+                    FireTrigger(p);
+                }
             }
         }
 
@@ -628,12 +661,23 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
         /// <summary>
         /// Changed events are raised for files and folders alike; only folders are reported here.
-        /// GetAttributes throws when the path is gone by the time the event is handled, and this
-        /// handler does not catch that.
+        /// A path that is gone by the time the event is handled fires nothing.
         /// </summary>
         private void OnFolderChanged(object source, FileSystemEventArgs e)
         {
-            FileAttributes attributes = File.GetAttributes(e.FullPath);
+            FileAttributes attributes;
+            try
+            {
+                attributes = File.GetAttributes(e.FullPath);
+            }
+            catch (FileNotFoundException)
+            {
+                return;
+            }
+            catch (DirectoryNotFoundException)
+            {
+                return;
+            }
             if (!attributes.HasFlag(FileAttributes.Directory) || !IsChanged(e.FullPath))
                 return;
 
@@ -1282,26 +1326,30 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         private void FireTriggerFileAdded(string fullPath)
         {
             long totalFiles = 0;
-            if ((_IncludeMatcher == null || _IncludeMatcher.IsMatch(fullPath)) &&
-                (_ExcludeMatcher == null || !_ExcludeMatcher.IsMatch(fullPath)) &&
-                (FileBinder.FileCount <= 0 || CheckFilesCount(out totalFiles)))
+            // The folder is counted as the trigger's account, as InitCheckFilesCount does.
+            using (FileBinder.UserMode == FileUserMode.Runtime || FileBinder.FileCount <= 0 ? null : new Impersonator(FileBinder.Username, FileBinder.Domain, FileBinder.Password))
             {
-                if (FileBinder.WaitForAccess)
+                if ((_IncludeMatcher == null || _IncludeMatcher.IsMatch(fullPath)) &&
+                    (_ExcludeMatcher == null || !_ExcludeMatcher.IsMatch(fullPath)) &&
+                    (FileBinder.FileCount <= 0 || CheckFilesCount(out totalFiles)))
                 {
-                    WaitUntilFileIsAccessible(fullPath);
+                    if (FileBinder.WaitForAccess)
+                    {
+                        WaitUntilFileIsAccessible(fullPath);
+                    }
+
+                    var p = new FiringParameters();
+                    p.Add("Action", "FILE ADDED");
+                    p.Add("Filename", fullPath);
+                    p.Add("OldFilename", string.Empty);
+                    p.Add("Foldername", string.Empty);
+                    p.Add("OldFoldername", string.Empty);
+                    p.Add("NbFiles", string.Empty);
+                    p.Add("Count", totalFiles > 0 ? totalFiles.ToString() : string.Empty);
+                    p.Add("Size", string.Empty);
+
+                    FireTrigger(p);
                 }
-
-                var p = new FiringParameters();
-                p.Add("Action", "FILE ADDED");
-                p.Add("Filename", fullPath);
-                p.Add("OldFilename", string.Empty);
-                p.Add("Foldername", string.Empty);
-                p.Add("OldFoldername", string.Empty);
-                p.Add("NbFiles", string.Empty);
-                p.Add("Count", totalFiles > 0 ? totalFiles.ToString() : string.Empty);
-                p.Add("Size", string.Empty);
-
-                FireTrigger(p);
             }
         }
 
@@ -1344,8 +1392,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         }
 
         /// <summary>
-        /// A file deleted before this runs makes GetAttributes throw FileNotFoundException, which
-        /// ends the handler without firing.
+        /// A file (or its folder) deleted before this runs makes GetAttributes throw
+        /// FileNotFoundException (DirectoryNotFoundException), which ends the handler without firing.
         /// </summary>
         private void FireTriggerFileChanged(object source, FileSystemEventArgs e)
         {
@@ -1362,11 +1410,6 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 if ((_IncludeMatcher == null || _IncludeMatcher.IsMatch(e.FullPath)) &&
                     (_ExcludeMatcher == null || !_ExcludeMatcher.IsMatch(e.FullPath)))
                 {
-                    if (FileBinder.WaitForAccess)
-                    {
-                        WaitUntilFileIsAccessible(e.FullPath);
-                    }
-
                     var p = new FiringParameters();
                     p.Add("Action", "FILE MODIFIED");
                     p.Add("Filename", e.FullPath);
@@ -1377,10 +1420,22 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                     p.Add("Count", string.Empty);
                     p.Add("Size", string.Empty);
 
+                    if (FileBinder.WaitForAccess)
+                    {
+                        // The wait, which has no limit, runs on a task as FILE ADDED's does, so the
+                        // watcher's thread goes on with the next events.
+                        Task.Factory.StartNew(() => { WaitUntilFileIsAccessible(e.FullPath); FireTrigger(p); });
+                        return;
+                    }
+
                     FireTrigger(p);
                 }
             }
             catch (FileNotFoundException)
+            {
+                return;
+            }
+            catch (DirectoryNotFoundException)
             {
                 return;
             }

@@ -133,13 +133,56 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
         }
 
         [Fact]
-        public void AFolderThatDoesNotExistYetFiresOnceItIsCreated()
+        public void AnAccountWhoseUserAndDomainJoinToAnothersNameDoesNotRunAsIt()
+        {
+            // The process's account, then an unknown one: its user less the last letter, in a domain of that letter.
+            string user = Environment.UserName;
+            _Host.Add(new FileBinder { Folder = _Folder, FileAdded = true, UserMode = FileUserMode.Immersation, Username = user }, "1");
+            _Host.Add(new FileBinder { Folder = _Folder, FileAdded = true, UserMode = FileUserMode.Immersation, Username = user.Substring(0, user.Length - 1), Domain = user.Substring(user.Length - 1) }, "2");
+            Assert.Equal(new[] { "FILE ADDED" }, Step(() => File.WriteAllText(In("a.txt"), "a")));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AFolderMissingWhenTheTriggerIsEnabledAgainIsWatchedOnceItIsBack(bool integrated)
+        {
+            _Host.Add(new FileBinder { Folder = _Folder, FileAdded = true, FolderAdded = true, IsIntegratedFileSystem = integrated });
+            _Host.Chain.IsEnabled = false;
+            Directory.Delete(_Folder);
+            _Host.Chain.IsEnabled = true;
+            Directory.CreateDirectory(_Folder);
+            Assert.True(_Host.PollUntil(() => _Host.Log.Any(l => l.StartsWith("BeforeFolderWatcherTimer_Elapsed")), 7));
+            Assert.Contains("FOLDER ADDED", Step(() => Directory.CreateDirectory(In("A"))));
+        }
+
+        [Fact]
+        public void AFolderThatDoesNotExistYetFiresOnceItIsCreatedWhileTheTriggerIsEnabled()
         {
             string later = In("later");
             _Host.Add(new FileBinder { Folder = later, FileAdded = true });
+            _Host.Chain.IsEnabled = false;
             Directory.CreateDirectory(later);
+            // Disabled, the trigger neither looks for the folder (every 5 s) nor fires.
+            Assert.False(_Host.PollUntil(() => _Host.Log.Any(l => l.Contains("is accessible")), 6));
+            File.WriteAllText(Path.Combine(later, "b.txt"), "b");
+            _Host.Chain.IsEnabled = true;
             Assert.True(_Host.PollUntil(() => _Host.Log.Any(l => l.Contains("is accessible")), 7));
             Assert.Equal(new[] { "FILE ADDED" }, Step(() => File.WriteAllText(Path.Combine(later, "a.txt"), "a")));
+            Assert.Equal(Path.Combine(later, "a.txt"), _Host.Firings[0]["Filename"]);
+        }
+
+        [Fact]
+        public void ADisabledTriggerFiresOnlyOnceEnabled()
+        {
+            FileBinder binder = new FileBinder { Folder = _Folder, FileAdded = true, IsEnabled = false };
+            _Host.Add(binder);
+            Assert.Empty(Step(() => File.WriteAllText(In("a.txt"), "a"), false));
+            binder.IsEnabled = true;
+            _Host.Chain.IsEnabled = false;
+            _Host.Chain.IsEnabled = true;
+            Thread.Sleep(500); // as before the first step, for the watcher that Enabled has just made
+            Assert.Equal(new[] { "FILE ADDED" }, Step(() => File.WriteAllText(In("b.txt"), "b")));
         }
     }
 }
