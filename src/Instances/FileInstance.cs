@@ -599,25 +599,21 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 return;
 
             long totalFolders = 0;
-            // The folder is counted as the trigger's account, as InitCheckFoldersCount does.
-            using (FileBinder.UserMode == FileUserMode.Runtime || FileBinder.FolderCount <= 0 ? null : new Impersonator(FileBinder.Username, FileBinder.Domain, FileBinder.Password))
+            if ((_IncludeMatcher == null || _IncludeMatcher.IsMatch(e.FullPath)) &&
+                (_ExcludeMatcher == null || !_ExcludeMatcher.IsMatch(e.FullPath)) &&
+                (FileBinder.FolderCount <= 0 || AsAccount(() => CheckFoldersCount(out totalFolders))))
             {
-                if ((_IncludeMatcher == null || _IncludeMatcher.IsMatch(e.FullPath)) &&
-                    (_ExcludeMatcher == null || !_ExcludeMatcher.IsMatch(e.FullPath)) &&
-                    (FileBinder.FolderCount <= 0 || CheckFoldersCount(out totalFolders)))
-                {
-                    var p = new FiringParameters();
-                    p.Add("Action","FOLDER ADDED");
-                    p.Add("Filename",string.Empty);
-                    p.Add("OldFilename",string.Empty);
-                    p.Add("Foldername",e.FullPath);
-                    p.Add("OldFoldername",string.Empty);
-                    p.Add("NbFiles",string.Empty);
-                    p.Add("Count", string.Empty);
-                    p.Add("Size", string.Empty);
+                var p = new FiringParameters();
+                p.Add("Action","FOLDER ADDED");
+                p.Add("Filename",string.Empty);
+                p.Add("OldFilename",string.Empty);
+                p.Add("Foldername",e.FullPath);
+                p.Add("OldFoldername",string.Empty);
+                p.Add("NbFiles",string.Empty);
+                p.Add("Count", string.Empty);
+                p.Add("Size", string.Empty);
 
-                    FireTrigger(p);
-                }
+                FireTrigger(p);
             }
         }
 
@@ -1326,30 +1322,26 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         private void FireTriggerFileAdded(string fullPath)
         {
             long totalFiles = 0;
-            // The folder is counted as the trigger's account, as InitCheckFilesCount does.
-            using (FileBinder.UserMode == FileUserMode.Runtime || FileBinder.FileCount <= 0 ? null : new Impersonator(FileBinder.Username, FileBinder.Domain, FileBinder.Password))
+            if ((_IncludeMatcher == null || _IncludeMatcher.IsMatch(fullPath)) &&
+                (_ExcludeMatcher == null || !_ExcludeMatcher.IsMatch(fullPath)) &&
+                (FileBinder.FileCount <= 0 || AsAccount(() => CheckFilesCount(out totalFiles))))
             {
-                if ((_IncludeMatcher == null || _IncludeMatcher.IsMatch(fullPath)) &&
-                    (_ExcludeMatcher == null || !_ExcludeMatcher.IsMatch(fullPath)) &&
-                    (FileBinder.FileCount <= 0 || CheckFilesCount(out totalFiles)))
+                if (FileBinder.WaitForAccess)
                 {
-                    if (FileBinder.WaitForAccess)
-                    {
-                        WaitUntilFileIsAccessible(fullPath);
-                    }
-
-                    var p = new FiringParameters();
-                    p.Add("Action", "FILE ADDED");
-                    p.Add("Filename", fullPath);
-                    p.Add("OldFilename", string.Empty);
-                    p.Add("Foldername", string.Empty);
-                    p.Add("OldFoldername", string.Empty);
-                    p.Add("NbFiles", string.Empty);
-                    p.Add("Count", totalFiles > 0 ? totalFiles.ToString() : string.Empty);
-                    p.Add("Size", string.Empty);
-
-                    FireTrigger(p);
+                    WaitUntilFileIsAccessible(fullPath);
                 }
+
+                var p = new FiringParameters();
+                p.Add("Action", "FILE ADDED");
+                p.Add("Filename", fullPath);
+                p.Add("OldFilename", string.Empty);
+                p.Add("Foldername", string.Empty);
+                p.Add("OldFoldername", string.Empty);
+                p.Add("NbFiles", string.Empty);
+                p.Add("Count", totalFiles > 0 ? totalFiles.ToString() : string.Empty);
+                p.Add("Size", string.Empty);
+
+                FireTrigger(p);
             }
         }
 
@@ -1742,6 +1734,17 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             }
 
             return returnBool;
+        }
+
+        /// <summary>
+        /// Runs a count as the trigger's account, as InitCheckFilesCount and InitCheckFoldersCount do.
+        /// </summary>
+        private bool AsAccount(Func<bool> count)
+        {
+            if (FileBinder.UserMode == FileUserMode.Runtime)
+                return count();
+            using (new Impersonator(FileBinder.Username, FileBinder.Domain, FileBinder.Password))
+                return count();
         }
 
         /// <summary>
