@@ -117,7 +117,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             _Host.Chain.Callback.DefaultUserName = Environment.UserName;
             _Host.Add(new FileBinder { Folder = _Folder, FileAdded = true, UserMode = mode, Username = mode == FileUserMode.Immersation ? @".\" + Environment.UserName : null, IsIntegratedFileSystem = integrated });
             Assert.Equal(new[] { "FILE ADDED" }, Step(() => File.WriteAllText(In("a.txt"), "a")));
-            Assert.Empty(_Host.Log.Where(l => l.Contains("LogonUser")));
+            Assert.DoesNotContain(_Host.Log, l => l.Contains("LogonUser"));
         }
 
         [Theory]
