@@ -3,6 +3,7 @@ using BelveNex.Triggers.Runtime;
 using BelveNex.Triggers.Stock.Binders;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -1738,13 +1739,23 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
         /// <summary>
         /// Runs a count as the trigger's account, as InitCheckFilesCount and InitCheckFoldersCount do.
+        /// OnFolderAdded calls it on the watcher's thread, so a failed logon is logged and counts as
+        /// no limit passed instead of throwing there.
         /// </summary>
         private bool AsAccount(Func<bool> count)
         {
             if (FileBinder.UserMode == FileUserMode.Runtime)
                 return count();
-            using (new Impersonator(FileBinder.Username, FileBinder.Domain, FileBinder.Password))
-                return count();
+            try
+            {
+                using (new Impersonator(FileBinder.Username, FileBinder.Domain, FileBinder.Password))
+                    return count();
+            }
+            catch (Win32Exception ex)
+            {
+                LogFormat(ex.Message);
+                return false;
+            }
         }
 
         /// <summary>
