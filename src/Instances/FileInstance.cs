@@ -1925,8 +1925,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         /// <summary>
         /// Blocks the calling thread, polling every 500 ms, until the file can be opened
         /// exclusively. There is no timeout: a file that exists but stays locked or unreadable
-        /// keeps this loop running indefinitely. A file that does not exist when called returns at
-        /// once.
+        /// keeps this loop running indefinitely. A file that does not exist when called, or is gone
+        /// while it waits (saved under another name, or deleted), returns at once.
         /// </summary>
         public static void WaitUntilFileIsAccessible(String fileName)
         {
@@ -1935,7 +1935,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             FileInfo fi = new FileInfo(fileName);
             if (fi.Exists)
             {
-                while (!isAccessible)
+                while (!isAccessible && File.Exists(fileName))
                 {
                     isAccessible = IsFileAccessible(fileName);
                     if (!isAccessible)

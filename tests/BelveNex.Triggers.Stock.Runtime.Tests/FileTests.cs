@@ -184,5 +184,15 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
             Thread.Sleep(500); // as before the first step, for the watcher that Enabled has just made
             Assert.Equal(new[] { "FILE ADDED" }, Step(() => File.WriteAllText(In("b.txt"), "b")));
         }
+
+        /// <summary>With WaitForAccess a new file held open fires nothing; deleted while held, it ends the wait and fires.</summary>
+        [Fact]
+        public void WaitingForAccessEndsWhenTheFileIsGone()
+        {
+            _Host.Add(new FileBinder { Folder = _Folder, FileAdded = true, WaitForAccess = true });
+            FileStream held = null;
+            Assert.Empty(Step(() => held = new FileStream(In("a.txt"), FileMode.CreateNew, FileAccess.Write, FileShare.None), false));
+            Assert.Equal(new[] { "FILE ADDED" }, Step(() => { File.Delete(In("a.txt")); held.Dispose(); }));
+        }
     }
 }
