@@ -31,6 +31,11 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         /// trigger stops only its own start, once.
         /// </summary>
         private bool _SqlDependencyStarted;
+        /// <summary>
+        /// This trigger's pending registration. A stop cannot cancel it, and the shared listener
+        /// still delivers it, so a notification for any other one is ignored.
+        /// </summary>
+        private SqlDependency _SqlDependency;
 
         System.Timers.Timer TableWatcherTimer = null;
         /// <summary>
@@ -212,7 +217,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             {
                 // Like the Oracle registration below, this trigger's start is stopped once, so a
                 // second stop (Dispose after Disabled, or after a drop) ends no other trigger's
-                // listener.
+                // listener. Its pending registration is dropped.
+                _SqlDependency = null;
                 if (!_SqlDependencyStarted)
                     return;
                 if (DatabaseBinder.UseWindowsAuthentication)
@@ -275,6 +281,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                     // its own.
                     command.Notification = null;
                     var dependency = new SqlDependency(command);
+                    _SqlDependency = dependency;
                     dependency.OnChange += new System.Data.SqlClient.OnChangeEventHandler(sqlDependency_OnChange);
                     // The reader has to be executed for the subscription to register; its rows are
                     // not used.
@@ -333,6 +340,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
         private void sqlDependency_OnChange(object sender, SqlNotificationEventArgs e)
         {            
+            // A registration made before this trigger was disabled, disposed or registered again.
+            if (sender != _SqlDependency)
+                return;
             // Each change type fires only if the binder enables it; any other notification is just
             // logged. This includes subscription errors such as an invalid query.
             if (e.Info == SqlNotificationInfo.Insert && DatabaseBinder.Insert
