@@ -1290,7 +1290,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 throw new TriggerInitializationException(R.ErrorMissingCounter);
 
             //Validate category exists, notify user if it doesn't
-            if (!PerformanceCounterCategory.Exists(binder.Category))
+            if (!PerformanceCounterCategory.Exists(binder.Category, this._MachineName))
                 throw new TriggerInitializationException(R.ErrorInvalidCategory);
 
             //Validate counter exists for category and machine name, notify user if it doesn't.
