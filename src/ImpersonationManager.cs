@@ -511,8 +511,6 @@ namespace BelveNex.Triggers.Stock.Runtime
 
                     theImpersonationThread = new ImpersonationThread1();
                     theImpersonationThread.Username = Username;
-                    // Password is set only when the thread is created; a later change for the same
-                    // user is not applied to it.
                     theImpersonationThread.Password = Password;
                     theImpersonationThread.Domain = Domain;
 
@@ -528,6 +526,9 @@ namespace BelveNex.Triggers.Stock.Runtime
                 else
                 {
                     theImpersonationThread = m_UsernameToThread[KeyValue];
+                    // A password changed since the thread was made (corrected, or renewed) is used
+                    // from its next logon, within a minute.
+                    theImpersonationThread.Password = Password;
                 }
             }
 
