@@ -115,8 +115,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Window
         {
             List<IntPtr> handles = new List<IntPtr>();
             EnumWindows((hWnd, lParam) => { handles.Add(hWnd); return true; }, IntPtr.Zero);
+            // A window gone while its properties were read is left out, as its properties are empty.
             return handles.Where(IsWindowVisible).Select(GetWindowProperties)
-                .Where(w => (w.ExtendedStyles & WS_EX_TOOLWINDOW) == 0).ToArray();
+                .Where(w => (w.ExtendedStyles & WS_EX_TOOLWINDOW) == 0 && IsWindow(w.Handle)).ToArray();
         }
 
         public bool IsValid(IntPtr handle)
