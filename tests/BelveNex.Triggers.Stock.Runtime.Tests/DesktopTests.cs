@@ -77,6 +77,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Tests
                 Focus(otherId);
                 notes.Kill();
                 notes.WaitForExit();
+                Assert.True(host.PollUntil(() => host.Firings.Count > 0, 3));
                 Thread.Sleep(300);
                 FiringParameters firing = Assert.Single(host.Firings);
                 Assert.Equal(state.ToString(), firing["Action"]);
