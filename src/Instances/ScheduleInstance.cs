@@ -106,10 +106,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
 
                 foreach (int month in schedule.Months) monthlyBinder.Months.Add(month);
 
-                DateTimeOffset noused;
+                DateTimeOffset nextMonthlyDate;
                 // The date excludes only when the first pattern date after the day before falls on
                 // this same calendar day. Then the time window decides.
-                if (MonthlyInstance.SGetNextIncludedDate(monthlyBinder, startDate, out noused)) if (noused.Date == date.Date) return IsInTimeframe(schedule.StartTime, schedule.EndTime, date);
+                if (MonthlyInstance.SGetNextIncludedDate(monthlyBinder, startDate, out nextMonthlyDate)) if (nextMonthlyDate.Date == date.Date) return IsInTimeframe(schedule.StartTime, schedule.EndTime, date);
             }
             else if (schedule.Mode == ExclusionMode.Specific) {
                 // A specific exclusion with no date set applies every day, limited only by its
@@ -131,8 +131,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
 
                 DateTimeOffset nextIncludedHolidayDate;
                 if (HolidayInstance.GetNextIncludedDate(holidays, fromDate, fromDate, out nextIncludedHolidayDate)) if (nextIncludedHolidayDate.Date == date.Date) {
-                        bool saved = IsInTimeframe(schedule.StartTime, schedule.EndTime, date);
-                        return saved;
+                        return IsInTimeframe(schedule.StartTime, schedule.EndTime, date);
                     }
             }
             return false;
@@ -152,7 +151,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
         }
 
         private DateTimeOffset GetNextLaunchDate(DateTimeOffset from) {
-            bool bol;
+            bool noFurtherDate;
             DateTimeOffset nextDate = DateTimeOffset.MinValue;
             DateTimeOffset tempDate;
             DateTimeOffset endPeriod = _EndDate;
@@ -162,18 +161,18 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
             if (_EndDate == DateTimeOffset.MinValue)
                 endPeriod = from.AddMonths(60); // 5 years
 
-            // bol is true once no further date can be found or the limit is passed. The loop goes
-            // on only while a date was found and that date is excluded.
-            bol = !GetNextIncludedDate(ScheduleBinder, from, out tempDate);
+            // noFurtherDate is true once no further date can be found or the limit is passed. The
+            // loop goes on only while a date was found and that date is excluded.
+            noFurtherDate = !GetNextIncludedDate(ScheduleBinder, from, out tempDate);
             bool isDateExcluded = IsDateExcluded(tempDate);
-            while (!bol && isDateExcluded) {
-                bol = !GetNextIncludedDate(ScheduleBinder, tempDate, out tempDate);
-                if (!bol) bol = tempDate > endPeriod;
+            while (!noFurtherDate && isDateExcluded) {
+                noFurtherDate = !GetNextIncludedDate(ScheduleBinder, tempDate, out tempDate);
+                if (!noFurtherDate) noFurtherDate = tempDate > endPeriod;
                 isDateExcluded = IsDateExcluded(tempDate);
             }
             // When the binder's own end date is passed, MinValue is returned, which means no
             // further launch.
-            if (!bol && (!ScheduleBinder.HasEndDate || tempDate <= ScheduleBinder.EndDate)) {
+            if (!noFurtherDate && (!ScheduleBinder.HasEndDate || tempDate <= ScheduleBinder.EndDate)) {
                 nextDate = tempDate;
             }
             return nextDate;
@@ -190,10 +189,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
             // sides of a daylight-saving change.
             if (lastLaunchDSavingTime ^ nextLaunchDSavingTime) {
                 bool timeLaunchInvalid = System.TimeZoneInfo.Local.IsInvalidTime(nextDate.DateTime);
-                bool timeFromAmbigous = System.TimeZoneInfo.Local.IsAmbiguousTime(fromDate);
+                bool timeFromAmbiguous = System.TimeZoneInfo.Local.IsAmbiguousTime(fromDate);
                 bool timeNextAmbiguous = System.TimeZoneInfo.Local.IsAmbiguousTime(nextDate.DateTime);
                 bool timeFromDSavingTime = System.TimeZoneInfo.Local.IsDaylightSavingTime(fromDate);
-                if (timeNextAmbiguous || timeFromAmbigous || timeLaunchInvalid) {
+                if (timeNextAmbiguous || timeFromAmbiguous || timeLaunchInvalid) {
                     System.TimeZoneInfo.AdjustmentRule[] rules = System.TimeZoneInfo.Local.GetAdjustmentRules();
                     foreach (System.TimeZoneInfo.AdjustmentRule rule in rules) {
                         // Only the first adjustment rule still in force after fromDate supplies
@@ -211,7 +210,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
                             }
                             // amb - noamb
                             // noamb - amb
-                            else if (timeFromDSavingTime && timeFromAmbigous) {
+                            else if (timeFromDSavingTime && timeFromAmbiguous) {
                                 nextDateCorrected = new DateTimeOffset(fromDate.DateTime, nextDate.Offset);
                             }
                             break;
@@ -343,7 +342,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
             // MinValue means nothing is scheduled, so polling does nothing.
             if (NextLaunchDate == DateTimeOffset.MinValue) return;
 
-            DateTimeOffset currenteDate = DiscardMillis(DateTimeOffset.Now);
+            DateTimeOffset currentDate = DiscardMillis(DateTimeOffset.Now);
             var dateNextLaunchDate = new DateTime(NextLaunchDate.Year, NextLaunchDate.Month, NextLaunchDate.Day, NextLaunchDate.Hour, NextLaunchDate.Minute, NextLaunchDate.Second, DateTimeKind.Unspecified);
             // The launch time is checked as an unqualified wall time, to find a time that falls in
             // the gap skipped by the clock change.
@@ -352,7 +351,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
             var rules = System.TimeZoneInfo.Local.GetAdjustmentRules();
             TimeSpan correctionTime = default(TimeSpan);
             foreach (var rule in rules) {
-                if (rule.DateEnd > currenteDate) {
+                if (rule.DateEnd > currentDate) {
                     correctionTime = rule.DaylightDelta;
                     break;
                 }
@@ -363,26 +362,26 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
 
             // An on-time firing needs exact second equality. So the poll interval must not skip
             // seconds, or the launch is handled as late instead.
-            if (currenteDate == NextLaunchDate) {
+            if (currentDate == NextLaunchDate) {
                 // The next date is computed before firing, so the trigger already points ahead
                 // when it fires.
                 NextLaunchDate = GetNextLaunchDate(NextLaunchDate);
 
                 base.FireTrigger(new FiringParameters { { "TaskLate", "0" } });
-                ScheduleBinder.LastLaunchDate = currenteDate;
+                ScheduleBinder.LastLaunchDate = currentDate;
                 RaiseTriggerUpdate();
             }
-            else if (currenteDate > NextLaunchDate || (timeNextInvalid && discardMin(currenteDate) > discardMin(nextLaunchDateCorrected))) {
+            else if (currentDate > NextLaunchDate || (timeNextInvalid && discardMin(currentDate) > discardMin(nextLaunchDateCorrected))) {
                 if (ScheduleBinder.ReschedulingTime == ReschedulingTime.Skip) {
                     // Skip moves to the first scheduled date at or after now, dropping the missed
                     // runs.
-                    NextLaunchDate = GetNextLaunchDateAfter(NextLaunchDate, currenteDate);
+                    NextLaunchDate = GetNextLaunchDateAfter(NextLaunchDate, currentDate);
                 }
                 else if (ScheduleBinder.ReschedulingTime == ReschedulingTime.Execute) {
                     // Execute recomputes from the last real launch. Without one, it starts from
                     // now.
-                    if (ScheduleBinder.LastLaunchDate != DateTimeOffset.MinValue) NextLaunchDate = GetNextLaunchDateAfter(ScheduleBinder.LastLaunchDate, currenteDate);
-                    else NextLaunchDate = GetNextLaunchDate(currenteDate);
+                    if (ScheduleBinder.LastLaunchDate != DateTimeOffset.MinValue) NextLaunchDate = GetNextLaunchDateAfter(ScheduleBinder.LastLaunchDate, currentDate);
+                    else NextLaunchDate = GetNextLaunchDate(currentDate);
                 }
                 else if (ScheduleBinder.ReschedulingTime == ReschedulingTime.Disable) {
                     NextLaunchDate = DateTimeOffset.MinValue;
@@ -391,7 +390,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances {
 
                 if (ScheduleBinder.ReschedulingAction == ReschedulingAction.Execute) {
                     base.FireTrigger(new FiringParameters { { "TaskLate", "-1" } });
-                    ScheduleBinder.LastLaunchDate = currenteDate;
+                    ScheduleBinder.LastLaunchDate = currentDate;
                 }
                 else if (ScheduleBinder.ReschedulingAction == ReschedulingAction.Disable) {
                     // This assignment sets the value already tested, so only the disable below

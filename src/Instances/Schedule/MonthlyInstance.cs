@@ -180,7 +180,6 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
             // was found. If the 60-month search runs out, it still returns true, and
             // nextIncludedDate stays at MinValue.
             DateTimeOffset futureDate;
-            int DayCount;
             bool bWasFound = true;
             bool bMonthFound = false;
             bool bInFuture = false;

@@ -17,7 +17,6 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Schedule
                 // Fix for BRG-A-13-130: Delay in executing the schedules occurs intermittently
                 if (Interval >= 86400) //Handle it the old way if longer than 24 hours to avoid issue with DST
                 {
-                    TimeSpan span = new TimeSpan(0, 0, Interval);
                     nextIncludedDate = fromDate.DateTime.AddSeconds(Interval);
                 }
                 else
