@@ -58,8 +58,7 @@ namespace BelveNex.Triggers.Stock.Runtime
                 int iPort = Callback.GetSNMPTrapPort();
                 if (iPort != 162)
                 {
-                    string sConfig = "LocalPort=" + iPort.ToString();
-                    string sReturn = TrapManager.Config(sConfig);
+                    TrapManager.Config("LocalPort=" + iPort.ToString());
                 }
                 TrapManager.Active = true;
             }
@@ -132,14 +131,14 @@ namespace BelveNex.Triggers.Stock.Runtime
         {
             if (e.PasswordType == 1)
             {
-                e.Password = GetSNMPPassword(e.User, (e.PasswordType == 1) ? true : false);
+                e.Password = GetSNMPPassword(e.User, e.PasswordType == 1);
                 e.Algorithm = GetSNMPAuthenticationAlgorithm(e.User, e.Password);
                 AuthenticationAlgorithm = e.Algorithm;
                 CurrentAuthenticationPassword = e.Password;
             }
             else if (e.PasswordType == 2)
             {
-                e.Password = GetSNMPPassword(e.User, (e.PasswordType == 1) ? true : false);
+                e.Password = GetSNMPPassword(e.User, e.PasswordType == 1);
                 e.Algorithm = GetSNMPEncryptionAlgorithm(e.User, e.Password);
                 EncryptionAlgorithm = e.Algorithm;
                 CurrentPrivacyPassword = e.Password;

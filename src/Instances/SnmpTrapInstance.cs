@@ -205,13 +205,13 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             string[] ipSplit = ipaddress.Split('.');
             for (int i = 0; i < ipSplit.Length; i++)
             {
-                if (ipSplit[i].ToString().Equals("000"))
+                if (ipSplit[i].Equals("000"))
                 {
                     ip = ip + "0" + ".";
                 }
                 else
                 {
-                    ip = ip + ipSplit[i].ToString().TrimStart('0') + ".";
+                    ip = ip + ipSplit[i].TrimStart('0') + ".";
                 }
             }
             ip = ip.TrimEnd('.');
@@ -492,19 +492,19 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
                 byte[] addressBytes = address.GetAddressBytes();
 
-                bool lowerBoundry = true, upperBoundry = true;
+                bool lowerBoundary = true, upperBoundary = true;
 
                 for (int i = 0; i < this.lowerBytes.Length &&
-                    (lowerBoundry || upperBoundry); i++)
+                    (lowerBoundary || upperBoundary); i++)
                 {
-                    if ((lowerBoundry && addressBytes[i] < this.lowerBytes[i]) ||
-                        (upperBoundry && addressBytes[i] > this.upperBytes[i]))
+                    if ((lowerBoundary && addressBytes[i] < this.lowerBytes[i]) ||
+                        (upperBoundary && addressBytes[i] > this.upperBytes[i]))
                     {
                         return false;
                     }
 
-                    lowerBoundry &= (addressBytes[i] == this.lowerBytes[i]);
-                    upperBoundry &= (addressBytes[i] == this.upperBytes[i]);
+                    lowerBoundary &= (addressBytes[i] == this.lowerBytes[i]);
+                    upperBoundary &= (addressBytes[i] == this.upperBytes[i]);
                 }
 
                 return true;
