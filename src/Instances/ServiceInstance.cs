@@ -338,7 +338,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
 		private void EvaluatePhrozenServices(List<ServiceInfo> services, EvaluateConditionEventArgs args)
 		{
-			List<ServiceInfo> startPendingList = new List<ServiceInfo>();
+			List<ServiceInfo> pendingList = new List<ServiceInfo>();
 
 			// Build the list of pending services
 			foreach (ServiceInfo serviceInfo in services)
@@ -354,7 +354,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 					continue;
 
 
-				startPendingList.Add(new ServiceInfo()
+				pendingList.Add(new ServiceInfo()
 				{
 					DisplayName = serviceInfo.DisplayName,
 					Name = serviceInfo.Name,
@@ -366,7 +366,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 			ServiceInfo phrozenServiceInfo = null;
 			bool doTrigger = false;
 
-			while (startPendingList.Count > 0 && !doTrigger)
+			while (pendingList.Count > 0 && !doTrigger)
 			{
 				// Sleep a moment to see if the service can be completed
 				Thread.Sleep(SleepTimeMs);
@@ -379,7 +379,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
 				// Only the head is checked; it is removed once it progresses or changes state, so
 				// at most one hung service is reported.
-				phrozenServiceInfo = startPendingList[0];
+				phrozenServiceInfo = pendingList[0];
 
 				var status = phrozenServiceInfo.GetCurrentStatus();
 
@@ -406,7 +406,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 				}
 
 				if (removeFirst)
-					startPendingList.RemoveAt(0);
+					pendingList.RemoveAt(0);
 			}
 
 			if (doTrigger && phrozenServiceInfo != null)
@@ -533,7 +533,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
 		private void InitCheckPhrozenServices(List<ServiceInfo> services)
 		{
-			List<ServiceInfo> startPendingList = new List<ServiceInfo>();
+			List<ServiceInfo> pendingList = new List<ServiceInfo>();
 
 			// Build the list of pending services
 			foreach (ServiceInfo serviceInfo in services)
@@ -549,7 +549,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 					continue;
 
 
-				startPendingList.Add(new ServiceInfo()
+				pendingList.Add(new ServiceInfo()
 				{
 					DisplayName = serviceInfo.DisplayName,
 					Name = serviceInfo.Name,
@@ -561,7 +561,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 			ServiceInfo phrozenServiceInfo = null;
 			bool doTrigger = false;
 
-			while (startPendingList.Count > 0 && !doTrigger)
+			while (pendingList.Count > 0 && !doTrigger)
 			{
 				// Sleep a moment to see if the service can be completed
 				Thread.Sleep(SleepTimeMs);
@@ -570,7 +570,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 				// Check pending list and see if they have been cleared
 				bool removeFirst = false;
 
-				phrozenServiceInfo = startPendingList[0];
+				phrozenServiceInfo = pendingList[0];
 
 				var status = phrozenServiceInfo.GetCurrentStatus();
 
@@ -595,7 +595,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 				}
 
 				if (removeFirst)
-					startPendingList.RemoveAt(0);
+					pendingList.RemoveAt(0);
 			}
 
 			if (doTrigger && phrozenServiceInfo != null)

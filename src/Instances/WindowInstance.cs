@@ -174,7 +174,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                         {
                             // Only the first match matters. The callback just keeps the UI pumping
                             // during a long search and always continues.
-                            var n = iwnd.Find(rules, node =>
+                            var found = iwnd.Find(rules, node =>
                             {
                                 try
                                 {
@@ -185,11 +185,11 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                                 }
                                 return true;
                             }, false).FirstOrDefault();
-                            if (n == null)
+                            if (found == null)
                                 continue;
                             // The found node is only a presence check, so it is released right
                             // away. One found binding is enough.
-                            n.Dispose();
+                            found.Dispose();
                             anyFound = true;
                             break;
                         }
@@ -240,10 +240,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 WindowBinder.WindowState == Translators.WindowState.NOT_FOCUSED)
             {
                 WindowProperties wp = Monitor.GetFocusedWindow();
-                bool q = this.DoesWindowQualify(wp);
+                bool qualifies = this.DoesWindowQualify(wp);
                 if (WindowBinder.WindowState == Translators.WindowState.FOCUSED)
                 {
-                    if (q)
+                    if (qualifies)
                     {
                         FireTrigger(wp);
                     }
@@ -252,7 +252,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 {
                     // Only acts when the focused window does not qualify. Each open window that
                     // does qualify then counts as not focused.
-                    if (!q)
+                    if (!qualifies)
                     {
                         WindowProperties[] wnds = Monitor.GetOpenWindows();
                         foreach (WindowProperties prop in wnds)
@@ -332,10 +332,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 WindowBinder.WindowState == Translators.WindowState.NOT_FOCUSED)
             {
                 WindowProperties wp = Monitor.GetFocusedWindow();
-                bool q = this.DoesWindowQualify(wp);
+                bool qualifies = this.DoesWindowQualify(wp);
                 if (WindowBinder.WindowState == Translators.WindowState.FOCUSED)
                 {
-                    if (q)
+                    if (qualifies)
                     {
                         args.Status = EvaluationResult.True;
                         args.Parameters = new EvaluationParameters
@@ -349,7 +349,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 }
                 else if (WindowBinder.WindowState == Translators.WindowState.NOT_FOCUSED)
                 {
-                    if (!q)
+                    if (!qualifies)
                     {
                         WindowProperties[] wnds = Monitor.GetOpenWindows();
                         foreach (WindowProperties prop in wnds)
