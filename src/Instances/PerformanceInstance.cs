@@ -247,7 +247,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             {
                 if (instanceArray[i].ToLower().IndexOf(applicationName.ToLower()) == 0)
                 {
-                    instanceName = instanceArray[i].ToString();
+                    instanceName = instanceArray[i];
                     return true;
                 }
             }
@@ -873,7 +873,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             uint otherId = 0;
             uint intervalProcessId = 0;
             int index;
-            bool ThrowException = false;
+            bool readFailed = false;
 
             // Check value - this logic is only applicable when we are not between an interval gap
             try
@@ -884,9 +884,9 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             }
             catch (Exception)
             {
-                ThrowException = true;
+                readFailed = true;
             }
-            if (!ThrowException)
+            if (!readFailed)
             {
                 condition = IsConditionSatisfied(currentValue);
 
@@ -1125,8 +1125,8 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             bool bIsTriggerIfSatisfied = false;
             string sInstance = String.Empty;
             string sThreadInstance = String.Empty;
-            int processId = 0;
-            int threadId = 0;
+            int instanceIndex = 0;
+            int threadIndex = 0;
             int instancePos = 0;
             PerformanceCounter pCounter = null;
 
@@ -1138,13 +1138,13 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                     sThreadInstance = "#" + instancePos.ToString();
                     bProcessExhausted = true;
                 }
-                else if (processId > 0)
-                    sThreadInstance = "#" + processId.ToString();
+                else if (instanceIndex > 0)
+                    sThreadInstance = "#" + instanceIndex.ToString();
 
                 bDone = false;
                 while (!bDone && !bIsTriggerIfSatisfied)
                 {
-                    sInstance = _ApplicationName + "/" + threadId.ToString() + sThreadInstance;
+                    sInstance = _ApplicationName + "/" + threadIndex.ToString() + sThreadInstance;
 
                     if (!InstanceExists(sInstance, ptc.Category, _MachineName))
                     {
@@ -1162,7 +1162,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
                         using (pCounter)
                         {
-                            if (threadId == 0)
+                            if (threadIndex == 0)
                             {
                                 _IsValueCalculated = PerformanceInstance.DoesCounterReturnCalculatedData(pCounter);
                             }
@@ -1185,23 +1185,23 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                         }
                     }
 
-                    if (bDone && (threadId == 0))
+                    if (bDone && (threadIndex == 0))
                     {
                         bProcessExhausted = true;
-                        processId = 0;
+                        instanceIndex = 0;
                     }
 
                     if (bDone)
-                        threadId = 0;
+                        threadIndex = 0;
                     else
-                        threadId++;
+                        threadIndex++;
                     // The message pump runs between threads for the same reason as in the process
                     // scan.
                     System.Windows.Forms.Application.DoEvents();
                 }
 
                 if (bDone && !bProcessExhausted)
-                    processId++;
+                    instanceIndex++;
             }
 
             return bIsTriggerIfSatisfied;
@@ -1215,18 +1215,15 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         {
             uint pid = 0;
             uint threadId = 0;
-            uint otherId = 0;
 
             // Determine threadId or pid
             if (!_IsProcessCounter)
             {
                 threadId = this.GetThreadId(currentCounter.InstanceName);
-                otherId = threadId;
             }
             else
             {
                 pid = this.GetProcessId(currentCounter.InstanceName);
-                otherId = pid;
             }
 
             // Check value

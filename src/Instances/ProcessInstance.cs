@@ -197,10 +197,10 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
       {
         // Counts matching processes still running, so the once-only branch fires only after the
         // last instance is gone.
-        int CurentlyLive = 0;
+        int CurrentlyLive = 0;
         foreach (ProcessInfo procInfoCurr in ProcessList.Processes)
           if (IsMatching(procInfoCurr))
-            CurentlyLive++;
+            CurrentlyLive++;
         //If Not lastlive = 0, which means we found some existing processes
         //when we try it the first time, these processes may belong Windows
         //system service or something else.
@@ -223,7 +223,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
             }
             //only fire once, or minimized-fire-once.
-            else if (CurentlyLive < 1 && alreadyStartedService)
+            else if (CurrentlyLive < 1 && alreadyStartedService)
             {
               // Alert the listeners
               FireTrigger(procInfoMightBeDead);

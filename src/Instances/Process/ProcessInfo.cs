@@ -94,7 +94,6 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances.Process
                     if (ProcessApi.EnumProcessModules(hProcess, modules, (uint)(modules.Length * 4),
                         out bytesRequired))
                     {
-                        int moduleCount = (int)bytesRequired / 4;
                         UInt32 hMod = modules[0];
 
                         StringBuilder sb = new StringBuilder(1024);
