@@ -764,12 +764,12 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             }
         }
 
-        private void Log1(string Message)
+        private void LogToEventLog(string Message)
         {
             Utilities.v11.StringManager.GuardedWriteToEventLog("Belvenex Enterprise 2022 Agent", Message, EventLogEntryType.Information);
         }
 
-        private void LogFormat1(string Format, params object[] args)
+        private void LogFormatToEventLog(string Format, params object[] args)
         {
             Utilities.v11.StringManager.GuardedWriteToEventLog("Belvenex Enterprise 2022 Agent", string.Format(Format, args), EventLogEntryType.Information);
         }
@@ -781,7 +781,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         public void SetIntegratedFileSystemWatcher()
         {
             Debug.WriteLine(string.Format("Monitoring folder {0}.", FileBinder.Folder));
-            LogFormat1("Monitoring folder {0}.", FileBinder.Folder);
+            LogFormatToEventLog("Monitoring folder {0}.", FileBinder.Folder);
 
             // The old timers are stopped before disposal so no tick runs against a timer that is
             // being replaced.
@@ -813,7 +813,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
             if (!Directory.Exists(FileBinder.Folder))
             {
-                LogFormat1(R.FolderNotFound_f, FileBinder.Folder);
+                LogFormatToEventLog(R.FolderNotFound_f, FileBinder.Folder);
                 BeforeFileWatcherTimer.Enabled = true;
             }
             else
@@ -879,7 +879,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         public void SetIntegratedFolderWatcher()
         {
             Debug.WriteLine(string.Format("Monitoring folder {0}.", FileBinder.Folder));
-            LogFormat1("Monitoring folder {0}.", FileBinder.Folder);
+            LogFormatToEventLog("Monitoring folder {0}.", FileBinder.Folder);
 
             if (BeforeFolderWatcherTimer != null)
             {
@@ -910,7 +910,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
             if (!Directory.Exists(FileBinder.Folder))
             {
-                LogFormat1(R.FolderNotFound_f, FileBinder.Folder);
+                LogFormatToEventLog(R.FolderNotFound_f, FileBinder.Folder);
                 BeforeFolderWatcherTimer.Enabled = true;
             }
             else
@@ -963,7 +963,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         public void SetFileWatcher()
         {
             Debug.WriteLine(string.Format("Monitoring folder {0}.", FileBinder.Folder));
-            Log1(string.Format("Monitoring folder {0}.", FileBinder.Folder));
+            LogToEventLog(string.Format("Monitoring folder {0}.", FileBinder.Folder));
 
             if (BeforeFileWatcherTimer != null)
             {
@@ -993,7 +993,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
             if (!Directory.Exists(FileBinder.Folder))
             {
-                LogFormat1(R.FolderNotFound_f, FileBinder.Folder);
+                LogFormatToEventLog(R.FolderNotFound_f, FileBinder.Folder);
                 BeforeFileWatcherTimer.Enabled = true;
             }
             else
@@ -1092,7 +1092,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
         public void SetFolderWatcher()
         {
             Debug.WriteLine(string.Format("Monitoring folder {0}.", FileBinder.Folder));
-            Log1(string.Format("Monitoring folder {0}.", FileBinder.Folder));
+            LogToEventLog(string.Format("Monitoring folder {0}.", FileBinder.Folder));
 
             if (BeforeFolderWatcherTimer != null)
             {
@@ -1123,7 +1123,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
             if (!Directory.Exists(FileBinder.Folder))
             {
-                LogFormat1(R.FolderNotFound_f, FileBinder.Folder);
+                LogFormatToEventLog(R.FolderNotFound_f, FileBinder.Folder);
                 BeforeFolderWatcherTimer.Enabled = true;
             }
             else
@@ -1498,17 +1498,16 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             {
                 lock (onChangedLock)
                 {
-                    var EnvironmentTickCount = Environment.TickCount;
+                    var tickCount = Environment.TickCount;
                     // A zero tick count is used to mean "nothing seen yet", which is why the first
                     // call after start-up always returns true.
                     if (!string.IsNullOrWhiteSpace(LastFileChangedFullPath) && LastFileChangedTickCount != 0)
                     {
                         // Environment.TickCount wraps from int.MaxValue to int.MinValue after
                         // about 24.9 days; the subtraction still yields the right small difference
-                        // across the wrap because int arithmetic is unchecked. For example 10 -
-                        // int.MaxValue wraps to a small negative-free gap once both sides are
-                        // taken modulo 2^32.
-                        if (EnvironmentTickCount - LastFileChangedTickCount < 1500)
+                        // across the wrap because int arithmetic is unchecked. For example
+                        // (int.MinValue + 5) - (int.MaxValue - 4) gives 10.
+                        if (tickCount - LastFileChangedTickCount < 1500)
                         {
                             if (LastFileChangedFullPath.Equals(fullPath))
                                 returnValue = false;
@@ -1518,7 +1517,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                     // The timestamp and path are updated even when the event is suppressed, so a
                     // steady stream of events on one path less than 1500 ms apart keeps being
                     // suppressed until a gap of at least 1500 ms occurs.
-                    LastFileChangedTickCount = EnvironmentTickCount;
+                    LastFileChangedTickCount = tickCount;
                     LastFileChangedFullPath = fullPath;
                 }
             }
@@ -1967,7 +1966,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
             string[] parts = expr.Split('|');
             foreach (string part in parts)
             {
-                bool bi = includeSubfolders;
+                bool anySubfolder = includeSubfolders;
                 string fullpath = part;
                 // A part with no '\' is treated as a file name relative to the watched folder; a
                 // part that contains '\' is taken as a full path and never gets the any-subfolder
@@ -1978,7 +1977,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
                 }
                 else
                 {
-                    bi = false;
+                    anySubfolder = false;
                 }
 
                 // Escape regex characters
@@ -1991,7 +1990,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
                 // With subfolders on, a second alternative is added so the same name also matches
                 // at any depth below the base folder.
-                if (bi)
+                if (anySubfolder)
                 {
                     // The placeholder is a plain word that survives Regex.Escape unchanged, so
                     // after escaping it can be swapped for ".*". This only works while basePath
