@@ -1232,7 +1232,7 @@ namespace BelveNex.Triggers.Stock.Runtime.Instances
 
             if (condition)
             {
-                args.Parameters = CreateParameters((ulong)currentValue, pid, this.GetThreadId(currentCounter.InstanceName));
+                args.Parameters = CreateParameters((ulong)currentValue, pid, threadId);
                 args.Status = EvaluationResult.Satisfied;
 
                 return true;
